@@ -1,0 +1,47 @@
+using System;
+using System.Windows.Forms;
+using Google.Apis.Auth.OAuth2;
+
+namespace Jallavik.Client.GoogleConnector
+{
+    public partial class WaitForBrowserMsgBox : Form
+    {
+        private Func<Tuple<string,string>, System.Threading.Tasks.Task<UserCredential>> _initTask;
+        private Tuple<string,string> _clientId;
+        public WaitForBrowserMsgBox()
+        {
+            this.StartPosition = FormStartPosition.CenterParent;
+
+            this.InitializeComponent();
+        }
+
+        public WaitForBrowserMsgBox(Func<Tuple<string,string>, System.Threading.Tasks.Task<UserCredential>> initTask, Tuple<string,string> clientId)
+            :this()
+        {
+            this._initTask = initTask;
+            this._clientId = clientId;
+        }
+
+        /// <summary>
+        /// The texts are set here rather than in the designer, so the translations loaded by this
+        /// point are shown.
+        /// </summary>
+        private void WaitForBrowserMsgBox_Shown(object sender, EventArgs e)
+        {
+            infolabel.Text = Translations.IDS_GOOGLEADDIN_AUTHMSGBOX;
+            ID_CANCEL.Text = Translations.ID_CANCEL;
+
+            var taskfactory = System.Threading.Tasks.Task.Factory;
+            // Sign-in runs on a pool thread, so the dialog stays responsive while the browser is
+            // open. Result blocks only that worker thread until sign-in finishes, and then the
+            // dialog closes with OK.
+            taskfactory.StartNew(
+                () =>
+                {
+                    var cred = _initTask(_clientId).Result;
+                    DialogResult = System.Windows.Forms.DialogResult.OK;
+                    Close();
+                });
+        }
+    }
+}
