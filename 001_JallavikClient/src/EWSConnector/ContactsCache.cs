@@ -86,7 +86,7 @@ namespace Jallavik.Client.EWSConnector
             if (mailbox == "CurrentUser")
             {
                 string error = null;
-                mailbox = PCObjectModel.GetCurrentUserEmail(ref error);
+                mailbox = PCObjectModel.GetCurrentUserEmail(out error);
                 if (error != null)
                 {
                     _log.Fatal("Error {0} while trying to get UserEmail", error);

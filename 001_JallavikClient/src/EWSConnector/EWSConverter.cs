@@ -9,7 +9,6 @@ using System.Text;
 using Microsoft.Exchange.WebServices.Data;
 using System.Xml;
 using NLog;
-using Message = Microsoft.Exchange.WebServices.Data.Message;
 using Exception = System.Exception;
 using System.Text.RegularExpressions;
 using System.Web;

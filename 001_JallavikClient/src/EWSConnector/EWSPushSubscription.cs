@@ -23,6 +23,7 @@ using System.Threading.Tasks;
 using System.Timers;
 
 using Timer = System.Timers.Timer;
+using Task = System.Threading.Tasks.Task;
 
 namespace Jallavik.Client.EWSConnector
 {

@@ -1535,7 +1535,7 @@ namespace Jallavik.Client.EWSConnector
                 if (acc.Email == "CurrentUser")
                 {
                     _log.Info("...processing {0}", acc.Email);
-                    acc.Email = PCObjectModel.GetCurrentUserEmail(ref user);
+                    acc.Email = PCObjectModel.GetCurrentUserEmail(out user);
                     if(user != null)
                     {
                         _log.Fatal("Error {0} while trying to get UserEmail", user);

@@ -204,7 +204,7 @@ namespace Jallavik.Client.EWSConnector
 
                 // Nothing is searched unless the caller included this database by its
                 // Statics.DatabaseName.
-                if (findOptions.IsDatabaseIncluded(Statics.DatabaseName) != (int)BOOL.True) return;
+                if (findOptions.IsDatabaseIncluded(Statics.DatabaseName, 0) != (int)BOOL.True) return;
                 _log.Trace($"Search for lastname:{findOptions.LastName}, tel:{findOptions.PhoneNo} in folder {GetStoreID()}/{_folderPathInternal}, includesubfolders:{_includeSubfolders}");
                 // Updated outside the lock; the lock only guards the enumeration and searches
                 // below.

@@ -55,7 +55,7 @@ namespace Jallavik.Client.EWSConnector
 
 				// Looks up the running COM object registered under this class id. A negative
 				// HRESULT means it is not running, and the defaults are kept.
-				int hr = NativeMethods.GetActiveObject(ref COMPROCALL_CLASSID, new IntPtr(0), ref uiHelper);
+				int hr = NativeMethods.GetActiveObject(ref COMPROCALL_CLASSID, new IntPtr(0), out uiHelper);
 
 				if (hr >= 0)
 				{

@@ -8,7 +8,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Web;
 using ECTIMAPIConectorLib;
-using DatabaseAddinCommons;
+using Jallavik.Client.DatabaseAddinCommons;
 using Jallavik.Settings.EWSConnector;
 
 namespace Jallavik.Client.EWSConnector.Controller

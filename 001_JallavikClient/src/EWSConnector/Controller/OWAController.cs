@@ -1,4 +1,4 @@
-using DatabaseAddinCommons;
+using Jallavik.Client.DatabaseAddinCommons;
 using Microsoft.Exchange.WebServices.Data;
 using NLog;
 using System;

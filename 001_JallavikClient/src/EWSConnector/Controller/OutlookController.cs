@@ -1121,7 +1121,7 @@ namespace Jallavik.Client.EWSConnector.Controller
                 // The size field must be set before the structure goes to Shell_NotifyIcon.
                 systray.cbSize = Marshal.SizeOf(systray);
                 systray.uFlags = NIF_INFO;
-                systray.szInfo = Jallavik.Client.DatabaseAddinCommons.Translations.IDS_OUTLOOK_INTEROP_FAILURE;
+                systray.szInfo = Translations.IDS_OUTLOOK_INTEROP_FAILURE;
                 systray.dwInfoFlags = NIIF_ERROR; //This enables the big red X
 
                 //we do not want to create a new one as it seems to cause exceptions.

@@ -27,6 +27,14 @@ namespace Jallavik.Settings.EWSConnector
             OAuth2 = 3,
         }
 
+        /// <summary>
+        /// Flag bits: Autoconfigure marks an account taken from Outlook whose settings still have to be detected.
+        /// </summary>
+        internal static class account_flags
+        {
+            public const int Autoconfigure = 2;
+        }
+
         public string Email;
         public Uri EwsUri;
         public string[] AlternativeEwsUris;

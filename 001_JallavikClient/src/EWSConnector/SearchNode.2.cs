@@ -1,0 +1,7 @@
+namespace Jallavik.Client.EWSConnector
+{
+    public partial class SearchNode
+    {
+        private ContactsCache _cache;
+    }
+}
