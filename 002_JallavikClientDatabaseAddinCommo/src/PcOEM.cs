@@ -19,3 +19,19 @@ namespace Jallavik.Client.DatabaseAddinCommons
     }
 
 }
+
+namespace Jallavik.Shared
+{
+    using Jallavik.Client.DatabaseAddinCommons;
+
+    /// <summary>
+    /// OEM strings of the client (pcoem3.dll), by number.
+    /// </summary>
+    public static class Pcoem
+    {
+        public static string OEMGetString(uint id)
+        {
+            return PcOEM.GetProCallString((int)id);
+        }
+    }
+}

@@ -14,7 +14,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using FindOptions = Jallavik.Client.DatabaseAddinCommons.FindOptions;
+using FindOptions = Jallavik.Client.DatabaseAddinCommons.COMFindOptions;
 
 namespace Jallavik.Client.GoogleConnector
 {
