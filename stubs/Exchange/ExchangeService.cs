@@ -128,6 +128,8 @@ namespace Microsoft.Exchange.WebServices.Data
         public FindFoldersResults FindFolders(FolderId parentFolderId, SearchFilter searchFilter, FolderView view) => Call("FindFolder " + parentFolderId, s => s.FindFolders(parentFolderId, searchFilter, view));
         public FindItemsResults<Item> FindItems(FolderId parentFolderId, SearchFilter searchFilter, ViewBase view) => Call("FindItem " + parentFolderId, s => s.FindItems(parentFolderId, searchFilter, (ItemView)view));
 
+        public FindItemsResults<Appointment> FindAppointments(FolderId parentFolderId, CalendarView calendarView) => Call("FindItem (calendar) " + parentFolderId, s => s.FindAppointments(parentFolderId, calendarView));
+
         public ServiceResponseCollection<ServiceResponse> LoadPropertiesForItems(IEnumerable<Item> items, PropertySet propertySet) =>
             Call("GetItem (load)", s => new ServiceResponseCollection<ServiceResponse>(items.Select(i =>
             {

@@ -70,6 +70,14 @@ namespace Microsoft.Exchange.WebServices.Data
         public FolderTraversal Traversal { get; set; }
     }
 
+    public sealed class CalendarView : ViewBase
+    {
+        public CalendarView(DateTime startDate, DateTime endDate) { StartDate = startDate; EndDate = endDate; }
+        public DateTime StartDate { get; set; }
+        public DateTime EndDate { get; set; }
+        public int? MaxItemsReturned { get; set; }
+    }
+
     public sealed class FindItemsResults<TItem> : IEnumerable<TItem> where TItem : Item
     {
         internal FindItemsResults(IEnumerable<TItem> items, int total, int? next) { Items = new Collection<TItem>(items.ToList()); TotalCount = total; NextPageOffset = next; }

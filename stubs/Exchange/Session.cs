@@ -113,6 +113,16 @@ namespace Microsoft.Exchange.WebServices.Data
             return new FindItemsResults<Item>(page, all.Count, view.Offset + page.Count < all.Count ? view.Offset + page.Count : (int?)null);
         }
 
+        /// <summary>The single appointments and occurrences (not the series masters) that overlap the view's span, by start.</summary>
+        internal FindItemsResults<Appointment> FindAppointments(FolderId folderId, CalendarView view)
+        {
+            DateTime? Time(XElement e, string name) => e.Attribute(name) == null ? (DateTime?)null : Conv.Date((string)e.Attribute(name));
+            var all = Folder(folderId).Elements("Appointment").Where(e => (string)e.Attribute("AppointmentType") != "RecurringMaster"
+                && Time(e, "Start") < view.EndDate.ToUniversalTime() && Time(e, "End") > view.StartDate.ToUniversalTime()).OrderBy(e => Time(e, "Start")).ToList();
+            var page = all.Take(view.MaxItemsReturned ?? int.MaxValue).Select(e => Materialize<Appointment>(e, view.PropertySet)).ToList();
+            return new FindItemsResults<Appointment>(page, all.Count, null);
+        }
+
         internal FindFoldersResults FindFolders(FolderId folderId, SearchFilter filter, FolderView view)
         {
             var parent = Folder(folderId);
