@@ -45,5 +45,16 @@ namespace Jallavik.Client.DatabaseAddinCommons
             }
             return defaultValue;
         }
+
+        /// <summary>
+        /// The signed-in client user's e-mail address (client setting "UserEMail"); null with a
+        /// message in error when the client has none.
+        /// </summary>
+        public static string GetCurrentUserEmail(out string error)
+        {
+            var email = GetRegistryString("UserEMail");
+            error = string.IsNullOrEmpty(email) ? "no e-mail address set for the current user" : null;
+            return error == null ? email : null;
+        }
     }
 }

@@ -33,5 +33,16 @@ namespace Jallavik.Shared
         {
             return PcOEM.GetProCallString((int)id);
         }
+
+        [DllImport("pcoem3.dll", EntryPoint = "OEMGetStringW", CharSet = CharSet.Unicode)]
+        private static extern IntPtr OEMGetStringByKey(string key);
+
+        /// <summary>
+        /// OEM strings of the client by key, e.g. "PN_CTICLIENT_JOURNAL_CATEGORY".
+        /// </summary>
+        public static string OEMGetString(string key)
+        {
+            return Marshal.PtrToStringAuto(OEMGetStringByKey(key));
+        }
     }
 }

@@ -12,5 +12,16 @@ namespace Jallavik.Client.DatabaseAddinCommons
         {
             return new Icon(iconStream);
         }
+
+        /// <summary>
+        /// The whole content of a COM stream, read from its current position.
+        /// </summary>
+        public static byte[] ReadIStream(System.Runtime.InteropServices.ComTypes.IStream stream)
+        {
+            stream.Stat(out var stat, 1);
+            var buffer = new byte[stat.cbSize];
+            stream.Read(buffer, buffer.Length, System.IntPtr.Zero);
+            return buffer;
+        }
     }
 }

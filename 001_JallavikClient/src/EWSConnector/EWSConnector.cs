@@ -172,13 +172,13 @@ namespace Jallavik.Client.EWSConnector
             var notify = _appointmentNotify;
             if (notify == null || EWSService.DefaultExchangeService == null)
                 return;
-            var view = new CalendarView(DateTime.Today, DateTime.Today.AddDays(_appointmentDaysSpan));
-            var found = EWSService.Execute(() => EWSService.DefaultExchangeService.FindAppointments(WellKnownFolderName.Calendar, view));
+            DateTime start = DateTime.Today.ToUniversalTime(), end = start.AddDays(_appointmentDaysSpan);
+            var found = EWSService.Execute(() => EWSService.DefaultExchangeService.FindItems(WellKnownFolderName.Calendar, null, new ItemView(Settings.EWSPageSize)));
             if (found == null)
                 return;
             var appointments = (IECOMAppointments)_appointments;
             appointments.Clear();
-            foreach (var appointment in found)
+            foreach (var appointment in found.OfType<Appointment>().Where(x => x.AppointmentType != AppointmentType.RecurringMaster && x.Start < end && x.End > start))
                 appointments.Add(EWSConverter.EWSAppointmentToCOMAppointment(appointment));
             notify.OnAppointmentsReload(appointments);
         }

@@ -10,12 +10,8 @@ using Jallavik.Client.EWSXMLParser;
 using System.Linq;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
-using Jallavik.Client.DatabaseAddinCommons.StaticFunctions;
 using System.Security.Authentication;
 using Microsoft.Identity.Client;
-using Jallavik.Client.EWSConnector.Authentication;
-using Jallavik.Client.EWSConnector.EwsServices;
-using static Jallavik.Client.DatabaseAddinCommons.StaticFunctions.MiscFunctions;
 
 
 namespace Jallavik.Client.EWSConnector

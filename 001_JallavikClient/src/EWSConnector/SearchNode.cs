@@ -10,7 +10,6 @@ using Microsoft.Exchange.WebServices.Data;
 
 using ECtiClientLib;
 using ECtiClientDatabaseLib;
-using IECOMAutomatorLib;
 
 using Jallavik.Client.DatabaseAddinCommons;
 using Jallavik.Settings.EWSConnector;

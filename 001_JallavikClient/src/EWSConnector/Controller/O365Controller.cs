@@ -7,7 +7,6 @@ using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Linq;
 using System.Web;
-using ECTIMAPIConectorLib;
 using Jallavik.Client.DatabaseAddinCommons;
 using Jallavik.Settings.EWSConnector;
 

@@ -5,10 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Web;
-using ECTIMAPIConectorLib;
 using ECtiClientLib;
 using ECtiClientDatabaseLib;
-using Ext = ECtiClientLib.Ext;
 using Jallavik.Settings.EWSConnector;
 
 namespace Jallavik.Client.EWSConnector.Controller

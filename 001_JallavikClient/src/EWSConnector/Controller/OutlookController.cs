@@ -558,6 +558,35 @@ namespace Jallavik.Client.EWSConnector.Controller
             return true;
         }
 
+        /// <summary>
+        /// A new contact in an Outlook contact inspector, saved into folderID of folderStoreID
+        /// when the user writes it.
+        /// </summary>
+        public void CreateContactInspector(IECOMContact4 contact, string folderID, string folderStoreID, ICOMDatabaseItemEvents pEventSinkHandler)
+        {
+            Microsoft.Office.Interop.Outlook.Application app = GetApplication();
+            if (null == app)
+            {
+                ThrowOutlookInteropSystemError();
+                return;
+            }
+            new OutlookContactInspector().Display(app, contact, null, folderID, folderStoreID, pEventSinkHandler);
+        }
+
+        /// <summary>
+        /// The contact in an Outlook contact inspector; the user's write updates it in its mailbox.
+        /// </summary>
+        public void ShowContact(IECOMContact4 pContact, ICOMDatabaseItemEvents pEventSinkHandler)
+        {
+            Microsoft.Office.Interop.Outlook.Application app = GetApplication();
+            if (null == app)
+            {
+                ThrowOutlookInteropSystemError();
+                return;
+            }
+            new OutlookContactInspector().Display(app, pContact, pContact.EntryID, null, pContact.EntryIDStore, pEventSinkHandler);
+        }
+
         public bool IsInForeground()
         {
             Microsoft.Office.Interop.Outlook.Application app = GetApplication();
