@@ -249,15 +249,19 @@ namespace Microsoft.Exchange.WebServices.Data
 
         internal static string NewId() => "AAMk" + Guid.NewGuid().ToString("N");
 
-        internal static string DefaultFolderClass(string wellKnown)
+        /// <summary>A folder's class: FolderClass, else by its WellKnown name, else its parent folder's class (IPF.Note at the top).</summary>
+        static string FolderClass(XElement e)
         {
-            switch ((wellKnown ?? "").ToLowerInvariant())
+            if (e?.Name != "Folder") return "IPF.Note";
+            switch (((string)e.Attribute("FolderClass") != null ? "" : (string)e.Attribute("WellKnown") ?? "-").ToLowerInvariant())
             {
+                case "": return (string)e.Attribute("FolderClass");
                 case "contacts": return "IPF.Contact";
                 case "calendar": return "IPF.Appointment";
                 case "tasks": return "IPF.Task";
                 case "journal": return "IPF.Journal";
                 case "notes": return "IPF.StickyNote";
+                case "-": return FolderClass(e.Parent);
                 default: return "IPF.Note";
             }
         }
@@ -266,8 +270,8 @@ namespace Microsoft.Exchange.WebServices.Data
         internal static string Attr(XElement e, string name)
         {
             var v = (string)e.Attribute(name);
-            if (v != null || e.Name == "Folder" && name != "FolderClass") return v;
-            if (e.Name == "Folder") return DefaultFolderClass((string)e.Attribute("WellKnown"));
+            if (e.Name == "Folder" && name == "FolderClass") return FolderClass(e);
+            if (v != null || e.Name == "Folder") return v;
             return name == "ItemClass" ? (e.Name == "Message" ? "IPM.Note" : e.Name == "Item" ? "IPM" : "IPM." + e.Name) : null;
         }
 

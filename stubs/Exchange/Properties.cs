@@ -161,6 +161,17 @@ namespace Microsoft.Exchange.WebServices.Data
             return Enumerable.Range(0, s.Length / 2).Select(i => Convert.ToByte(s.Substring(2 * i, 2), 16)).ToArray();
         }
 
+        /// <summary>Puts the new child elements where the old ones of that name were, so rewritten items keep their order.</summary>
+        internal static void Replace(XElement item, string name, IEnumerable<XElement> children)
+        {
+            var first = item.Elements(name).FirstOrDefault();
+            var before = first?.PreviousNode;
+            item.Elements(name).Remove();
+            if (before != null) before.AddAfterSelf(children);
+            else if (first != null) item.AddFirst(children);
+            else item.Add(children);
+        }
+
         internal static string Text(object v)
         {
             switch (v)

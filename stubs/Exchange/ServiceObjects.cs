@@ -91,8 +91,10 @@ namespace Microsoft.Exchange.WebServices.Data
             }
             foreach (var p in Ext.List.Where(p => ExtChanged.Contains(p.PropertyDefinition)))
             {
-                e.Elements("Extended").Where(c => ExtendedPropertyDefinition.FromXml(c).SameAs(p.PropertyDefinition)).Remove();
-                if (p.Value != null) e.Add(p.PropertyDefinition.ToXml(p.Value));
+                var old = e.Elements("Extended").FirstOrDefault(c => ExtendedPropertyDefinition.FromXml(c).SameAs(p.PropertyDefinition));
+                var now = p.Value == null ? null : p.PropertyDefinition.ToXml(p.Value);
+                if (old != null) old.ReplaceWith(now);
+                else e.Add(now);
             }
             Changed.Clear();
             ExtChanged.Clear();
@@ -194,7 +196,7 @@ namespace Microsoft.Exchange.WebServices.Data
             var mails = new EmailAddressDictionary(); mails.Read(e); Values["EmailAddresses"] = mails;
             var ims = new ImAddressDictionary(); ims.Read(e); Values["ImAddresses"] = ims;
             var addresses = new PhysicalAddressDictionary(); addresses.Read(e); Values["PhysicalAddresses"] = addresses;
-            Values["HasPicture"] = Attachments.OfType<FileAttachment>().Any(a => a.IsContactPhoto);
+            Values["HasPicture"] = ((AttachmentCollection)Values["Attachments"]).OfType<FileAttachment>().Any(a => a.IsContactPhoto);
         }
     }
 
@@ -291,7 +293,7 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             base.Fill(e, ps);
             Values["ChildFolderCount"] = e.Elements("Folder").Count();
-            if (!Values.ContainsKey("FolderClass")) Values["FolderClass"] = MailboxData.DefaultFolderClass((string)e.Attribute("WellKnown"));
+            Values["FolderClass"] = MailboxData.Attr(e, "FolderClass");
         }
     }
 }

@@ -24,8 +24,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public override string ToString() => Text;
         void IXmlValue.Write(XElement item, string name)
         {
-            item.Elements(name).Remove();
-            item.Add(new XElement(name, new XAttribute("BodyType", BodyType), Text ?? ""));
+            Conv.Replace(item, name, new[] { new XElement(name, new XAttribute("BodyType", BodyType), Text ?? "") });
         }
         internal static MessageBody Read(XElement e) => e == null ? null : new MessageBody((BodyType)Enum.Parse(typeof(BodyType), (string)e.Attribute("BodyType") ?? "Text", true), e.Value);
     }
@@ -68,8 +67,7 @@ namespace Microsoft.Exchange.WebServices.Data
         IEnumerator IEnumerable.GetEnumerator() => List.GetEnumerator();
         void IXmlValue.Write(XElement item, string name)
         {
-            item.Elements(name).Remove();
-            item.Add(List.Select(a => a.ToXml(name)));
+            Conv.Replace(item, name, List.Select(a => a.ToXml(name)).ToList());
         }
         internal static T Read<T>(XElement item, string name) where T : EmailAddressCollection, new()
         {
@@ -124,13 +122,12 @@ namespace Microsoft.Exchange.WebServices.Data
 
         void IXmlValue.Write(XElement item, string name)
         {
-            item.Elements(ElementName).Remove();
-            foreach (var kv in Entries)
+            Conv.Replace(item, ElementName, Entries.Select(kv =>
             {
                 var c = new XElement(ElementName, new XAttribute("Key", kv.Key));
                 WriteEntry(c, kv.Value);
-                item.Add(c);
-            }
+                return c;
+            }).ToList());
         }
     }
 
@@ -217,10 +214,9 @@ namespace Microsoft.Exchange.WebServices.Data
 
         void IXmlValue.Write(XElement item, string name)
         {
-            item.Elements("Attachment").Remove();
-            foreach (FileAttachment a in List)
-                item.Add(a.Source != null ? new XElement(a.Source) : new XElement("Attachment", new XAttribute("Id", a.Id ?? MailboxData.NewId()),
-                    new XAttribute("Name", a.Name ?? ""), a.IsContactPhoto ? new XAttribute("IsContactPhoto", true) : null, Convert.ToBase64String(a.Content ?? new byte[0])));
+            Conv.Replace(item, "Attachment", List.Cast<FileAttachment>().Select(a => a.Source != null ? new XElement(a.Source) : new XElement("Attachment",
+                new XAttribute("Id", a.Id ?? MailboxData.NewId()), new XAttribute("Name", a.Name ?? ""), a.IsContactPhoto ? new XAttribute("IsContactPhoto", true) : null,
+                Convert.ToBase64String(a.Content ?? new byte[0]))).ToList());
         }
     }
 
