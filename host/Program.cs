@@ -21,6 +21,7 @@ namespace Jallavik.Host
 		/// <summary>The add-in classes the host creates, by the name given on the command line.</summary>
 		public static readonly Dictionary<string, string> Addins = new Dictionary<string, string>
 		{
+			["ews"] = "Jallavik.Client.EWSConnector.EWSConnector, Jallavik.Client.EWSConnector",
 		};
 
 		/// <summary>Verbs: how many arguments each takes and the host call it makes.</summary>
@@ -48,6 +49,8 @@ namespace Jallavik.Host
 			["autonode"] = Verb(0, (p, a) => p.AddNode(((ICOMAddInDatabase)p.AddIn).AutoConfigureSearchNode())),
 			["wait"] = Verb(1, (p, a) => Thread.Sleep(TimeSpan.FromSeconds(double.Parse(a[0])))),
 		};
+
+		private static readonly bool _ewsVerbs = EwsVerbs.Register(Verbs);
 
 		public object AddIn;
 		public List<ICOMDatabaseSearchNode> Nodes = new List<ICOMDatabaseSearchNode>();

@@ -22,6 +22,7 @@ namespace Jallavik.Client.EWSConnector
         ICOMDatabaseCalendarFolder, ICOMDatabaseFolderBase, ICOMDatabaseContactBase, ICOMDatabaseContactInspector,
         ICOMDatabaseContactFolder, ICOMDatabaseFolderChooser, ICOMDatabaseContactSearch, ICOMDatabaseFolderNavigator
     {
+        private static ECtiClientLogger _ectilogger = null;
         private static Logger _log = LogManager.GetCurrentClassLogger();
         private const string CategoryGUID = "{670679F1-B7B9-4D4B-9206-F6C5F0189CBD}";
         private const string DatabaseID = "DB37";
@@ -68,6 +69,7 @@ namespace Jallavik.Client.EWSConnector
         /// </summary>
         void ICOMAddInDatabase.Init()
         {
+            _ectilogger = new ECtiClientLogger();
             _log.Info("Init");
             if (!Settings.IsEWSEnabled)
                 throw new Exception("EWS disabled in registry!");
@@ -92,6 +94,7 @@ namespace Jallavik.Client.EWSConnector
             _locManager?.Exit();
             ProCallExit?.Invoke();
             IsObjectModelAvailable = false;
+            _ectilogger?.Dispose();
         }
 
         ICOMDatabaseSearchNode ICOMAddInDatabase.AutoConfigureSearchNode()
@@ -172,13 +175,13 @@ namespace Jallavik.Client.EWSConnector
             var notify = _appointmentNotify;
             if (notify == null || EWSService.DefaultExchangeService == null)
                 return;
-            DateTime start = DateTime.Today.ToUniversalTime(), end = start.AddDays(_appointmentDaysSpan);
-            var found = EWSService.Execute(() => EWSService.DefaultExchangeService.FindItems(WellKnownFolderName.Calendar, null, new ItemView(Settings.EWSPageSize)));
+            var view = new CalendarView(DateTime.Today, DateTime.Today.AddDays(_appointmentDaysSpan));
+            var found = EWSService.Execute(() => EWSService.DefaultExchangeService.FindAppointments(WellKnownFolderName.Calendar, view));
             if (found == null)
                 return;
             var appointments = (IECOMAppointments)_appointments;
             appointments.Clear();
-            foreach (var appointment in found.OfType<Appointment>().Where(x => x.AppointmentType != AppointmentType.RecurringMaster && x.Start < end && x.End > start))
+            foreach (var appointment in found)
                 appointments.Add(EWSConverter.EWSAppointmentToCOMAppointment(appointment));
             notify.OnAppointmentsReload(appointments);
         }

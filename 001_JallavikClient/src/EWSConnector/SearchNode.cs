@@ -244,8 +244,8 @@ namespace Jallavik.Client.EWSConnector
             {
                 // Releases the caller's COM wrappers even when a search throws; pFindResponse is
                 // not released here.
-                Marshal.ReleaseComObject(pFindOptions);
-                Marshal.ReleaseComObject(pContacts);
+                if (Marshal.IsComObject(pFindOptions)) Marshal.ReleaseComObject(pFindOptions);
+                if (Marshal.IsComObject(pContacts)) Marshal.ReleaseComObject(pContacts);
             }
         }
 
