@@ -7,6 +7,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace Microsoft.Exchange.WebServices.Data
@@ -100,8 +101,11 @@ namespace Microsoft.Exchange.WebServices.Data
         void Refresh()
         {
             var fi = new FileInfo(_path);
+            if (!fi.Exists)
+                throw new ServiceRequestException("The request failed. Unable to connect to the remote server", new WebException("Unable to connect to the remote server", WebExceptionStatus.ConnectFailure));
             if (Doc != null && fi.LastWriteTimeUtc == _stamp && fi.Length == _length) return;
-            Doc = XDocument.Load(_path);
+            try { Doc = XDocument.Load(_path); }
+            catch (XmlException ex) { throw new ServiceRequestException("The request failed. The response received from the service didn't contain valid XML.", ex); }
             var missing = Doc.Descendants().Where(e => (e.Name == "Folder" || e.Name == "Attachment" || IsItem(e)) && e.Attribute("Id") == null).ToList();
             foreach (var e in missing) e.SetAttributeValue("Id", NewId());
             _dirty = missing.Count > 0;
