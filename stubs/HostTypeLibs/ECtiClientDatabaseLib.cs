@@ -128,3 +128,42 @@ namespace ECtiClientDatabaseLib
 		eTaskSaveFlagContact = 4,
 	}
 }
+
+namespace ECtiClientDatabaseLib
+{
+	// The mail client routing the host calls on a database add-in: inbox, e-mail, task, appointment and journal inspectors, the selection.
+	public interface ICOMDatabaseInboxFolder
+	{
+		void OpenInboxFolder();
+	}
+
+	public interface ICOMDatabaseEmailInspector
+	{
+		void CreateEmailInspector(object pEMail);
+	}
+
+	public interface ICOMDatabaseTaskInspector
+	{
+		void CreateTaskInspector(object pContact, string bstrNumber, string bstrSubject);
+		void ShowTask(object pTask);
+	}
+
+	public interface ICOMDatabaseAppointmentInspector
+	{
+		void CreateAppointmentInspector(object pAppointment, string[] bstrArrayAttendees);
+		void ShowAppointment(object pAppointment);
+	}
+
+	public interface ICOMDatabaseJournalInspector
+	{
+		void IsJournalInspectorAvailable(string bstrJournalFolderStoreID);
+		void CreateJournalInspector(string bstrConnectionID, string bstrMSN, string bstrCurrentNumberSC, string bstrSubject, System.DateTime dtConnected, System.DateTime dtEnd, object pContact, string bstrProvider, string bstrProjectPIN, int bPrivateCall, string bstrNote, string bstrCategory, int bSave, out string pbstrEntryID, out string pbstrStoreID, string bstrFolderEntryID, string bstrFolderStoreID);
+		int ShowJournalItem(string bstrConnectionID, string bstrJournalFolderStoreID);
+	}
+
+	public interface ICOMDatabaseSelection
+	{
+		void GetSelectedContacts(object pContacts);
+		int IsInForeground();
+	}
+}

@@ -18,7 +18,7 @@ namespace Jallavik.Client.EWSConnector
     /// </summary>
     [Guid("2D2A3F4E-8C1B-4E5A-9F3D-6B7C8E9A0B1C")]
     [ComVisible(true)]
-    public sealed class EWSConnector : ICOMAddInDatabase, ICOMAddInDatabaseLateInit, ICOMDatabaseAppointmentBase,
+    public sealed partial class EWSConnector : ICOMAddInDatabase, ICOMAddInDatabaseLateInit, ICOMDatabaseAppointmentBase,
         ICOMDatabaseCalendarFolder, ICOMDatabaseFolderBase, ICOMDatabaseContactBase, ICOMDatabaseContactInspector,
         ICOMDatabaseContactFolder, ICOMDatabaseFolderChooser, ICOMDatabaseContactSearch, ICOMDatabaseFolderNavigator
     {

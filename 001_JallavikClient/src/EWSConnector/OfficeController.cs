@@ -203,12 +203,9 @@ namespace Jallavik.Client.EWSConnector
             _outlookController.OpenUserCalendarFolder(pContact);
         }
 
-        /// <summary>
-        /// Routes by the contact's store but calls OpenUserCalendarFolder on the chosen controller.
-        /// </summary>
         public void OpenUserContactFolder(IECOMContact4 pContact)
         {
-            Get(EWSService.GetAccountHash(pContact.EntryIDStore)).OpenUserCalendarFolder(pContact);
+            Get(EWSService.GetAccountHash(pContact.EntryIDStore)).OpenUserContactFolder(pContact);
         }
 
         public IECOMContact4 GetLinkedOutlookContact(string input)
