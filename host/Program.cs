@@ -51,6 +51,7 @@ namespace Jallavik.Host
 		};
 
 		private static readonly bool _ewsVerbs = EwsVerbs.Register(Verbs);
+		private static readonly bool _ewsOfficeVerbs = EwsOfficeVerbs.Register(Verbs);
 
 		public object AddIn;
 		public List<ICOMDatabaseSearchNode> Nodes = new List<ICOMDatabaseSearchNode>();
