@@ -322,9 +322,9 @@ namespace Jallavik.Client.EWSConnector
                             return; // already up to date
                         }
 
-                        // Distinct uses FolderIDSyncStateTuple's own equality. updateFolderIds can
-                        // hold the same folder twice, from the copy of _folderIds and from a
-                        // create change or the recursive fallback.
+                        // Distinct compares FolderIDSyncStateTuple by reference, so only repeats of
+                        // one tuple are dropped; a folder from a create change or the recursive
+                        // fallback that is also in the copy of _folderIds stays twice.
                         foldersToUpdate = folderHierarchy.Distinct();
                     }
 

@@ -1,0 +1,243 @@
+namespace Jallavik.Tests
+{
+	using System;
+	using System.Diagnostics;
+	using System.IO;
+	using System.Linq;
+	using System.Security.Cryptography;
+	using System.Text;
+	using System.Xml.Linq;
+	using ECtiClientDatabaseLib;
+	using EOConnector;
+	using Jallavik.Host;
+	using Jallavik.Settings.EWSConnector;
+	using Microsoft.Win32;
+	using Xunit;
+
+	/// <summary>
+	/// The Exchange add-in as the example host joins it, over a copy of the stand-in mailbox data
+	/// (stubs/Exchange/sample-mailbox.xml): Anna signs in with her Windows login, Bob with a password.
+	/// </summary>
+	public class EWSConnectorTests : IDisposable
+	{
+		private const string Url = "https://mail.contoso.test/EWS/Exchange.asmx";
+		private const string ContactsNode = "<EWSSearchNode><StoreID>DefaultMailbox</StoreID><IncludeSubfolders>true</IncludeSubfolders><FolderID WKFName=\"Contacts\" /></EWSSearchNode>";
+		private static readonly string ProfilesKey = EWSAccountControllerImpl.RegBaseKey.TrimEnd('\\');
+		private readonly string _dir = Path.Combine(Path.GetTempPath(), "ews-tests-" + Guid.NewGuid().ToString("N"));
+		private Program _host;
+
+		private string Mailbox => Path.Combine(_dir, "mailbox.xml");
+
+		public EWSConnectorTests()
+		{
+			Directory.CreateDirectory(_dir);
+			var root = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(root, "Jallavik.sln")))
+				root = Path.GetDirectoryName(root.TrimEnd('/'));
+			File.Copy(Path.Combine(root, "stubs", "Exchange", "sample-mailbox.xml"), Mailbox);
+			Environment.SetEnvironmentVariable("EWS_MAILBOX_DATA", Mailbox);
+			Environment.SetEnvironmentVariable("JALLAVIK_CREDSTORE", Path.Combine(_dir, "credstore"));
+			using (var profiles = Registry.CurrentUser.CreateSubKey(ProfilesKey))
+			{
+				foreach (var account in profiles.GetSubKeyNames())
+					profiles.DeleteSubKeyTree(account);
+				profiles.DeleteValue("DefaultAccount", false);
+			}
+			Program.SetSetting("ClientApplicationLocalDirectory", _dir);
+			Program.SetSetting("UserEMail", "anna@contoso.test");
+			Program.SetSetting("EnableEWSTrace", 0);
+			Program.SetSetting("DisableEWSOLAccounts", 0);
+			Program.SetSetting("EnableEWS", 1, Registry.LocalMachine);
+		}
+
+		public void Dispose()
+		{
+			_host?.Exit();
+		}
+
+		/// <summary>Anna passes the account test with her Windows login and is saved as the default account.</summary>
+		private static void SaveAnna()
+		{
+			var controller = new EWSAccountControllerImpl();
+			string url = Url, id = null;
+			controller.TestAccount("anna@contoso.test", 0, ENUM_TESTACCOUNTFLAGS.eNone, EwsVerbs.OemStrings, ref url, ref id);
+			controller.SaveAccounts(new[] { id }, new[] { 1 });
+		}
+
+		private Program Start(params string[] nodes)
+		{
+			_host?.Exit();
+			_host = new Program();
+			_host.Start("ews", nodes);
+			return _host;
+		}
+
+		private static string[] Names(Contacts found) => found.Select(c => c.DisplayName).OrderBy(n => n).ToArray();
+
+		/// <summary>The account key the add-in uses for a mailbox of the stand-in server (store id).</summary>
+		private static string AccountHash(string email) => Convert.ToBase64String(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(email + " mail.contoso.test")));
+
+		/// <summary>Runs the example host in its own process, with the given terminal input for the credential prompt.</summary>
+		private static string RunHost(string input, params string[] args)
+		{
+			var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Jallavik.Host.exe") + "\" ews " + string.Join(" ", args))
+			{ UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+			using (var process = Process.Start(start))
+			{
+				process.StandardInput.Write(input);
+				process.StandardInput.Close();
+				var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+				process.WaitForExit();
+				return output;
+			}
+		}
+
+		private void EditMailbox(Action<XDocument> edit)
+		{
+			var doc = XDocument.Load(Mailbox);
+			edit(doc);
+			doc.Save(Mailbox);
+		}
+
+		private XElement Contact(XDocument doc, string id) => doc.Descendants("Contact").Single(c => (string)c.Attribute("Id") == id);
+
+		[Fact]
+		public void AccountSettingsTestPasswordsThroughThePromptAndSaveTheAccountsWithTheirCredentials()
+		{
+			var bob = "testaccount bob@contoso.test " + Url + " " + (int)ENUM_TESTACCOUNTFLAGS.eForceEnterPassword;
+			Assert.Contains("testaccount failed: COMException: " + EwsVerbs.OemStrings[2], RunHost("CONTOSO\\bob\nwrong\n", bob));
+			Assert.Contains("testaccount failed: COMException: User canceled", RunHost("\n", bob));
+			var saved = RunHost("CONTOSO\\bob\nbob123\n", "testaccount anna@contoso.test " + Url + " 0", bob, "saveaccounts 1,0 getaccounts 0 interopallowed");
+			Assert.Contains("accounts saved: 2", saved);
+			Assert.Contains("account: anna@contoso.test " + Url + " flags=1", saved);
+			Assert.Contains("account: bob@contoso.test " + Url + " flags=0", saved);
+			Assert.Contains("outlook interop allowed: 1", saved);
+
+			// Bob's password comes back from the credential store: his contacts can be searched.
+			var nodes = Path.Combine(_dir, "nodes.txt");
+			File.WriteAllText(nodes, ContactsNode.Replace("DefaultMailbox", AccountHash("bob@contoso.test")));
+			Assert.Contains("DisplayName=Lena Vik", RunHost("", "--nodes", nodes, "list"));
+		}
+
+		[Fact]
+		public void StartNeedsEnableEWSLoadsTheRegistryAccountsWritesTheTraceAndExitSavesTheCache()
+		{
+			SaveAnna();
+			Program.SetSetting("EnableEWS", 0, Registry.LocalMachine);
+			Assert.Equal("EWS disabled in registry!", Assert.ThrowsAny<Exception>(() => Start()).Message);
+
+			Program.SetSetting("EnableEWS", 1, Registry.LocalMachine);
+			Program.SetSetting("EnableEWSTrace", 1);
+			var host = Start(ContactsNode);
+			((ICOMAddInDatabase)host.AddIn).GetAddInSystemInformations(out var info);
+			var infos = (Array)info;
+			Assert.Equal(AccountHash("anna@contoso.test"), infos.GetValue(1, 0));
+			Assert.Equal(Url, infos.GetValue(1, 1));
+			Assert.Equal(3, host.Find(new FindOptions { LastName = "*" }).Count);
+			Assert.NotEmpty(Directory.GetFiles(_dir, "ewsTrace_*.log"));
+
+			host.Exit();
+			Assert.Contains("Erik Holm", File.ReadAllText(Directory.GetFiles(_dir, "ews_cache_*.xml").Single()));
+		}
+
+		[Fact]
+		public void SearchNodesListAndFindByNameExtraFieldDetailAndPhoneWithPictures()
+		{
+			SaveAnna();
+			EditMailbox(doc => Contact(doc, "anna-c-maria").Add(new XElement("Extended", new XAttribute("Tag", "0x3A4F"), new XAttribute("Type", "String"), "Mia")));
+			var host = Start(ContactsNode.Replace("</EWSSearchNode>", "<FieldNames>Nickname</FieldNames></EWSSearchNode>"));
+			var node = host.Nodes.Single();
+			Assert.Equal("Exchange Web Services/anna@contoso.test/Contacts", node.GetFolderPath());
+			Assert.Contains("Server URL: " + Url, node.GetToolTipText());
+			node.SetToXML(out var xml);
+			Assert.Contains("<FieldNames>Nickname</FieldNames>", xml);
+
+			Assert.Equal(new[] { "Erik Holm", "Jonas Ek", "Maria Sand" }, Names(host.Find(new FindOptions { LastName = "*" })));
+			Assert.Equal(new[] { "Maria Sand" }, Names(host.Find(new FindOptions { LastName = "Mia" })));
+			var erik = host.Find(new FindOptions { LastName = "holm" }).Single();
+			Assert.NotEmpty((byte[])((Jallavik.Client.DatabaseAddinCommons.COMContact)erik).GetBinaryFieldValue("jpegPhoto"));
+			Assert.Equal(new[] { "Erik Holm" }, Names(host.Find(new FindOptions { PhoneNo = "08 555 0101" })));
+			Assert.Equal(new[] { "Jonas Ek" }, Names(host.Find(new FindOptions { Company = "Ek*" })));
+
+			var auto = ((ICOMAddInDatabase)host.AddIn).AutoConfigureSearchNode();
+			Assert.Equal("Contacts", auto.GetName());
+			var unknown = ((ICOMAddInDatabase)host.AddIn).CreateSearchNode();
+			Assert.ThrowsAny<Exception>(() => unknown.GetFromXML(ContactsNode.Replace("DefaultMailbox", "nobody")));
+		}
+
+		[Fact]
+		public void ContactByEntryIdAndTheFolderNavigatorOverOwnAndSharedMailboxes()
+		{
+			SaveAnna();
+			var host = Start();
+			var anna = AccountHash("anna@contoso.test");
+			Assert.Equal("Maria Sand", host.GetContact("anna-c-maria", anna).DisplayName);
+			Assert.ThrowsAny<Exception>(() => host.GetContact("no-such-contact", anna));
+
+			var navigator = (ICOMDatabaseFolderNavigator)host.AddIn;
+			var folders = (ICOMDatabaseFolderBase)host.AddIn;
+			Func<object, string[]> rows = a => Enumerable.Range(0, ((Array)a).GetLength(0)).Select(i => ((Array)a).GetValue(i, 0) + "|" + ((Array)a).GetValue(i, 1)).ToArray();
+			Assert.Equal(new[] { "jallavik.ownstores|jallavik.root", "jallavik.sharedstores|jallavik.root" }, rows(navigator.GetRootFolders()));
+			Assert.Equal(new[] { "MsgFolderRoot|" + anna }, rows(navigator.GetChildFolders("jallavik.ownstores", "jallavik.root")));
+			Assert.Contains("anna-contacts|" + anna, rows(navigator.GetChildFolders("MsgFolderRoot", anna)));
+			var shared = rows(navigator.GetChildFolders("jallavik.sharedstores", "jallavik.root")).Single().Split('|');
+			Assert.Equal("jallavik.sharedstore", shared[1]);
+			Assert.Equal(new[] { "bob-contacts|" + shared[0] }, rows(navigator.GetChildFolders(shared[0], shared[1])));
+			folders.GetFolderName(shared[0], shared[1], out var owner, out var ownerEmail);
+			Assert.Equal("Bob Lind bob@contoso.test", owner + " " + ownerEmail);
+
+			folders.GetDefaultFolder(1, out var id, out var store);
+			Assert.Equal("anna-contacts " + anna, id + " " + store);
+			folders.GetFolderName(id, store, out var name, out var storeName);
+			Assert.Equal("Contacts anna@contoso.test", name + " " + storeName);
+			folders.GetFolderType("anna-calendar", anna, out var type);
+			Assert.Equal(3, type);
+		}
+
+		[Fact]
+		public void ExecuteSwitchesToAnAlternativeUrlWhenTheServerCannotBeReached()
+		{
+			using (var key = Registry.CurrentUser.CreateSubKey(ProfilesKey + "\\moved"))
+			{
+				key.SetValue("EMail", "anna@contoso.test");
+				key.SetValue("Url", "https://old.contoso.test/EWS/Exchange.asmx");
+				key.SetValue("AlternativeURIs", Url);
+				key.SetValue("UseWindowsLogin", 1);
+				key.SetValue("Version", 0);
+			}
+			var host = Start(ContactsNode);
+			Assert.Equal("Contacts", host.Nodes.Single().GetName());
+			host.Nodes.Single().Initialize();
+			Assert.Equal(3, host.Find(new FindOptions { LastName = "*" }).Count);
+		}
+
+		[Fact]
+		public void ALockedAccountIsReportedByTheNodesInitializeWithItsUnlockUrl()
+		{
+			SaveAnna();
+			EditMailbox(doc => doc.Root.Elements("User").First().SetAttributeValue("Locked", "https://unlock.contoso.test/"));
+			var node = Start(ContactsNode).Nodes.Single();
+			Assert.Contains("https://unlock.contoso.test/", Assert.ThrowsAny<Exception>(() => node.Initialize()).Message);
+		}
+
+		[Fact]
+		public void TheCacheSyncsMailboxChangesAndAnswersFromItsFileWhenTheServerIsGone()
+		{
+			SaveAnna();
+			Start(ContactsNode).Find(new FindOptions { LastName = "*" });
+			EditMailbox(doc =>
+			{
+				Contact(doc, "anna-c-jonas").Remove();
+				Contact(doc, "anna-c-maria").SetAttributeValue("Surname", "Strand");
+				Contact(doc, "anna-c-maria").SetAttributeValue("DisplayName", "Maria Strand");
+			});
+			var host = Start(ContactsNode);
+			Assert.Equal(new[] { "Erik Holm", "Maria Strand" }, Names(host.Find(new FindOptions { LastName = "*" })));
+			Assert.Equal(new[] { "Maria Strand" }, Names(host.Find(new FindOptions { LastName = "Strand" })));
+
+			host.Exit();
+			Environment.SetEnvironmentVariable("EWS_MAILBOX_DATA", Path.Combine(_dir, "none.xml"));
+			Assert.Equal(new[] { "Erik Holm", "Maria Strand" }, Names(Start(ContactsNode).Find(new FindOptions { LastName = "*" })));
+		}
+	}
+}
