@@ -211,11 +211,9 @@ namespace Jallavik.Client.EWSConnector.Controller
             EWSService.Execute(() => ewsContact.Load(OWAController.webClientPropSet), pContact.EntryIDStore);
 
 
-            // The raw query string from the server is launched as it is, without a host being
-            // prepended.
             string url = ewsContact.WebClientEditFormQueryString ?? ewsContact.WebClientReadFormQueryString;
 
-            LaunchBrowser365(url);
+            LaunchBrowser365(OWAController.office365owaBaseURL + url);
         }
         public bool ShowJournalItem(string connectionId, string journalFolderStore)
         {
@@ -223,10 +221,8 @@ namespace Jallavik.Client.EWSConnector.Controller
         }
         public void ShowTask(IECOMTask task)
         {
-            // This string is only a hash fragment with no scheme or host, so Process.Start
-            // receives a relative fragment and not a full link.
             LaunchBrowser365(string.Format(
-                "#viewmodel=TaskReadingPaneViewModelPopOutFactory&ItemID={0}&wid=88&ispopout=1", Uri.EscapeDataString(task.TaskID)));
+                OWAController.office365owaBaseURL + "#viewmodel=TaskReadingPaneViewModelPopOutFactory&ItemID={0}&wid=88&ispopout=1", Uri.EscapeDataString(task.TaskID)));
         }
 
         public bool IsOpenUserCalendarFolderAllowed(IECOMContact4 pContact)
@@ -269,7 +265,7 @@ namespace Jallavik.Client.EWSConnector.Controller
                 // The format string refers to placeholder {1} but passes only one argument.
                 OWAController._log.Debug("Opening appointment item for editing: {1}", ewsAppointment.WebClientEditFormQueryString);
 
-                LaunchBrowser365(ewsAppointment.WebClientEditFormQueryString);
+                LaunchBrowser365(OWAController.office365owaBaseURL + ewsAppointment.WebClientEditFormQueryString);
             }
             else if (!string.IsNullOrEmpty(ewsAppointment.WebClientReadFormQueryString))
             {
@@ -277,7 +273,7 @@ namespace Jallavik.Client.EWSConnector.Controller
 
                 // The read form's viewmodel parameter is swapped for a calendar path so the link
                 // opens in the calendar.
-                LaunchBrowser365(ewsAppointment.WebClientReadFormQueryString.Replace("&viewmodel=ReadMessageItem", "&path=/calendar/item")); // "/calendar/item" seems to be ignored
+                LaunchBrowser365(OWAController.office365owaBaseURL + ewsAppointment.WebClientReadFormQueryString.Replace("&viewmodel=ReadMessageItem", "&path=/calendar/item")); // "/calendar/item" seems to be ignored
             }
             else
             {

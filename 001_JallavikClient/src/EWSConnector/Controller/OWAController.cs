@@ -24,7 +24,7 @@ namespace Jallavik.Client.EWSConnector.Controller
 
         #region OWA Constants
 
-        private const string office365owaBaseURL = "https://outlook.office365.com/owa/";
+        internal const string office365owaBaseURL = "https://outlook.office365.com/owa/";
 
         #endregion
 
@@ -253,12 +253,11 @@ namespace Jallavik.Client.EWSConnector.Controller
 
         public void ShowTask(IECOMTask task)
         {
-            // The task is bound by InstanceKey as its item ID, in the task's own store.
-            Task t = EWSService.Execute(() => Task.Bind(EWSService.GetExchangeService(task.EntryIDStore), new ItemId(task.InstanceKey), BasePropertySet.IdOnly), task.EntryIDStore);
+            Task t = EWSService.Execute(() => Task.Bind(EWSService.GetExchangeService(task.EntryIDStore), new ItemId(task.TaskID), BasePropertySet.IdOnly), task.EntryIDStore);
 
             if (t == null)
             {
-                _log.Error("Could not bind to task: {0} @ {1}", task.InstanceKey, task.EntryIDStore);
+                _log.Error("Could not bind to task: {0} @ {1}", task.TaskID, task.EntryIDStore);
                 return;
             }
 

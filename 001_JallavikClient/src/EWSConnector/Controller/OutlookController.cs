@@ -520,8 +520,8 @@ namespace Jallavik.Client.EWSConnector.Controller
         public void GetSelectedContacts(ECtiClientLib.IECOMContacts4 pContacts)
         {
             // The active window may be an Explorer or an Inspector, and each is handled
-            // separately. If GetApplication returns null, this throws.
-            object apps = this.GetApplication().ActiveWindow();
+            // separately.
+            object apps = this.GetApplication()?.ActiveWindow();
 
             // Outlook in general
             if (apps is Microsoft.Office.Interop.Outlook.Explorer explorer)
@@ -938,7 +938,7 @@ namespace Jallavik.Client.EWSConnector.Controller
             {
                 return;
             }
-            var eid = EWSConverter.EWSIDToEntryID(task.InstanceKey, EWSService.DefaultMailbox);
+            var eid = EWSConverter.EWSIDToEntryID(task.TaskID, EWSService.DefaultMailbox);
             try
             {
                 var taskItem = (app.Session.GetItemFromID(eid));
