@@ -223,12 +223,12 @@ namespace Jallavik.Client.EWSConnector.Controller
                 return;
             }
 
-            AccountTuple acc = EWSService.GetAccount(pContact.EntryIDStore);
+            string mailbox = EWSService.GetAccountEMail(pContact.EntryIDStore);
 
             // Classic folder links need the parent folder's ID in OWA format. That ID is converted
-            // under the account that owns the contact's store.
+            // under the mailbox that holds the contact's store.
             AlternateId alternateId = EWSService.Execute(() => EWSService.GetExchangeService(pContact.EntryIDStore).ConvertId(
-                new AlternateId(IdFormat.EwsId, item.ParentFolderId.UniqueId, acc.Email), IdFormat.OwaId)) as AlternateId;
+                new AlternateId(IdFormat.EwsId, item.ParentFolderId.UniqueId, mailbox), IdFormat.OwaId)) as AlternateId;
 
             LaunchBrowserPathOWA(EWSService.GetExchangeService(pContact.EntryIDStore), alternateId.UniqueId, "IPF.Contact");
         }
