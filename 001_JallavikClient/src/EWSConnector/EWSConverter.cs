@@ -432,10 +432,10 @@ namespace Jallavik.Client.EWSConnector
             output.HomeAddressCountry          = input.PrivateAddressCountry;
             output.HomeAddressState            = input.PrivateAddressState;
             output.OtherAddressStreet          = input.OtherAddressStreet;
-            output.OtherAddressCity            = input.OtherAddressPostalCode;
-            output.OtherAddressPostalCode      = input.OtherAddressCity;
-            output.OtherAddressCountry         = input.OtherAddressState;
-            output.OtherAddressState           = input.OtherAddressCountry;
+            output.OtherAddressCity            = input.OtherAddressCity;
+            output.OtherAddressPostalCode      = input.OtherAddressPostalCode;
+            output.OtherAddressCountry         = input.OtherAddressCountry;
+            output.OtherAddressState           = input.OtherAddressState;
 
             // if the contact has no name, use the display name
             if (String.IsNullOrEmpty(input.FirstName) && String.IsNullOrEmpty(input.LastName))
@@ -536,10 +536,10 @@ namespace Jallavik.Client.EWSConnector
             output.PrivateAddressCountry       = input.HomeAddressCountry;
             output.PrivateAddressState         = input.HomeAddressState;
             output.OtherAddressStreet          = input.OtherAddressStreet;
-            output.OtherAddressPostalCode      = input.OtherAddressCity;
-            output.OtherAddressCity            = input.OtherAddressPostalCode;
-            output.OtherAddressState           = input.OtherAddressCountry;
-            output.OtherAddressCountry         = input.OtherAddressState;
+            output.OtherAddressPostalCode      = input.OtherAddressPostalCode;
+            output.OtherAddressCity            = input.OtherAddressCity;
+            output.OtherAddressState           = input.OtherAddressState;
+            output.OtherAddressCountry         = input.OtherAddressCountry;
             output.Body                        = input.Subject;
             output.FirstName                   = input.FirstName;
             output.LastName                    = input.LastName;
