@@ -167,3 +167,15 @@ namespace ECtiClientDatabaseLib
 		int IsInForeground();
 	}
 }
+
+namespace ECtiClientDatabaseLib
+{
+	// The task list the host keeps from a database add-in: attach its notify sink and task container, write back, delete.
+	public interface ICOMDatabaseTaskBase
+	{
+		void AttachTaskNotify(ICOMDatabaseTaskNotify pTaskNotify, object pTasks);
+		void DetachTaskNotify(ICOMDatabaseTaskNotify pTaskNotify);
+		void UpdateTask(object pTask, int lFlags);
+		void DeleteTask(object pTask);
+	}
+}

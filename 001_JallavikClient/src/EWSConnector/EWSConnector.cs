@@ -86,11 +86,13 @@ namespace Jallavik.Client.EWSConnector
         void ICOMAddInDatabaseLateInit.CompleteInit()
         {
             EWSService.InitSharedFolders();
+            Subscribe();
         }
 
         void ICOMAddInDatabase.Exit()
         {
             _log.Info("Exit");
+            UnSubscribe();
             _locManager?.Exit();
             ProCallExit?.Invoke();
             IsObjectModelAvailable = false;
