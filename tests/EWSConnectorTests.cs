@@ -6,6 +6,10 @@ namespace Jallavik.Tests
 	using System.Linq;
 	using System.Security.Cryptography;
 	using System.Text;
+	using System.Threading;
+	using System.Xml.Serialization;
+	using Jallavik.Client.EWSXMLParser;
+	using Microsoft.Exchange.WebServices.Data;
 	using System.Xml.Linq;
 	using ECtiClientDatabaseLib;
 	using EOConnector;
@@ -99,7 +103,8 @@ namespace Jallavik.Tests
 			doc.Save(Mailbox);
 		}
 
-		private XElement Contact(XDocument doc, string id) => doc.Descendants("Contact").Single(c => (string)c.Attribute("Id") == id);
+
+		private XElement Item(XDocument doc, string kind, string id) => doc.Descendants(kind).Single(c => (string)c.Attribute("Id") == id);
 
 		[Fact]
 		public void AccountSettingsTestPasswordsThroughThePromptAndSaveTheAccountsWithTheirCredentials()
@@ -144,7 +149,7 @@ namespace Jallavik.Tests
 		public void SearchNodesListAndFindByNameExtraFieldDetailAndPhoneWithPictures()
 		{
 			SaveAnna();
-			EditMailbox(doc => Contact(doc, "anna-c-maria").Add(new XElement("Extended", new XAttribute("Tag", "0x3A4F"), new XAttribute("Type", "String"), "Mia")));
+			EditMailbox(doc => Item(doc, "Contact", "anna-c-maria").Add(new XElement("Extended", new XAttribute("Tag", "0x3A4F"), new XAttribute("Type", "String"), "Mia")));
 			var host = Start(ContactsNode.Replace("</EWSSearchNode>", "<FieldNames>Nickname</FieldNames></EWSSearchNode>"));
 			var node = host.Nodes.Single();
 			Assert.Equal("Exchange Web Services/anna@contoso.test/Contacts", node.GetFolderPath());
@@ -227,9 +232,9 @@ namespace Jallavik.Tests
 			Start(ContactsNode).Find(new FindOptions { LastName = "*" });
 			EditMailbox(doc =>
 			{
-				Contact(doc, "anna-c-jonas").Remove();
-				Contact(doc, "anna-c-maria").SetAttributeValue("Surname", "Strand");
-				Contact(doc, "anna-c-maria").SetAttributeValue("DisplayName", "Maria Strand");
+				Item(doc, "Contact", "anna-c-jonas").Remove();
+				Item(doc, "Contact", "anna-c-maria").SetAttributeValue("Surname", "Strand");
+				Item(doc, "Contact", "anna-c-maria").SetAttributeValue("DisplayName", "Maria Strand");
 			});
 			var host = Start(ContactsNode);
 			Assert.Equal(new[] { "Erik Holm", "Maria Strand" }, Names(host.Find(new FindOptions { LastName = "*" })));
@@ -238,6 +243,85 @@ namespace Jallavik.Tests
 			host.Exit();
 			Environment.SetEnvironmentVariable("EWS_MAILBOX_DATA", Path.Combine(_dir, "none.xml"));
 			Assert.Equal(new[] { "Erik Holm", "Maria Strand" }, Names(Start(ContactsNode).Find(new FindOptions { LastName = "*" })));
+		}
+
+		private static void WaitFor(Func<bool> condition)
+		{
+			for (int i = 0; i < 100 && !condition(); i++)
+				Thread.Sleep(100);
+			Assert.True(condition());
+		}
+
+		[Fact]
+		public void TasksOfTheCategoryLoadWriteBackAndFollowTheMailbox()
+		{
+			SaveAnna();
+			var host = Start();
+			EwsVerbs.AttachTasks(host);
+			Assert.Equal(new[] { "anna-t-callback" }, EwsVerbs.Tasks.Select(t => t.TaskID));
+			var task = EwsVerbs.Tasks.Single();
+			Assert.Equal("Erik Holm", ((ECtiClientLib.IECOMContact4)task.DatabaseContact).DisplayName);
+
+			EwsVerbs.UpdateTask(host, "anna-t-callback", 7, "State=4,ReminderActive=0,Subject=Called back,CallPhoneNumber=+46 8 555 0199,DisplayName=Erik H.");
+			var saved = Item(XDocument.Load(Mailbox), "Task", "anna-t-callback");
+			Assert.Equal("Completed|false|Called back|100", string.Join("|", new[] { "Status", "IsReminderSet", "Subject", "PercentComplete" }.Select(a => (string)saved.Attribute(a))));
+			Assert.Contains("+46 8 555 0199", saved.ToString());
+			Assert.Contains("Erik H.", saved.ToString());
+
+			EditMailbox(doc => doc.Descendants("Folder").Single(f => (string)f.Attribute("WellKnown") == "Tasks")
+				.Add(new XElement("Task", new XAttribute("Id", "anna-t-new"), new XAttribute("Subject", "Send offer"), new XAttribute("Categories", "Jallavik"))));
+			WaitFor(() => EwsVerbs.Tasks.Any(t => t.TaskID == "anna-t-new"));
+			EditMailbox(doc => Item(doc, "Task", "anna-t-new").SetAttributeValue("Subject", "Send second offer"));
+			WaitFor(() => EwsVerbs.Tasks.Any(t => t.Subject == "Send second offer"));
+			EditMailbox(doc => Item(doc, "Task", "anna-t-new").Remove());
+			WaitFor(() => EwsVerbs.Tasks.All(t => t.TaskID != "anna-t-new"));
+
+			((ICOMDatabaseTaskBase)host.AddIn).DeleteTask(EwsVerbs.Tasks.Single());
+			Assert.Empty(EwsVerbs.Tasks);
+			Assert.DoesNotContain("Id=\"anna-t-callback\"", File.ReadAllText(Mailbox));
+		}
+
+		[Fact]
+		public void AppointmentsOfTheDaySpanArriveAndChangesFollow()
+		{
+			SaveAnna();
+			EditMailbox(doc =>
+			{
+				foreach (var a in doc.Descendants("Appointment"))
+				{
+					a.SetAttributeValue("Start", DateTime.UtcNow.Date.AddHours(9).ToString("yyyy-MM-ddTHH:mm:ssZ"));
+					a.SetAttributeValue("End", DateTime.UtcNow.Date.AddHours(10).ToString("yyyy-MM-ddTHH:mm:ssZ"));
+					if (a.Element("Organizer") == null)
+						a.Add(new XElement("Organizer", "anna@contoso.test"));
+				}
+			});
+			var host = Start();
+			var notify = new AppointmentNotify();
+			var appointments = new Appointments();
+			((ICOMDatabaseAppointmentBase)host.AddIn).AttachAppointmentNotify(notify, 1, appointments);
+			Assert.Equal(new[] { "Project review", "Weekly sync" }, appointments.Select(a => a.Subject).OrderBy(x => x));
+			EditMailbox(doc => Item(doc, "Appointment", "anna-a-review").SetAttributeValue("Subject", "Project review, room 5"));
+			WaitFor(() => appointments.Any(a => a.Subject == "Project review, room 5"));
+			((ICOMDatabaseAppointmentBase)host.AddIn).DetachAppointmentNotify(notify);
+		}
+
+		[Fact]
+		public void PushNotificationsParseIntoItemAndFolderEvents()
+		{
+			const string body = "<m:SendNotification xmlns:m=\"http://schemas.microsoft.com/exchange/services/2006/messages\" xmlns:t=\"http://schemas.microsoft.com/exchange/services/2006/types\"><m:ResponseMessages><m:SendNotificationResponseMessage ResponseClass=\"Success\"><m:ResponseCode>NoError</m:ResponseCode><m:Notification>"
+				+ "<t:SubscriptionId>sub1</t:SubscriptionId><t:PreviousWatermark>w0</t:PreviousWatermark><t:MoreEvents>false</t:MoreEvents>"
+				+ "<t:NewMailEvent><t:Watermark>w1</t:Watermark><t:TimeStamp>2026-12-14T10:00:00Z</t:TimeStamp><t:ItemId Id=\"i1\" /><t:ParentFolderId Id=\"f1\" /></t:NewMailEvent>"
+				+ "<t:MovedEvent><t:Watermark>w2</t:Watermark><t:TimeStamp>2026-12-14T10:00:01Z</t:TimeStamp><t:FolderId Id=\"f2\" /><t:ParentFolderId Id=\"f3\" /><t:OldFolderId Id=\"f2old\" /><t:OldParentFolderId Id=\"f4\" /></t:MovedEvent>"
+				+ "</m:Notification></m:SendNotificationResponseMessage></m:ResponseMessages></m:SendNotification>";
+			var response = (SendNotificationResponseType)new XmlSerializer(typeof(SendNotificationResponseType)).Deserialize(new StringReader(body));
+			var notification = ((SendNotificationResponseMessageType)response.ResponseMessages.Items[0]).Notification;
+			Assert.Equal("sub1 w0", notification.SubscriptionId + " " + notification.PreviousWatermark);
+			var mail = (MyItemEvent)MyNotificationEvent.Parse(notification.Items[0], notification.ItemsElementName[0]);
+			Assert.Equal(EventType.NewMail, mail.EventType);
+			Assert.Equal("i1 f1", mail.ItemId.UniqueId + " " + mail.ParentFolderId.UniqueId);
+			var moved = (MyFolderEvent)MyNotificationEvent.Parse(notification.Items[1], notification.ItemsElementName[1]);
+			Assert.Equal(EventType.Moved, moved.EventType);
+			Assert.Equal("f2 f2old f4", moved.FolderId.UniqueId + " " + moved.OldFolderId.UniqueId + " " + moved.OldParentFolderId.UniqueId);
 		}
 	}
 }
