@@ -53,7 +53,7 @@ namespace Jallavik.Client.GoogleConnector
 		/// Builds a client contact from a Google contact. The account e-mail becomes the store id
 		/// and the database name "Google - &lt;account&gt;".
 		/// </summary>
-		public static COMContact FromGoogleContact(Contact input, string accountEMail, List<Google.Contacts.Group> contactGroups = null)
+		public static COMContact FromGoogleContact(this Contact input, string accountEMail, List<Google.Contacts.Group> contactGroups = null)
 		{
 			COMContact outContact = new COMContact();
 			try
@@ -105,9 +105,8 @@ namespace Jallavik.Client.GoogleConnector
 					// is used.
 					Organization org = input.Organizations.Any(x => x.Primary == true) ? input.Organizations.First(x => x.Primary) : input.Organizations.First();
 					outContact.Department = org.Department;
-					// JobTitle is read from JobDescription here, while ToGoogleContact writes
-					// JobTitle to Organization.Title.
-					outContact.JobTitle = org.JobDescription;
+					// JobTitle is read from Organization.Title, where ToGoogleContact writes it.
+					outContact.JobTitle = org.Title;
 					outContact.Company = org.Name;
 				}
 
@@ -245,7 +244,7 @@ namespace Jallavik.Client.GoogleConnector
 		/// and every phone number goes through LocationManager.FormatNumberToDisplay before it is
 		/// stored.
 		/// </summary>
-		public static Contact ToGoogleContact(ECtiClientLib.IECOMContact4 contact, IEnumerable<Google.Contacts.Group> groupsToAdd)
+		public static Contact ToGoogleContact(this ECtiClientLib.IECOMContact4 contact, params Google.Contacts.Group[] groupsToAdd)
 		{
 			Contact newContact = new Contact();
 

@@ -1,7 +1,6 @@
 using Jallavik.Client.DatabaseAddinCommons;
 using ECtiClientDatabaseLib;
 using ECtiClientLib;
-using Jallavik.Client.GoogleConnector.ActiveResponse;
 using Google.Apis.Auth.OAuth2;
 using Microsoft.Win32;
 using NLog;
@@ -322,7 +321,8 @@ namespace Jallavik.Client.GoogleConnector
                 }
             };
             // If nothing is left, each node's primary calendar is enabled. The enabled list is
-            // therefore only empty here when no node has a calendar service.
+            // therefore only empty here when no node has a calendar service
+            // with a primary calendar.
             if (EnabledCalendars.Count == 0)
             {
                 _log.Info("No calendars enabled, using primaries");
@@ -331,7 +331,8 @@ namespace Jallavik.Client.GoogleConnector
                     if (v.GetCalendarSvc() != null)
                     {
                         var primary = v.GetCalendarSvc().GetPrimaryCalendar();
-                        EnabledCalendars.Add(new Tuple<string, string>(v._email, primary.Id));
+                        if (primary != null)
+                            EnabledCalendars.Add(new Tuple<string, string>(v._email, primary.Id));
                     }
                 }
             }
@@ -705,9 +706,8 @@ namespace Jallavik.Client.GoogleConnector
                     var f = sn.GetContactsSvc().GetCache().FirstOrDefault(x => x.EntryID == bstrEntryID);
                     if (f != null)
                     {
-                        // This assigns only the local parameter. The host's contact object is not
-                        // filled, and the method returns without error.
-                        pContact = f;
+                        // Fills the host's contact object with the cached contact.
+                        f.CopyTo((ECtiClientLib.IECOMContact4)pContact);
                         return;
                     }
                 }

@@ -272,8 +272,8 @@ namespace Jallavik.Client.GoogleConnector
             }
             finally
             {
-                Marshal.ReleaseComObject(pFindOptions);
-                Marshal.ReleaseComObject(pContacts);
+                if (Marshal.IsComObject(pFindOptions)) Marshal.ReleaseComObject(pFindOptions);
+                if (Marshal.IsComObject(pContacts)) Marshal.ReleaseComObject(pContacts);
             }
         }
 

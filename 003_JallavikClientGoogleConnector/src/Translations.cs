@@ -66,7 +66,7 @@ namespace Jallavik.Client.GoogleConnector
                     IDS_CONTACTS = ((IUIHelper) uiobj).LoadResString(2000);
                     IDS_CATEGORY_CALENDAR = ((IUIHelper) uiobj).LoadResString(1792);
                     IDS_UNKNOWN = ((IUIHelper) uiobj).LoadResString(1627);
-                    Marshal.ReleaseComObject(uiobj);
+                    if (Marshal.IsComObject(uiobj)) Marshal.ReleaseComObject(uiobj);
                 }
                 uiobj = null;
                 return hr;

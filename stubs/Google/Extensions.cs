@@ -44,7 +44,6 @@ namespace Google.GData.Extensions
 		public bool Primary { get; set; }
 		public string Rel { get; set; }
 		public string Department { get; set; }
-		public string JobDescription { get; set; }
 		public string Name { get; set; }
 		public string Title { get; set; }
 	}
