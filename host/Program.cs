@@ -21,6 +21,7 @@ namespace Jallavik.Host
 		/// <summary>The add-in classes the host creates, by the name given on the command line.</summary>
 		public static readonly Dictionary<string, string> Addins = new Dictionary<string, string>
 		{
+			["google"] = "Jallavik.Client.GoogleConnector.GoogleConnector, Jallavik.Client.GoogleConnector",
 		};
 
 		/// <summary>Verbs: how many arguments each takes and the host call it makes.</summary>
@@ -46,6 +47,8 @@ namespace Jallavik.Host
 			["nodes"] = Verb(0, (p, a) => p.Nodes.ForEach(n => Console.WriteLine("node: {0}; path: {1}; tooltip: {2}", n.GetName(), n.GetFolderPath(), n.GetToolTipText()))),
 			["addnode"] = Verb(0, (p, a) => p.AddNode(((ICOMDatabaseContactSearch)p.AddIn).AddSearchNode(0))),
 			["autonode"] = Verb(0, (p, a) => p.AddNode(((ICOMAddInDatabase)p.AddIn).AutoConfigureSearchNode())),
+			["answer"] = Verb(2, GoogleVerbs.Answer),
+			["initialize"] = Verb(0, GoogleVerbs.Initialize),
 			["wait"] = Verb(1, (p, a) => Thread.Sleep(TimeSpan.FromSeconds(double.Parse(a[0])))),
 		};
 
@@ -115,20 +118,20 @@ namespace Jallavik.Host
 				key.SetValue(name, value);
 		}
 
-		/// <summary>Creates the add-in by type, calls Init and CompleteInit and restores the search nodes.</summary>
+		/// <summary>Creates the add-in by type, calls Init, restores the search nodes and calls CompleteInit.</summary>
 		public void Start(string addin, IEnumerable<string> nodeXml)
 		{
 			AddIn = Activator.CreateInstance(Type.GetType(Addins[addin], true));
 			var db = (ICOMAddInDatabase)AddIn;
 			db.Init();
 			Console.WriteLine("started: {0} ({1})", db.GetDatabaseName(), db.GetDatabaseID());
-			(AddIn as ICOMAddInDatabaseLateInit)?.CompleteInit();
 			foreach (var xml in nodeXml.Where(x => x.Trim().Length > 0))
 			{
 				var node = db.CreateSearchNode();
 				node.GetFromXML(xml);
 				AddNode(node);
 			}
+			(AddIn as ICOMAddInDatabaseLateInit)?.CompleteInit();
 		}
 
 		public void AddNode(ICOMDatabaseSearchNode node)

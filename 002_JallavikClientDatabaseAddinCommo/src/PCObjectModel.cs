@@ -1,5 +1,8 @@
 namespace Jallavik.Client.DatabaseAddinCommons
 {
+    using System;
+    using System.Windows.Forms;
+    using ECtiClientDatabaseLib;
     using Microsoft.Win32;
 
     /// <summary>
@@ -44,6 +47,56 @@ namespace Jallavik.Client.DatabaseAddinCommons
                 }
             }
             return defaultValue;
+        }
+
+        /// <summary>
+        /// The client's folder chooser over an add-in's folder navigator: its root folders with their
+        /// child folders. On OK the chosen folder's entry and store id are written back; a root
+        /// folder can be chosen only when rootFoldersSelectable is set.
+        /// </summary>
+        public static void OpenFolderChooser(ICOMDatabaseFolderNavigator navigator, int hWndParent, ref string folderEntryID, ref string folderStoreID, int folderType, bool rootFoldersSelectable)
+        {
+            using (var form = new Form() { Text = "Select folder", StartPosition = FormStartPosition.CenterScreen })
+            {
+                var tree = new TreeView() { Dock = DockStyle.Fill };
+                var ok = new Button() { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
+                form.Controls.AddRange(new Control[] { tree, ok });
+                form.AcceptButton = ok;
+                AddFolders(tree.Nodes, navigator.GetRootFolders());
+                foreach (TreeNode root in tree.Nodes)
+                {
+                    var folder = (Tuple<string, string>)root.Tag;
+                    try
+                    {
+                        AddFolders(root.Nodes, navigator.GetChildFolders(folder.Item1, folder.Item2));
+                    }
+                    catch (Exception)
+                    {
+                        // An add-in without child folders offers its root folders only.
+                    }
+                }
+                if (tree.Nodes.Count > 0)
+                    tree.SelectedNode = tree.Nodes[0];
+                if (form.ShowDialog() == DialogResult.OK && tree.SelectedNode != null && (rootFoldersSelectable || tree.SelectedNode.Parent != null))
+                {
+                    var chosen = (Tuple<string, string>)tree.SelectedNode.Tag;
+                    folderEntryID = chosen.Item1;
+                    folderStoreID = chosen.Item2;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds the folders of an [n,2] array of entry id and store id, one folder a row.
+        /// </summary>
+        private static void AddFolders(TreeNodeCollection nodes, object folders)
+        {
+            var a = (Array)folders;
+            for (int i = 0; i < a.GetLength(0); i++)
+            {
+                var folder = Tuple.Create((string)a.GetValue(i, 0), (string)a.GetValue(i, 1));
+                nodes.Add(new TreeNode(folder.Item1 == folder.Item2 ? folder.Item1 : folder.Item1 + " (" + folder.Item2 + ")") { Tag = folder });
+            }
         }
     }
 }
