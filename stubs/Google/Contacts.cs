@@ -70,7 +70,7 @@ namespace Google.Contacts
 	public class Contact
 	{
 		[JsonIgnore]
-		public string Id { get; internal set; }
+		public string Id { get; set; }
 		[JsonProperty("Id")]
 		internal string ShortId { get; set; }
 		public string Summary { get; set; }
