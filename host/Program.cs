@@ -21,6 +21,7 @@ namespace Jallavik.Host
 		/// <summary>The add-in classes the host creates, by the name given on the command line.</summary>
 		public static readonly Dictionary<string, string> Addins = new Dictionary<string, string>
 		{
+			["wcs"] = "Jallavik.Client.WindowsStoreConnector.WindowsStoreConnector, Jallavik.Client.WindowsStoreConnector",
 		};
 
 		/// <summary>Verbs: how many arguments each takes and the host call it makes.</summary>
