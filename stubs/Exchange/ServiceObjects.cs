@@ -252,7 +252,8 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             base.Fill(e, ps);
             Values["RequiredAttendees"] = EmailAddressCollection.Read<AttendeeCollection>(e, "RequiredAttendees");
-            Values["Organizer"] = EmailAddress.Read(e.Element("Organizer"));
+            // Exchange always names an organizer; an appointment written without one is the mailbox owner's.
+            Values["Organizer"] = EmailAddress.Read(e.Element("Organizer")) ?? new EmailAddress(null, (string)e.Ancestors("Mailbox").FirstOrDefault()?.Attribute("Email"));
         }
     }
 
