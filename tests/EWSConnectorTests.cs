@@ -96,11 +96,23 @@ namespace Jallavik.Tests
 			}
 		}
 
+		/// <summary>Edits the mailbox file as a user would, again when the stand-in server has it open.</summary>
 		private void EditMailbox(Action<XDocument> edit)
 		{
-			var doc = XDocument.Load(Mailbox);
-			edit(doc);
-			doc.Save(Mailbox);
+			for (int attempt = 1; ; attempt++)
+			{
+				try
+				{
+					var doc = XDocument.Load(Mailbox);
+					edit(doc);
+					doc.Save(Mailbox);
+					return;
+				}
+				catch (IOException) when (attempt < 20)
+				{
+					Thread.Sleep(100);
+				}
+			}
 		}
 
 

@@ -43,7 +43,9 @@ namespace Jallavik.Client.WindowsStoreConnector
                     return;
                 }
 
+                // The store's reload replaces its contents under the same lock.
                 using (new MeasureExecutionTime($"Search for lastname:{pOps.LastName}, tel:{pOps.PhoneNo}"))
+                lock (cache)
                 {
                     // No criteria or a lone "*" lists the store up to MaxNumEntries.
                     if ((pOps.IsLastNameMultifiedSearch() == 1) && ((pOps.IsEmpty() == 1) || (pOps.LastName == "*")))

@@ -69,9 +69,12 @@ namespace Jallavik.Client.WindowsStoreConnector
                 // Read every contact before clearing, so the cache is emptied only after the full
                 // read has finished.
                 List<COMContact> contacts = GetAllContacts().ToList();
-                Clear();
+                lock (this)
+                {
+                    Clear();
 
-                this.AddRange(contacts);
+                    this.AddRange(contacts);
+                }
             }
         }
 
