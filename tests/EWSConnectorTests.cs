@@ -32,15 +32,21 @@ namespace Jallavik.Tests
 
 		private string Mailbox => Path.Combine(_dir, "mailbox.xml");
 
-		public EWSConnectorTests()
+		/// <summary>Makes dir the stand-in server's home: a copy of the sample mailbox and an empty credential store.</summary>
+		internal static void UseSampleMailbox(string dir)
 		{
-			Directory.CreateDirectory(_dir);
+			Directory.CreateDirectory(dir);
 			var root = AppDomain.CurrentDomain.BaseDirectory;
 			while (!File.Exists(Path.Combine(root, "Jallavik.sln")))
 				root = Path.GetDirectoryName(root.TrimEnd('/'));
-			File.Copy(Path.Combine(root, "stubs", "Exchange", "sample-mailbox.xml"), Mailbox);
-			Environment.SetEnvironmentVariable("EWS_MAILBOX_DATA", Mailbox);
-			Environment.SetEnvironmentVariable("JALLAVIK_CREDSTORE", Path.Combine(_dir, "credstore"));
+			File.Copy(Path.Combine(root, "stubs", "Exchange", "sample-mailbox.xml"), Path.Combine(dir, "mailbox.xml"));
+			Environment.SetEnvironmentVariable("EWS_MAILBOX_DATA", Path.Combine(dir, "mailbox.xml"));
+			Environment.SetEnvironmentVariable("JALLAVIK_CREDSTORE", Path.Combine(dir, "credstore"));
+		}
+
+		public EWSConnectorTests()
+		{
+			UseSampleMailbox(_dir);
 			using (var profiles = Registry.CurrentUser.CreateSubKey(ProfilesKey))
 			{
 				foreach (var account in profiles.GetSubKeyNames())

@@ -32,13 +32,7 @@ namespace Jallavik.Tests
 
 		public EWSOfficeTests()
 		{
-			Directory.CreateDirectory(_dir);
-			var root = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(root, "Jallavik.sln")))
-				root = Path.GetDirectoryName(root.TrimEnd('/'));
-			File.Copy(Path.Combine(root, "stubs", "Exchange", "sample-mailbox.xml"), Mailbox);
-			Environment.SetEnvironmentVariable("EWS_MAILBOX_DATA", Mailbox);
-			Environment.SetEnvironmentVariable("JALLAVIK_CREDSTORE", Path.Combine(_dir, "credstore"));
+			EWSConnectorTests.UseSampleMailbox(_dir);
 			using (var profiles = Registry.CurrentUser.CreateSubKey(ProfilesKey))
 				foreach (var account in profiles.GetSubKeyNames())
 					profiles.DeleteSubKeyTree(account);
