@@ -12,7 +12,8 @@ namespace Jallavik.Host
 	{
 		/// <summary>
 		/// answer ACTION SECONDS: after SECONDS, prints the open dialog (title, texts, list items) and
-		/// answers it: "ok", "cancel", or "all" (checks every list item, then OK).
+		/// answers it: "ok", "cancel", "all" (checks every list item, then OK), or "pick:ENTRYID" (selects the
+		/// folder of that entry id in the folder tree, then OK).
 		/// </summary>
 		public static void Answer(Program p, string[] a)
 		{
@@ -35,8 +36,16 @@ namespace Jallavik.Host
 								Console.WriteLine("dialog item: [{0}] {1}", list.GetItemChecked(i) ? "x" : " ", list.Items[i]);
 							}
 						if (c is TreeView tree)
+						{
 							foreach (TreeNode n in tree.Nodes)
 								Console.WriteLine("dialog item: {0}{1}", n.Text, n.Nodes.Count > 0 ? " (" + n.Nodes.Count + " below)" : "");
+							if (a[0].StartsWith("pick:"))
+							{
+								tree.ExpandAll();
+								tree.SelectedNode = Nodes(tree.Nodes).FirstOrDefault(n => ((Tuple<string, string>)n.Tag).Item1 == a[0].Substring(5));
+								Console.WriteLine("dialog pick: {0}", tree.SelectedNode?.FullPath ?? "none");
+							}
+						}
 					}
 					((Button)(a[0] == "cancel" ? form.CancelButton : form.AcceptButton)).PerformClick();
 				}));
@@ -62,6 +71,8 @@ namespace Jallavik.Host
 			}
 		}
 
-		private static Control[] All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray();
+		private static TreeNode[] Nodes(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(Nodes(n.Nodes))).ToArray();
+
+				private static Control[] All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray();
 	}
 }

@@ -218,6 +218,20 @@ namespace Jallavik.Tests
 		}
 
 		[Fact]
+		public void AddSearchNodeOverTheContactFolderPickedInTheChooserIncludesItsSubfolders()
+		{
+			SaveAnna();
+			var host = Start();
+			GoogleVerbs.Answer(host, new[] { "pick:anna-contacts", "1" });
+			host.AddNode(((ICOMDatabaseContactSearch)host.AddIn).AddSearchNode(0));
+			Assert.Equal("Exchange Web Services/anna@contoso.test/Contacts", host.Nodes.Single().GetFolderPath());
+			Assert.Equal(new[] { "Jonas Ek" }, Names(host.Find(new FindOptions { LastName = "Ek" })));
+
+			GoogleVerbs.Answer(host, new[] { "cancel", "1" });
+			Assert.Null(((ICOMDatabaseContactSearch)host.AddIn).AddSearchNode(0));
+		}
+
+		[Fact]
 		public void ExecuteSwitchesToAnAlternativeUrlWhenTheServerCannotBeReached()
 		{
 			using (var key = Registry.CurrentUser.CreateSubKey(ProfilesKey + "\\moved"))

@@ -62,8 +62,9 @@ namespace Jallavik.Client.DatabaseAddinCommons
 
         /// <summary>
         /// The client's folder chooser over an add-in's folder navigator: its root folders with their
-        /// child folders. On OK the chosen folder's entry and store id are written back; a root
-        /// folder can be chosen only when rootFoldersSelectable is set.
+        /// child folders, each level loaded as the level above is expanded. On OK the chosen folder's
+        /// entry and store id are written back; a root folder can be chosen only when rootFoldersSelectable
+        /// is set.
         /// </summary>
         public static void OpenFolderChooser(ICOMDatabaseFolderNavigator navigator, int hWndParent, ref string folderEntryID, ref string folderStoreID, int folderType, bool rootFoldersSelectable)
         {
@@ -71,29 +72,44 @@ namespace Jallavik.Client.DatabaseAddinCommons
             {
                 var tree = new TreeView() { Dock = DockStyle.Fill };
                 var ok = new Button() { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
-                form.Controls.AddRange(new Control[] { tree, ok });
+                var cancel = new Button() { Text = "Cancel", DialogResult = DialogResult.Cancel, Dock = DockStyle.Bottom };
+                form.Controls.AddRange(new Control[] { tree, ok, cancel });
                 form.AcceptButton = ok;
+                form.CancelButton = cancel;
+                // A folder's children are loaded when its parent is expanded, so that it shows whether it has any.
+                tree.BeforeExpand += (s, e) =>
+                {
+                    foreach (TreeNode child in e.Node.Nodes)
+                        if (child.Nodes.Count == 0)
+                            AddChildFolders(navigator, child);
+                };
                 AddFolders(tree.Nodes, navigator.GetRootFolders());
                 foreach (TreeNode root in tree.Nodes)
-                {
-                    var folder = (Tuple<string, string>)root.Tag;
-                    try
-                    {
-                        AddFolders(root.Nodes, navigator.GetChildFolders(folder.Item1, folder.Item2));
-                    }
-                    catch (Exception)
-                    {
-                        // An add-in without child folders offers its root folders only.
-                    }
-                }
+                    AddChildFolders(navigator, root);
                 if (tree.Nodes.Count > 0)
                     tree.SelectedNode = tree.Nodes[0];
-                if (form.ShowDialog() == DialogResult.OK && tree.SelectedNode != null && (rootFoldersSelectable || tree.SelectedNode.Parent != null))
+                // Read while the tree still has its window: without one it answers the selection made before it was shown.
+                TreeNode selected = null;
+                form.FormClosing += (s, e) => selected = tree.SelectedNode;
+                if (form.ShowDialog() == DialogResult.OK && selected != null && (rootFoldersSelectable || selected.Parent != null))
                 {
-                    var chosen = (Tuple<string, string>)tree.SelectedNode.Tag;
+                    var chosen = (Tuple<string, string>)selected.Tag;
                     folderEntryID = chosen.Item1;
                     folderStoreID = chosen.Item2;
                 }
+            }
+        }
+
+        private static void AddChildFolders(ICOMDatabaseFolderNavigator navigator, TreeNode node)
+        {
+            var folder = (Tuple<string, string>)node.Tag;
+            try
+            {
+                AddFolders(node.Nodes, navigator.GetChildFolders(folder.Item1, folder.Item2));
+            }
+            catch (Exception)
+            {
+                // An add-in without child folders offers its root folders only.
             }
         }
 
