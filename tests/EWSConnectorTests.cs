@@ -111,7 +111,12 @@ namespace Jallavik.Tests
 				{
 					var doc = XDocument.Load(Mailbox);
 					edit(doc);
-					doc.Save(Mailbox);
+					// opened without truncating: Mono truncates before it finds the stand-in reading the file
+					using (var file = new FileStream(Mailbox, FileMode.Open, FileAccess.Write, FileShare.Read))
+					{
+						file.SetLength(0);
+						doc.Save(file);
+					}
 					return;
 				}
 				catch (IOException) when (attempt < 20)
