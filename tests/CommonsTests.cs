@@ -2,6 +2,7 @@ namespace Jallavik.Tests
 {
 	using System.IO;
 	using System.Linq;
+	using System.Text.RegularExpressions;
 	using Jallavik.Client.DatabaseAddinCommons;
 	using Jallavik.Host;
 	using Xunit;
@@ -115,6 +116,26 @@ namespace Jallavik.Tests
 			var old = new AddinContactsCache(file, null);
 			Assert.False(old.Load());
 			Assert.Empty(old);
+			File.Delete(file);
+		}
+
+		[Fact]
+		public void ClearAfterLoadingAFileWithoutAdditionalDataEmptiesAndSavesTheCache()
+		{
+			var file = Path.GetTempFileName();
+			Cache(file).Close();
+			File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "<AdditionalData[^>]*/>", ""));
+
+			var loaded = new AddinContactsCache(file, null);
+			Assert.True(loaded.Load());
+			loaded.Clear();
+			loaded.Close();
+			Assert.Empty(loaded);
+
+			var reloaded = new AddinContactsCache(file, null);
+			Assert.True(reloaded.Load());
+			Assert.Empty(reloaded);
+			reloaded.Close();
 			File.Delete(file);
 		}
 	}

@@ -127,7 +127,7 @@ namespace Jallavik.Client.DatabaseAddinCommons
         {
             IsDirty = true;
             _data.Clear();
-            _additionalData.Clear();
+            _additionalData?.Clear();
             // Clear writes the emptied state at once instead of waiting for the timer.
             this.Save(true);
         }
