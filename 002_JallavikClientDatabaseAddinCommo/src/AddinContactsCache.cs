@@ -272,6 +272,9 @@ namespace Jallavik.Client.DatabaseAddinCommons
                 {
                     try
                     {
+                        // Cleared before the list is written, so a change made meanwhile sets it
+                        // again; a failed write sets it back and keeps the changes pending.
+                        this.IsDirty = false;
                         using (new MeasureExecutionTime(string.Format("Saving {0} to disc.", _filename)))
                         {
                             using (var fileStream = File.Create(_filename))
@@ -282,14 +285,12 @@ namespace Jallavik.Client.DatabaseAddinCommons
                                 store.AdditionalData = _additionalData;
 
                                 _serializer.WriteObject(fileStream, store);
-                                // Cleared only after WriteObject has returned, so a failed write
-                                // keeps the changes pending.
-                                this.IsDirty = false;
                             }
                         }
                     }
                     catch (Exception e)
                     {
+                        this.IsDirty = true;
                         _log.Error("Error writing cache {0},: {1}", _filename, e.Message);
                     }
                 }
