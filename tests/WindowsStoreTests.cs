@@ -98,13 +98,17 @@ namespace Jallavik.Tests
 			var open = Output(() => inspector.OpenContact(p.GetContact("anna", "Business"), new ItemEvents()));
 			Assert.Equal("launcher: ms-people:viewcontact?ContactId=anna", open.Trim());
 
-			var contact = Program.Fill(new HostContact(), "FirstName=Maria,LastName=Lang,PhoneMobile=+49 171 2345678");
+			var contact = Program.Fill(new HostContact(), "FirstName=Maria,LastName=Lang,PhoneMobile=+49 171 2345678,Company=Lang & Sohn,Department=A=B");
 			var create = Output(() => inspector.CreateContact(contact, "", "", new ItemEvents()));
-			Assert.StartsWith("launcher: ms-people:viewcontact?Contact=BEGIN:VCARD%0D%0A", create);
-			Assert.Contains("N:Lang;Maria;;;%0D%0A", create);
-			Assert.Contains("TEL;TYPE=CELL:+49%20171%202345678", create);
+			Assert.StartsWith("launcher: ms-people:viewcontact?Contact=BEGIN%3AVCARD%0D%0A", create);
+			Assert.Contains("N%3ALang%3BMaria%3B%3B%3B%0D%0A", create);
+			Assert.Contains("TEL%3BTYPE%3DCELL%3A%2B49%20171%202345678", create);
+			Assert.Contains("ORG%3ALang%20%26%20Sohn%3BA%3DB%0D%0A", create);
 
 			Assert.Equal("Contactlists:\nBusiness\nPrivate", p.Nodes[0].GetToolTipText());
+
+			Folder(false);
+			Assert.ThrowsAny<Exception>(() => inspector.CreateContact(contact, "", "", new ItemEvents()));
 			p.Exit();
 		}
 

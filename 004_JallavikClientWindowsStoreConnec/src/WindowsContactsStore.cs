@@ -113,18 +113,19 @@ namespace Jallavik.Client.WindowsStoreConnector
         }
 
         //! Open a WCS contact
-        internal async void OpenContact(string id)
+        internal async Task OpenContact(string id)
         {
-            var uriString = "ms-people:viewcontact?ContactId=" + Uri.EscapeUriString(id);
+            var uriString = "ms-people:viewcontact?ContactId=" + Uri.EscapeDataString(id);
             var uri = new Uri(uriString);
             var ret = await Launcher.LaunchUriAsync(uri, _options);
             if (ret == false)
             {
                 var status = await Launcher.QueryUriSupportAsync(uri, LaunchQuerySupportType.Uri);
+                throw new Exception(String.Format("Could not launch OpenContactURI, supported:{0}", status));
             }
         }
         //! Create a new contact
-        internal async void CreateContact(IECOMContact4 contact)
+        internal async Task CreateContact(IECOMContact4 contact)
         {
             //first off we have to create a Windows Contact
             Contact cnt = WCSConverter.ToWinContact(contact);
@@ -140,7 +141,7 @@ namespace Jallavik.Client.WindowsStoreConnector
             }
 
             // The new contact is passed inline as an escaped vCard in the URI rather than by id.
-            var uriString = "ms-people:viewcontact?Contact=" + Uri.EscapeUriString(vcard);
+            var uriString = "ms-people:viewcontact?Contact=" + Uri.EscapeDataString(vcard);
             var uri = new Uri(uriString);
             var ret = await Launcher.LaunchUriAsync(uri, _options);
             if (ret == false)

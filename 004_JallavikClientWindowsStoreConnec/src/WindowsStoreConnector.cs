@@ -151,7 +151,7 @@ namespace Jallavik.Client.WindowsStoreConnector
 
         void ICOMDatabaseContactInspector.CreateContact(object pContact, string bstrFolderEntryID, string bstrFolderStoreID, ICOMDatabaseItemEvents pEventSinkHandler)
         {
-            Store.CreateContact((IECOMContact4)pContact);
+            Task.Run(() => Store.CreateContact((IECOMContact4)pContact)).GetAwaiter().GetResult();
         }
 
         void ICOMDatabaseContactInspector.IsContactFieldAvailable(uint ulPropertyTag, string bstrFolderEntryID, string bstrFolderStoreID) { }
@@ -168,7 +168,7 @@ namespace Jallavik.Client.WindowsStoreConnector
 
         void ICOMDatabaseContactInspector.OpenContact(object pContact, ICOMDatabaseItemEvents pEventSinkHandler)
         {
-            Store.OpenContact(((IECOMContact4)pContact).EntryID);
+            Task.Run(() => Store.OpenContact(((IECOMContact4)pContact).EntryID)).GetAwaiter().GetResult();
         }
 
         #endregion
