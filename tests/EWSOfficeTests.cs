@@ -103,6 +103,16 @@ namespace Jallavik.Tests
 		}
 
 		[Fact]
+		public void AnAppointmentNotInTheMailboxOpensNothingInWebMailOrOffice365()
+		{
+			var output = Host("showappointment", "anna-a-gone");
+			Default(_anna365);
+			output += Host("showappointment", "anna-a-gone");
+			Assert.DoesNotContain("showappointment failed", output);
+			Assert.Empty(Links(output));
+		}
+
+		[Fact]
 		public void CreatedContactTaskAppointmentAndMailAreSavedInTheMailboxAndOpened()
 		{
 			var file = Path.Combine(_dir, "offer.txt");

@@ -96,6 +96,7 @@ namespace Microsoft.Exchange.WebServices.Data
             var folder = Folder(destination);
             var e = ItemElement(item.UniqueId ?? "");
             e.Remove();
+            e.SetAttributeValue("Id", MailboxData.NewId()); // a moved item gets a new Id, as on the server
             folder.Add(e);
             Data.Changed();
             return Materialize<Item>(e, null);

@@ -208,6 +208,12 @@ namespace Jallavik.Client.EWSConnector.Controller
         {
             Contact ewsContact = EWSService.Execute(() => Contact.Bind(EWSService.GetExchangeService(pContact.EntryIDStore), new ItemId(pContact.EntryID), BasePropertySet.IdOnly), pContact.EntryIDStore);
 
+            if (ewsContact == null)
+            {
+                OWAController._log.Error("Could not find contact {0} in store {1}", pContact.EntryID, pContact.EntryIDStore);
+                return;
+            }
+
             EWSService.Execute(() => ewsContact.Load(OWAController.webClientPropSet), pContact.EntryIDStore);
 
 
@@ -236,6 +242,12 @@ namespace Jallavik.Client.EWSConnector.Controller
             Appointment ewsAppointment = EWSService.Execute(() => Appointment.Bind(EWSService.GetExchangeService(EWSService.DefaultMailbox),
                 new ItemId(comAppointment.EntryID), new PropertySet(AppointmentSchema.AppointmentType)), null);
 
+            if (ewsAppointment == null)
+            {
+                OWAController._log.Error("Could not bind to appointment: {0}", comAppointment.EntryID);
+                return;
+            }
+
             switch (ewsAppointment.AppointmentType)
             {
                 case AppointmentType.RecurringMaster: // The appointment is a master for a recurring appointment.
@@ -262,14 +274,13 @@ namespace Jallavik.Client.EWSConnector.Controller
 
             if (!string.IsNullOrEmpty(ewsAppointment.WebClientEditFormQueryString))
             {
-                // The format string refers to placeholder {1} but passes only one argument.
-                OWAController._log.Debug("Opening appointment item for editing: {1}", ewsAppointment.WebClientEditFormQueryString);
+                OWAController._log.Debug("Opening appointment item for editing: {0}", ewsAppointment.WebClientEditFormQueryString);
 
                 LaunchBrowser365(OWAController.office365owaBaseURL + ewsAppointment.WebClientEditFormQueryString);
             }
             else if (!string.IsNullOrEmpty(ewsAppointment.WebClientReadFormQueryString))
             {
-                OWAController._log.Debug("Opening appointment item for reading: {1}", ewsAppointment.WebClientReadFormQueryString);
+                OWAController._log.Debug("Opening appointment item for reading: {0}", ewsAppointment.WebClientReadFormQueryString);
 
                 // The read form's viewmodel parameter is swapped for a calendar path so the link
                 // opens in the calendar.

@@ -64,8 +64,9 @@ namespace Jallavik.Client.EWSConnector.Controller
 
             EWSService.Execute(() => ewsAppointment.Save(WellKnownFolderName.Calendar, SendInvitationsMode.SendToNone), EWSService.DefaultMailbox);
             // Saving with SendToNone keeps the attendees from being invited at this point. The
-            // item is then moved to Drafts before it is opened for editing.
-            EWSService.Execute(() => ewsAppointment.Move(WellKnownFolderName.Drafts), EWSService.DefaultMailbox);
+            // item is then moved to Drafts before it is opened for editing; the moved item has a
+            // new ID, so it replaces the saved one.
+            ewsAppointment = EWSService.Execute(() => ewsAppointment.Move(WellKnownFolderName.Drafts), EWSService.DefaultMailbox) as Appointment ?? ewsAppointment;
 
             // toEdit is true, so the edit form link is used whenever the server returns one.
             LaunchBrowserOWA(EWSService.DefaultExchangeService, ewsAppointment, true, EWSService.DefaultMailbox);
@@ -75,6 +76,12 @@ namespace Jallavik.Client.EWSConnector.Controller
         {
             Appointment ewsAppointment = EWSService.Execute(() => Appointment.Bind(EWSService.GetExchangeService(EWSService.DefaultMailbox),
                 new ItemId(comAppointment.EntryID), new PropertySet(AppointmentSchema.AppointmentType)), null);
+
+            if (ewsAppointment == null)
+            {
+                _log.Error("Could not bind to appointment: {0}", comAppointment.EntryID);
+                return;
+            }
 
             switch (ewsAppointment.AppointmentType)
             {
@@ -230,7 +237,7 @@ namespace Jallavik.Client.EWSConnector.Controller
             AlternateId alternateId = EWSService.Execute(() => EWSService.GetExchangeService(pContact.EntryIDStore).ConvertId(
                 new AlternateId(IdFormat.EwsId, item.ParentFolderId.UniqueId, mailbox), IdFormat.OwaId)) as AlternateId;
 
-            LaunchBrowserPathOWA(EWSService.GetExchangeService(pContact.EntryIDStore), alternateId.UniqueId, "IPF.Contact");
+            LaunchBrowserPathOWA(EWSService.GetExchangeService(pContact.EntryIDStore), alternateId?.UniqueId ?? item.ParentFolderId.UniqueId, "IPF.Contact");
         }
 
         public void ShowContact(IECOMContact4 pContact, ICOMDatabaseItemEvents pEventSinkHandler)
@@ -269,7 +276,7 @@ namespace Jallavik.Client.EWSConnector.Controller
         {
             ExchangeServerInfo d = service.ServerInfo;
             string itemQuery = string.Empty;
-            if (d.MajorVersion == 15 && d.MajorBuildNumber < 775 && d.MinorBuildNumber < 9)
+            if (d.MajorVersion == 15 && (d.MajorBuildNumber < 775 || d.MajorBuildNumber == 775 && d.MinorBuildNumber < 9))
             {
                 // The EWS ID is URL-encoded as UTF-8, so "+", "/" and "=" in the base64 ID survive
                 // as one parameter.
@@ -351,9 +358,9 @@ namespace Jallavik.Client.EWSConnector.Controller
 
         private void LaunchBrowserPathOWA(ExchangeService service, string folderId, string type = "")
         {
-            // The folderId and type values are put into the link without encoding.
+            // The folderId is URL-encoded, so "+", "/" and "=" in the ID survive; the type goes in as it is.
             Process.Start(string.Format("{0}://{1}/owa/?ae=Folder&id={2}&t={3}", service.Url.Scheme, service.Url.Host,
-                folderId, type));
+                HttpUtility.UrlEncode(folderId), type));
         }
         private void LaunchBrowserPathOWA2(ExchangeService service, string path)
         {
