@@ -452,6 +452,7 @@ namespace Jallavik.Client.EWSConnector
             output.Subject                     = input.DisplayName;
             output.Body                        = input.Body;
 
+            IntPtr bytesRead = IntPtr.Zero;
             try
             {
                 // The photo is read as a COM IStream. Stat reports its size, and the 64-bit cbSize
@@ -466,7 +467,7 @@ namespace Jallavik.Client.EWSConnector
                 if (bytesize == 0)
                     return;
                 byte[] buffer = new byte[bytesize];
-                IntPtr bytesRead = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(int)));
+                bytesRead = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(int)));
                 istream.Read(buffer, bytesize, bytesRead);
 
 
@@ -477,18 +478,26 @@ namespace Jallavik.Client.EWSConnector
                         // AddPicture takes a file path, so the decoded image is written to a
                         // temporary JPEG file first and deleted right after it has been added.
                         String tempFile = Path.GetTempFileName();
-                        jpgImage.Save(tempFile, System.Drawing.Imaging.ImageFormat.Jpeg);
-                        output.AddPicture(tempFile);
-                        File.Delete(tempFile);
+                        try
+                        {
+                            jpgImage.Save(tempFile, System.Drawing.Imaging.ImageFormat.Jpeg);
+                            output.AddPicture(tempFile);
+                        }
+                        finally
+                        {
+                            File.Delete(tempFile);
+                        }
                     }
                 }
-
-                Marshal.FreeCoTaskMem(bytesRead);
             }
 
             catch (Exception exc)
             {
                 _log.Error("Couldn't add picture to contact, {0}", exc.Message);
+            }
+            finally
+            {
+                Marshal.FreeCoTaskMem(bytesRead);
             }
         }
         
@@ -1424,9 +1433,8 @@ namespace Jallavik.Client.EWSConnector
                 output.Subject = input.Subject;
             if (!String.IsNullOrEmpty(input.Body))
                 output.Body = input.Body;
-            // Categories are copied only when the string contains a ';'. A single category without
-            // a separator is not transferred.
-            if (input.Categories.Contains(";"))
+            // Categories are copied when the string is not empty; a single category has no ';'.
+            if (!String.IsNullOrEmpty(input.Categories))
                 output.Categories = new StringList(input.Categories.Split(';'));
         }
 

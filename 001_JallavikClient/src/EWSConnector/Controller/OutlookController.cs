@@ -108,9 +108,16 @@ namespace Jallavik.Client.EWSConnector.Controller
                     // TestAccount requires a ref argument for the guid, but this path never reads
                     // it.
                     dummy = ""; //unused ignore
-                    // This call is not wrapped in try. An exception here leaves
-                    // GetAccountsFromOutlook and loses the accounts collected so far.
-                    accountController.TestAccount(email, 0, EOConnector.ENUM_TESTACCOUNTFLAGS.eNone, debugStrings, ref urlOutlook, ref dummy);
+                    // An exception here skips this account and keeps the accounts collected so far.
+                    try
+                    {
+                        accountController.TestAccount(email, 0, EOConnector.ENUM_TESTACCOUNTFLAGS.eNone, debugStrings, ref urlOutlook, ref dummy);
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.Warn("TestAccount failed for {0}: {1}", email, ex.Message);
+                        continue;
+                    }
                     _log.Debug("URL: {0}", urlOutlook);
                     if (!string.IsNullOrEmpty(urlOutlook))
                     {
@@ -501,9 +508,13 @@ namespace Jallavik.Client.EWSConnector.Controller
             dynamic entity = app.Session.GetItemFromID(input);
             if (entity != null)
             {
-                // The call binds to the object overload at runtime. It can return null for item
-                // types it does not handle, and the next line then throws.
+                // The call binds to the object overload at runtime. It returns null for item
+                // types it does not handle, and then no contact is returned.
                 IECOMContact4 contact = GetLinkedContact(entity);
+                if (contact == null)
+                {
+                    return null;
+                }
                 // "DB37" marks the contact as recognized by the EWS connector.
                 contact.EntryIDDB = "DB37"; /* EWS: Indicates a recognized item */
                 // The entry id in the store can differ from the id the item was opened with, so
@@ -976,7 +987,7 @@ namespace Jallavik.Client.EWSConnector.Controller
                 {
                     _log.Warn("Unable to get Outlook.Application, trying to create one");
                     // workaround if more than one mailbox present
-                    RegistryKey regkey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Exchange\\Client\\Options", true);
+                    using RegistryKey regkey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Exchange\\Client\\Options", true);
                     string regkeyValue = null;
                     if (null != regkey)
                     {
@@ -1127,14 +1138,15 @@ namespace Jallavik.Client.EWSConnector.Controller
                 {
                     return;
                 }
-                // Items that are not tasks, and any errors, are ignored without a log entry.
+                // Items that are not tasks are ignored; errors are logged.
                 if (app.Session.GetItemFromID(taskId) is Microsoft.Office.Interop.Outlook.TaskItem task)
                 {
                     task.MarkComplete();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _log.Error(ex.Message);
             }
         }
 
@@ -1182,15 +1194,15 @@ namespace Jallavik.Client.EWSConnector.Controller
                 explicitApp.Body = comAppointment.Body;
                 explicitApp.AllDayEvent = comAppointment.AllDay > 0;
                 explicitApp.Duration = comAppointment.Duration;
-                // An OLE date of 0 means the caller gave no date, so Outlook's default stays. End
-                // is set before Start, and then Start moves the item with its duration.
-                if (comAppointment.End.ToOADate() != 0)
-                {
-                    explicitApp.End = comAppointment.End;
-                }
+                // An OLE date of 0 means the caller gave no date, so Outlook's default stays. Start
+                // is set before End, because setting Start moves the item with its duration.
                 if (comAppointment.Start.ToOADate() != 0)
                 {
                     explicitApp.Start = comAppointment.Start;
+                }
+                if (comAppointment.End.ToOADate() != 0)
+                {
+                    explicitApp.End = comAppointment.End;
                 }
                 // Importance and sensitivity are applied only when the raw value matches a defined
                 // Outlook enum member. Any other value keeps the default.
