@@ -4,6 +4,7 @@ using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Identity.Client;
 using NLog;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
@@ -24,7 +25,7 @@ namespace Jallavik.Client.EWSConnector
         static readonly private Logger _log = LogManager.GetCurrentClassLogger();
 
         static private Dictionary<string, ExchangeService> _exchangeServices = new Dictionary<string, ExchangeService>();
-        static private Dictionary<string, Exception> _lastException = new Dictionary<string, Exception>();
+        static private ConcurrentDictionary<string, Exception> _lastException = new ConcurrentDictionary<string, Exception>();
         static private System.Timers.Timer _reconnectTimer;
         static private List<string> _currentlyRunningReAuthRequests = new List<string>();
         static private List<AccountTuple> _accounts = new List<AccountTuple>();
@@ -93,6 +94,11 @@ namespace Jallavik.Client.EWSConnector
             if (lockOnAccount != null)
             {
                 lockOnAccount = GetAccountHash(lockOnAccount);
+            }
+            if (!IsMailboxValid(lockOnAccount ?? DefaultMailbox ?? ""))
+            {
+                _log.Error("Tried to use unknown Account: {0}", (lockOnAccount ?? _defaultMailbox));
+                return null;
             }
             lock (lockOnAccount == null ? DefaultExchangeService : GetExchangeService(lockOnAccount))
             {
@@ -173,7 +179,7 @@ namespace Jallavik.Client.EWSConnector
                 }
                 catch (ServiceVersionException)
                 {
-                    var acc = _accounts.FirstOrDefault(x => x.GetHash() == lockOnAccount) ?? _accounts.First();
+                    var acc = _accounts.FirstOrDefault(x => x.GetHash() == (lockOnAccount ?? DefaultMailbox)) ?? _accounts.First();
 
                     // special case for Microsoft Exchange 2010 SP1 (especially) in connection with German "LÃ¤nderversion"
                     // or potentially AutoDiscover bug: http://support.microsoft.com/kb/2600994/en-us
@@ -188,7 +194,7 @@ namespace Jallavik.Client.EWSConnector
                         {
                             var tmp = DefaultExchangeService;
                         }
-                        CreateExchangeService(acc);
+                        _exchangeServices[acc.GetHash()] = CreateExchangeService(acc);
                         return Execute(func, lockOnAccount, forceTry);
                     }
                     else
@@ -348,7 +354,7 @@ namespace Jallavik.Client.EWSConnector
                 #region dry run, hehe
                 try
                 {
-                    if (Execute(() => Folder.Bind(GetExchangeService(acc.GetHash()), WellKnownFolderName.Inbox), acc.GetHash(), false) != null)
+                    if (Execute(() => Folder.Bind(GetExchangeService(acc.GetHash()), WellKnownFolderName.Inbox), acc.GetHash(), true) != null)
                     {
                         _log.Trace("aborting reAuth for {0}, not neccessiary.", mailbox);
                         return true;
@@ -371,9 +377,9 @@ namespace Jallavik.Client.EWSConnector
                     try
                     {
                         var response = request.GetResponse() as HttpWebResponse;
-                        response.Close();
-
                         hscStatus = response.StatusCode;
+
+                        response.Close();
                     }
                     catch (WebException ex)
                     {
@@ -381,7 +387,10 @@ namespace Jallavik.Client.EWSConnector
                         {
                             var webresp = ex.Response as HttpWebResponse;
                             if (webresp != null)
+                            {
                                 hscStatus = webresp.StatusCode;
+                                webresp.Close();
+                            }
                         }
                     }
 
@@ -523,7 +532,7 @@ namespace Jallavik.Client.EWSConnector
                         if ((certificate.Subject == certificate.Issuer) &&
                            (status.Status == X509ChainStatusFlags.UntrustedRoot))
                         {
-                            // Self-signed certificates with an untrusted root are valid. 
+                            // Self-signed certificates with an untrusted root are not trusted either (see below).
                             continue;
                         }
                         else
@@ -539,9 +548,9 @@ namespace Jallavik.Client.EWSConnector
                 }
 
                 // When processing reaches this line, the only errors in the certificate chain are 
-                // untrusted root errors for self-signed certificates. These certificates are valid
-                // for default Exchange server installations, so return true.
-                return true;
+                // untrusted root errors for self-signed certificates. These are not trusted, as any
+                // server could present one, so return false.
+                return false;
             }
             else
             {
