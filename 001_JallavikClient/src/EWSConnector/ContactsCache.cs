@@ -226,7 +226,7 @@ namespace Jallavik.Client.EWSConnector
                 if (_folderIds.RemoveAll(x => x.FolderID.Equals(removed.FolderId)) > 0)
                 {
                     int countRemoved = RemoveAll(x => EWSConverter.FolderIdFromString(x.GetParentFolderId()).Equals(removed.FolderId));
-                    _log.Trace("Removed folder {0} with {1} contact(s) (id: {2})", removed.Folder.DisplayName, countRemoved, removed.FolderId);
+                    _log.Trace("Removed folder {0} with {1} contact(s) (id: {2})", removed.Folder?.DisplayName, countRemoved, removed.FolderId);
                 }
             }
 
@@ -284,222 +284,223 @@ namespace Jallavik.Client.EWSConnector
                     _log.Trace("Cache still new, not updating.");
                     return;
                 }
-            }
 
-            // The task is created outside the lock, so two callers that both pass the checks can
-            // each start a task.
-            _updateTask = new System.Threading.Tasks.Task(() =>
-            {
-                using (new MeasureExecutionTime(string.Format("Updating Cache{0}:{1}", _mailbox, _path)))
+                // The task is created and started inside the lock, so two callers cannot both pass
+                // the checks and each start a task.
+                _updateTask = new System.Threading.Tasks.Task(() =>
                 {
-                    bool changes = false;
-
-                    // A null folder list means a first run or a call after Invalidate. The cache
-                    // is cleared, and the base folder is seeded with an empty sync state, which
-                    // requests a full sync.
-                    if (_folderIds == null)
+                    using (new MeasureExecutionTime(string.Format("Updating Cache{0}:{1}", _mailbox, _path)))
                     {
-                        _log.Trace("Initializing sub folders {0}:{1}", _mailbox, _path);
-                        Invalidate();
-                        _folderIds = new List<FolderIDSyncStateTuple>();
-                        _folderIds.Add(new FolderIDSyncStateTuple()
-                        {
-                            FolderID = _baseFolderId,
-                            SyncState = "",
-                            FolderName = _path
-                        });
-                    }
+                        bool changes = false;
 
-                    IEnumerable<FolderIDSyncStateTuple> foldersToUpdate;
-                    using (new MeasureExecutionTime(string.Format("UpdateFolderHierarchy {0}:{1}", _mailbox, _baseFolderId)))
-                    {
-                        var folderHierarchy = UpdateFolderHierarchy();
-                        // An empty or null hierarchy ends the update before any item sync. The
-                        // folder list always holds at least the base folder once it is
-                        // initialised, so this only happens on failure.
-                        if ((folderHierarchy == null) || folderHierarchy.Count() == 0)
+                        // A null folder list means a first run or a call after Invalidate. The cache
+                        // is cleared, and the base folder is seeded with an empty sync state, which
+                        // requests a full sync.
+                        if (_folderIds == null)
                         {
-                            return; // already up to date
+                            _log.Trace("Initializing sub folders {0}:{1}", _mailbox, _path);
+                            Invalidate();
+                            _folderIds = new List<FolderIDSyncStateTuple>();
+                            _folderIds.Add(new FolderIDSyncStateTuple()
+                            {
+                                FolderID = _baseFolderId,
+                                SyncState = "",
+                                FolderName = _path
+                            });
                         }
 
-                        // Distinct compares FolderIDSyncStateTuple by reference, so only repeats of
-                        // one tuple are dropped; a folder from a create change or the recursive
-                        // fallback that is also in the copy of _folderIds stays twice.
-                        foldersToUpdate = folderHierarchy.Distinct();
-                    }
-
-                    if (foldersToUpdate == null)
-                    {
-                        _log.Error("foldersToUpdate == null");
-                        foldersToUpdate = _folderIds;
-                    }
-
-                    _log.Trace("Updating {0} folders.", foldersToUpdate.Count());
-                    foreach (var currentFolder in foldersToUpdate)
-                    {
-                        ChangeCollection<ItemChange> results = null;
-                        do
+                        IEnumerable<FolderIDSyncStateTuple> foldersToUpdate;
+                        using (new MeasureExecutionTime(string.Format("UpdateFolderHierarchy {0}:{1}", _mailbox, _baseFolderId)))
                         {
-                            results = EWSService.Execute(() =>
+                            var folderHierarchy = UpdateFolderHierarchy();
+                            // An empty or null hierarchy ends the update before any item sync. The
+                            // folder list always holds at least the base folder once it is
+                            // initialised, so this only happens on failure.
+                            if ((folderHierarchy == null) || folderHierarchy.Count() == 0)
                             {
-                                // Asks for IdOnly properties, so paging stays cheap. The full
-                                // properties come afterwards through LoadPropertiesForItems with
-                                // _propertiesToLoad.
-                                return EWSService.GetExchangeService(_mailbox).SyncFolderItems(currentFolder.FolderID, new PropertySet(BasePropertySet.IdOnly), null, Settings.EWSPageSize, SyncFolderItemsScope.NormalItems, currentFolder.SyncState);
-                            }, _mailbox, false);
+                                return; // already up to date
+                            }
 
-                            if (results != null && results.Count != 0)
+                            // Distinct compares FolderIDSyncStateTuple by reference, so only repeats of
+                            // one tuple are dropped; a folder from a create change or the recursive
+                            // fallback that is also in the copy of _folderIds stays twice.
+                            foldersToUpdate = folderHierarchy.Distinct();
+                        }
+
+                        if (foldersToUpdate == null)
+                        {
+                            _log.Error("foldersToUpdate == null");
+                            foldersToUpdate = _folderIds;
+                        }
+
+                        _log.Trace("Updating {0} folders.", foldersToUpdate.Count());
+                        foreach (var currentFolder in foldersToUpdate)
+                        {
+                            ChangeCollection<ItemChange> results = null;
+                            do
                             {
-                                changes = true;
-
-                                // The set compares contacts by Id, so a contact listed twice in
-                                // one page is loaded once.
-                                HashSet<Contact> itemsToLoad = new HashSet<Contact>(new ContactComparer());
-
-                                _log.Debug("results.Count: {0}", results.Count);
-                                lock (this)
+                                results = EWSService.Execute(() =>
                                 {
-                                    foreach (ItemChange item in results)
+                                    // Asks for IdOnly properties, so paging stays cheap. The full
+                                    // properties come afterwards through LoadPropertiesForItems with
+                                    // _propertiesToLoad.
+                                    return EWSService.GetExchangeService(_mailbox).SyncFolderItems(currentFolder.FolderID, new PropertySet(BasePropertySet.IdOnly), null, Settings.EWSPageSize, SyncFolderItemsScope.NormalItems, currentFolder.SyncState);
+                                }, _mailbox, false);
+
+                                if (results != null && results.Count != 0)
+                                {
+                                    changes = true;
+
+                                    // The set compares contacts by Id, so a contact listed twice in
+                                    // one page is loaded once.
+                                    HashSet<Contact> itemsToLoad = new HashSet<Contact>(new ContactComparer());
+
+                                    _log.Debug("results.Count: {0}", results.Count);
+                                    lock (this)
                                     {
-                                        if (item != null)
+                                        foreach (ItemChange item in results)
                                         {
-                                            var contact = item.Item as Contact;
-                                            if ((item.ChangeType == ChangeType.Create) && (contact != null))
+                                            if (item != null)
                                             {
-                                                itemsToLoad.Add(contact);
-                                            }
-                                            else if ((item.ChangeType == ChangeType.Update) && (contact != null))
-                                            {
-                                                // An update removes the cached copy and queues the
-                                                // contact for a full reload, which re-adds it by
-                                                // AddRange below. A missing cached copy is only
-                                                // logged.
-                                                itemsToLoad.Add(contact);
-                                                var comContact = Find(x => x.EntryID == item.ItemId.UniqueId);
-                                                if (comContact == null || !Remove(comContact))
+                                                var contact = item.Item as Contact;
+                                                if ((item.ChangeType == ChangeType.Create) && (contact != null))
                                                 {
-                                                    _log.Warn("Unable to remove(u) contact item {0}.", item.ItemId.UniqueId);
+                                                    itemsToLoad.Add(contact);
+                                                }
+                                                else if ((item.ChangeType == ChangeType.Update) && (contact != null))
+                                                {
+                                                    // An update removes the cached copy and queues the
+                                                    // contact for a full reload, which re-adds it by
+                                                    // AddRange below. A missing cached copy is only
+                                                    // logged.
+                                                    itemsToLoad.Add(contact);
+                                                    var comContact = Find(x => x.EntryID == item.ItemId.UniqueId);
+                                                    if (comContact == null || !Remove(comContact))
+                                                    {
+                                                        _log.Warn("Unable to remove(u) contact item {0}.", item.ItemId.UniqueId);
+                                                    }
+                                                }
+                                                else if (item.ChangeType == ChangeType.Delete)
+                                                {
+                                                    var comContact = Find(x => x.EntryID == item.ItemId.UniqueId);
+                                                    if (comContact == null || !Remove(comContact))
+                                                    {
+                                                        _log.Warn("Unable to remove contact item {0}.", item.ItemId.UniqueId);
+                                                    }
+                                                }
+                                                else
+                                                {
+                                                    _log.Debug("Dropping item, wrong type: {0} (id: {1})", item.GetType().ToString(), item.ItemId != null ? item.ItemId.ToString() : "error");
                                                 }
                                             }
-                                            else if (item.ChangeType == ChangeType.Delete)
+                                        }
+                                    }
+
+                                    _log.Debug("itemsToLoad.Count: {0}", itemsToLoad.Count);
+
+                                    // With no creates or updates to load, the batch held only
+                                    // deletions or skipped items. The sync state still moves forward
+                                    // so the same batch is not fetched again.
+                                    if (itemsToLoad.Count == 0)
+                                    {
+                                        // This continue jumps to the while condition, so a page with
+                                        // no contacts to load still follows MoreChangesAvailable.
+                                        currentFolder.SyncState = results.SyncState;
+                                        continue;
+                                    }
+
+                                    ServiceResponseCollection<ServiceResponse> response = EWSService.Execute(() => { return EWSService.GetExchangeService(_mailbox).LoadPropertiesForItems(itemsToLoad, _propertiesToLoad); }, _mailbox, false);
+
+                                    if (response == null || response.OverallResult == ServiceResult.Error)
+                                    {
+                                        _log.Warn("LoadPropertiesForItems failed");
+                                        // The sync state is not advanced and this folder's paging ends
+                                        // here, so the next update asks for the same changes again.
+                                        // Contacts removed above for updates stay removed until that
+                                        // retry.
+                                        break;
+                                    }
+
+                                    string hash = EWSService.GetAccountHash(_mailbox);
+                                    string filesAs = string.IsNullOrEmpty(currentFolder.FolderName) ? $"{EWSService.GetAccount(hash).Email}" : $"{EWSService.GetAccount(hash).Email}, {currentFolder.FolderName}";
+                                    var comContacts = EWSConverter.EWSContactsToCOMContacts(itemsToLoad, filesAs, _mailbox);
+
+                                    using (new MeasureExecutionTime("Loading ContactPictures"))
+                                    {
+                                        // Only contacts that have a pending photo attachment are
+                                        // fetched, all in one GetAttachments call.
+                                        var attachmentsToLoad = comContacts.Where(x => x.GetPictureToLoad() != null).Select(x => x.GetPictureToLoad()).ToArray();
+                                        if (attachmentsToLoad.Length > 0)
+                                        {
+                                            _log.Trace("Loading {0} contact pictures", attachmentsToLoad.Length);
+                                            ServiceResponseCollection<GetAttachmentResponse> attachmentsResponse = null;
+                                            EWSService.Execute(() =>
                                             {
-                                                var comContact = Find(x => x.EntryID == item.ItemId.UniqueId);
-                                                if (comContact == null || !Remove(comContact))
+                                                return attachmentsResponse = EWSService.GetExchangeService(_mailbox).GetAttachments(attachmentsToLoad, BodyType.HTML, null);
+                                            }, _mailbox, false);
+
+                                            if (attachmentsResponse != null)
+                                            {
+                                                _log.Trace("Received {0} contact pictures", attachmentsResponse.Count);
+                                                foreach (var attachment in attachmentsResponse)
                                                 {
-                                                    _log.Warn("Unable to remove contact item {0}.", item.ItemId.UniqueId);
+                                                    if (attachment.Attachment is FileAttachment file)
+                                                    {
+                                                        // find COM contact (linear search per attachment)
+                                                        var comContact = comContacts.Find(x => x.GetPictureToLoad() != null && x.GetPictureToLoad().Id == file.Id);
+                                                        if (comContact != null)
+                                                        {
+                                                            comContact.SetBinaryFieldValue("jpegPhoto", file.Content);
+                                                            // Clearing the pending picture marks the photo as
+                                                            // loaded. Contacts whose attachment did not come
+                                                            // back keep their marker.
+                                                            comContact.SetPictureToLoad(null);
+                                                        }
+                                                        else
+                                                        {
+                                                            _log.Warn("Could not find contact for attachment: {0}", file.Id);
+                                                        }
+                                                    }
                                                 }
                                             }
                                             else
                                             {
-                                                _log.Debug("Dropping item, wrong type: {0} (id: {1})", item.GetType().ToString(), item.ItemId != null ? item.ItemId.ToString() : "error");
+                                                _log.Warn("Failed loading pictures");
                                             }
                                         }
                                     }
-                                }
 
-                                _log.Debug("itemsToLoad.Count: {0}", itemsToLoad.Count);
-
-                                // With no creates or updates to load, the batch held only
-                                // deletions or skipped items. The sync state still moves forward
-                                // so the same batch is not fetched again.
-                                if (itemsToLoad.Count == 0)
-                                {
-                                    // This continue jumps to the while condition, so a page with
-                                    // no contacts to load still follows MoreChangesAvailable.
-                                    currentFolder.SyncState = results.SyncState;
-                                    continue;
-                                }
-
-                                ServiceResponseCollection<ServiceResponse> response = EWSService.Execute(() => { return EWSService.GetExchangeService(_mailbox).LoadPropertiesForItems(itemsToLoad, _propertiesToLoad); }, _mailbox, false);
-
-                                if (response == null || response.OverallResult == ServiceResult.Error)
-                                {
-                                    _log.Warn("LoadPropertiesForItems failed");
-                                    // The sync state is not advanced, so the next update asks for
-                                    // the same changes again. Contacts removed above for updates
-                                    // stay removed until that retry.
-                                    continue;
-                                }
-
-                                string hash = EWSService.GetAccountHash(_mailbox);
-                                string filesAs = string.IsNullOrEmpty(currentFolder.FolderName) ? $"{EWSService.GetAccount(hash).Email}" : $"{EWSService.GetAccount(hash).Email}, {currentFolder.FolderName}";
-                                var comContacts = EWSConverter.EWSContactsToCOMContacts(itemsToLoad, filesAs, _mailbox);
-
-                                using (new MeasureExecutionTime("Loading ContactPictures"))
-                                {
-                                    // Only contacts that have a pending photo attachment are
-                                    // fetched, all in one GetAttachments call.
-                                    var attachmentsToLoad = comContacts.Where(x => x.GetPictureToLoad() != null).Select(x => x.GetPictureToLoad()).ToArray();
-                                    if (attachmentsToLoad.Length > 0)
+                                    lock (this)
                                     {
-                                        _log.Trace("Loading {0} contact pictures", attachmentsToLoad.Length);
-                                        ServiceResponseCollection<GetAttachmentResponse> attachmentsResponse = null;
-                                        EWSService.Execute(() =>
-                                        {
-                                            return attachmentsResponse = EWSService.GetExchangeService(_mailbox).GetAttachments(attachmentsToLoad, BodyType.HTML, null);
-                                        }, _mailbox, false);
-
-                                        if (attachmentsResponse != null)
-                                        {
-                                            _log.Trace("Received {0} contact pictures", attachmentsResponse.Count);
-                                            foreach (var attachment in attachmentsResponse)
-                                            {
-                                                if (attachment.Attachment is FileAttachment file)
-                                                {
-                                                    // find COM contact (linear search per attachment)
-                                                    var comContact = comContacts.Find(x => x.GetPictureToLoad() != null && x.GetPictureToLoad().Id == file.Id);
-                                                    if (comContact != null)
-                                                    {
-                                                        comContact.SetBinaryFieldValue("jpegPhoto", file.Content);
-                                                        // Clearing the pending picture marks the photo as
-                                                        // loaded. Contacts whose attachment did not come
-                                                        // back keep their marker.
-                                                        comContact.SetPictureToLoad(null);
-                                                    }
-                                                    else
-                                                    {
-                                                        _log.Warn("Could not find contact for attachment: {0}", file.Id);
-                                                    }
-                                                }
-                                            }
-                                        }
-                                        else
-                                        {
-                                            _log.Warn("Failed loading pictures");
-                                        }
+                                        // Contacts are added under the lock after the EWS calls, so
+                                        // lookups are not blocked while the network round trips run.
+                                        AddRange(comContacts);
                                     }
-                                }
 
-                                lock (this)
-                                {
-                                    // Contacts are added under the lock after the EWS calls, so
-                                    // lookups are not blocked while the network round trips run.
-                                    AddRange(comContacts);
+                                    currentFolder.SyncState = results.SyncState;
                                 }
+                            } while (results != null && results.MoreChangesAvailable);
 
-                                currentFolder.SyncState = results.SyncState;
+                            lock (this)
+                            {
+                                // Stamped after every folder, not only at the end, so a lookup made
+                                // while later folders still sync counts the cache as fresh and does
+                                // not start another update.
+                                _lastAccess = DateTime.Now; // after each folder, so the ui doesn't need to wait
                             }
-                        } while (results != null && results.MoreChangesAvailable);
-
-                        lock (this)
-                        {
-                            // Stamped after every folder, not only at the end, so a lookup made
-                            // while later folders still sync counts the cache as fresh and does
-                            // not start another update.
-                            _lastAccess = DateTime.Now; // after each folder, so the ui doesn't need to wait
                         }
+
+                        // Folder sync states are saved as additional data every run, but the file is
+                        // only written when item changes happened.
+                        SetAdditionalData("folderIDs", _folderIds);
+                        SetAdditionalData("hierarchySyncState", _hierarchySyncState);
+
+                        if (changes)
+                            Save(false);
                     }
-
-                    // Folder sync states are saved as additional data every run, but the file is
-                    // only written when item changes happened.
-                    SetAdditionalData("folderIDs", _folderIds);
-                    SetAdditionalData("hierarchySyncState", _hierarchySyncState);
-
-                    if (changes)
-                        Save(false);
-                }
-            });
-            _updateTask.Start();
+                });
+                _updateTask.Start();
+            }
             // Waits at most 5000 ms; if the update is still running, this returns and the task
             // keeps going in the background. Callers get whatever is cached so far, and the next
             // UpdateCache sees the running task and skips.
