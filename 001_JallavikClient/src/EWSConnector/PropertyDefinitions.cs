@@ -37,7 +37,7 @@ namespace Jallavik.Client.EWSConnector
         public static readonly ExtendedPropertyDefinition UserField3 = new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Address, 0x8051, MapiPropertyType.String);
         public static readonly ExtendedPropertyDefinition UserField4 = new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Address, 0x8052, MapiPropertyType.String);
         public static readonly ExtendedPropertyDefinition InstanceKey = new ExtendedPropertyDefinition(4086, MapiPropertyType.Binary); //PR_INSTANCE_KEY
-        public static readonly ExtendedPropertyDefinition ReminderFile = new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Task, 0x851F, MapiPropertyType.String); //PidLidReminderFile
+        public static readonly ExtendedPropertyDefinition ReminderFile = new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Common, 0x851F, MapiPropertyType.String); //PidLidReminderFile
         public static readonly ExtendedPropertyDefinition EPCContactName = new ExtendedPropertyDefinition(DefaultExtendedPropertySet.PublicStrings, Mapi.EPCContactName, MapiPropertyType.String);
         public static readonly ExtendedPropertyDefinition EPCContactEntryID = new ExtendedPropertyDefinition(DefaultExtendedPropertySet.PublicStrings, Mapi.EPCContactEntryID, MapiPropertyType.String);
         public static readonly ExtendedPropertyDefinition EPCContactStoreEntryID = new ExtendedPropertyDefinition(DefaultExtendedPropertySet.PublicStrings, Mapi.EPCContactStoreEntryID, MapiPropertyType.String);
@@ -71,7 +71,7 @@ namespace Jallavik.Client.EWSConnector
         /// Duration is an Integer, separate from the two SystemTime values Start and End.
         /// </summary>
         public static readonly ExtendedPropertyDefinition Duration = new ExtendedPropertyDefinition(logGuid, 0x8707, MapiPropertyType.Integer);
-        public static readonly ExtendedPropertyDefinition Icon = new ExtendedPropertyDefinition(0x1080, MapiPropertyType.Long); //PidTagIconIndex
+        public static readonly ExtendedPropertyDefinition Icon = new ExtendedPropertyDefinition(0x1080, MapiPropertyType.Integer); //PidTagIconIndex
         public static readonly ExtendedPropertyDefinition FMS_MESSAGE_TYPE = new ExtendedPropertyDefinition(0x6812, MapiPropertyType.Long);
 
         public static readonly ExtendedPropertyDefinition IsHidden = new ExtendedPropertyDefinition(0x10F4, MapiPropertyType.Boolean); //PidTagAttributeHidden
