@@ -35,8 +35,8 @@ namespace Jallavik.Client.EWSConnector
 
         /// <summary>
         /// Built lazily on first use from the folder, store, path, property set and subfolder flag
-        /// current at that moment; later config changes only call Invalidate, so they must not rely
-        /// on the cache being rebuilt with new constructor arguments.
+        /// current at that moment; SetConfig and FieldNames drop it so that it is built again from
+        /// the new configuration, other config changes only call Invalidate.
         /// </summary>
         private ContactsCache Cache
         {
@@ -95,6 +95,7 @@ namespace Jallavik.Client.EWSConnector
             _folderID = folderID;
             SetFolderPath(path);
             _includeSubfolders = includeSubfolders;
+            Cache = null;
             Cache.Invalidate();
         }
 
@@ -494,6 +495,7 @@ namespace Jallavik.Client.EWSConnector
             {
                 // Empty entries are dropped, so "a;;b;" gives two fields; a null value throws.
                 _fieldnamesForSearch = value.Split(';').Where(x => x != "").ToList();
+                Cache = null;
                 Cache.Invalidate();
             }
         }
@@ -530,7 +532,7 @@ namespace Jallavik.Client.EWSConnector
         {
             get
             {
-                return EWSService.GetAccount(GetStoreID()).Email;
+                return EWSService.GetAccount(EWSService.GetAccountHash(GetStoreID())).Email;
             }
         }
 
