@@ -114,7 +114,7 @@ namespace Jallavik.Client.EWSConnector
 
 				foreach (MyItemEvent item in items.OfType<MyItemEvent>())
 				{
-					if (item.EventType == EventType.NewMail || item.EventType == EventType.Modified)
+					if (item.EventType == EventType.NewMail || item.EventType == EventType.Created || item.EventType == EventType.Modified)
 					{
 						itemIDs.Add(item.ItemId);
 					}
@@ -150,18 +150,18 @@ namespace Jallavik.Client.EWSConnector
 					}
 					else if (item.EventType == EventType.Modified)
 					{
-						// First throws if the bind for this id failed. The outer catch then logs
-						// it, and the rest of the batch is not processed.
-						Task ewsTask = responses.First((x) => x.Result == ServiceResult.Success && x.Item.Id.UniqueId == item.ItemId.UniqueId).Item as Task;
+						// Null if the bind for this id failed; the rest of the batch is still
+						// processed.
+						Task ewsTask = responses?.FirstOrDefault((x) => x.Result == ServiceResult.Success && x.Item.Id.UniqueId == item.ItemId.UniqueId)?.Item as Task;
 
 						if (ewsTask != null)
 						{
 							_taskNotify.OnTaskItemModified(EWSConverter.EWSTaskToCOMTask(ewsTask));
 						}
 					}
-					else if (item.EventType == EventType.NewMail)
+					else if (item.EventType == EventType.NewMail || item.EventType == EventType.Created)
 					{
-						Task ewsTask = responses.First((x) => x.Result == ServiceResult.Success && x.Item.Id.UniqueId == item.ItemId.UniqueId).Item as Task;
+						Task ewsTask = responses?.FirstOrDefault((x) => x.Result == ServiceResult.Success && x.Item.Id.UniqueId == item.ItemId.UniqueId)?.Item as Task;
 
 						if (ewsTask != null)
 						{
@@ -219,8 +219,7 @@ namespace Jallavik.Client.EWSConnector
 					EWSService.Execute(() => EWSService.DefaultExchangeService.LoadPropertiesForItems(results.Items, PropertyDefinitions.TaskPropertySet));
 				}
 
-				// This dereferences results before the null check below.
-				_log.Info("There are {0} items in total. Processing {1} items starting at offset {2}.", results.TotalCount, results.Count(), view.Offset);
+				_log.Info("There are {0} items in total. Processing {1} items starting at offset {2}.", results?.TotalCount, results?.Count(), view.Offset);
 
 				if (results == null || results.Count() == 0)
 				{
