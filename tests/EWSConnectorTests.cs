@@ -4,7 +4,10 @@ namespace Jallavik.Tests
 	using System.Diagnostics;
 	using System.IO;
 	using System.Linq;
+	using System.Net;
+	using System.Net.Security;
 	using System.Security.Cryptography;
+	using System.Security.Cryptography.X509Certificates;
 	using System.Text;
 	using System.Threading;
 	using System.Xml.Serialization;
@@ -15,6 +18,7 @@ namespace Jallavik.Tests
 	using EOConnector;
 	using Jallavik.Host;
 	using Jallavik.Settings.EWSConnector;
+	using JallavikProCall.EWSConnector;
 	using Microsoft.Win32;
 	using Xunit;
 
@@ -359,6 +363,102 @@ namespace Jallavik.Tests
 			var moved = (MyFolderEvent)MyNotificationEvent.Parse(notification.Items[1], notification.ItemsElementName[1]);
 			Assert.Equal(EventType.Moved, moved.EventType);
 			Assert.Equal("f2 f2old f4", moved.FolderId.UniqueId + " " + moved.OldFolderId.UniqueId + " " + moved.OldParentFolderId.UniqueId);
+		}
+
+		/// <summary>A self-signed certificate for mail.contoso.test (DER, base64).</summary>
+		private const string SelfSignedCertificate = "MIICFjCCAX+gAwIBAgIUAbv7aPxYmju0Cj+vhXY9j5TzxJUwDQYJKoZIhvcNAQELBQAwHDEaMBgGA1UEAwwRbWFpbC5jb250b3NvLnRlc3QwIBcNMjYxMjE0MDkxMjM5WhgPMjEyNjExMjAwOTEyMzlaMBwxGjAYBgNVBAMMEW1haWwuY29udG9zby50ZXN0MIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQDujugdKISxq0F8YeltwffhZmVislHw5CZF3CIeC+6RJrt+IInuHWyMpDwTNRRRKB3zKmDI7IscOQyzfknwY1cM357aWG6xRFgM0cmq8RZIq9+sFG1GqkJnVfvKa+8s3FuvLDVeaWg14nS5D4T1tQ56DEibNWDBbP58eDvoLiPiaQIDAQABo1MwUTAdBgNVHQ4EFgQUXGKrjzqiZKir4oXp7qMCjJboNfMwHwYDVR0jBBgwFoAUXGKrjzqiZKir4oXp7qMCjJboNfMwDwYDVR0TAQH/BAUwAwEB/zANBgkqhkiG9w0BAQsFAAOBgQDJ9mMdWOAzsksVB8Ou8JjavomgQkbfKbvUg6Bcf2cGLi72e1jL/gXmCTQhCBRUFZtRQ2ZE89tOTnCvaVw8ErRTvdhvPR4JnUNwmn612kMPHYvnlcWWpF/nb7VC0eubr9LKGwHC3j5GACsflwNKTiAVPgvdBog6Y0F7NN8GxVKhQQ==";
+
+		[Fact]
+		public void ASelfSignedServerCertificateIsNotTrusted()
+		{
+			SaveAnna();
+			Start();
+			var certificate = new X509Certificate2(Convert.FromBase64String(SelfSignedCertificate));
+			var chain = new X509Chain();
+			chain.Build(certificate);
+			Assert.False(ServicePointManager.ServerCertificateValidationCallback(this, certificate, chain, SslPolicyErrors.RemoteCertificateChainErrors));
+		}
+
+		[Fact]
+		public void TheCacheDropsTheContactsOfASubfolderDeletedOnTheServer()
+		{
+			SaveAnna();
+			Start(ContactsNode).Find(new FindOptions { LastName = "*" });
+			EditMailbox(doc => doc.Descendants("Folder").Single(f => (string)f.Attribute("Id") == "anna-customers").Remove());
+			Assert.Equal(new[] { "Erik Holm", "Maria Sand" }, Names(Start(ContactsNode).Find(new FindOptions { LastName = "*" })));
+		}
+
+		[Fact]
+		public void AContactTheServerCannotLoadDoesNotStopTheSyncOfTheOtherFolders()
+		{
+			SaveAnna();
+			EditMailbox(doc =>
+			{
+				var contacts = doc.Descendants("Folder").Single(f => (string)f.Attribute("Id") == "anna-contacts");
+				contacts.AddFirst(Enumerable.Range(0, 500).Select(i => new XElement("Contact", new XAttribute("DisplayName", "Person " + i))));
+				contacts.AddFirst(new XElement("Contact", new XAttribute("DisplayName", "Broken"), new XElement("Extended", new XAttribute("Tag", "0x3A4F"), new XAttribute("Type", "Unknown"), "x")));
+			});
+			Assert.Equal(new[] { "Jonas Ek" }, Names(Start(ContactsNode).Find(new FindOptions { LastName = "Ek" })));
+		}
+
+		[Fact]
+		public void SetConfigOnANodeThatHasSearchedSearchesTheNewFolder()
+		{
+			SaveAnna();
+			var host = Start(ContactsNode);
+			Assert.Equal(3, host.Find(new FindOptions { LastName = "*" }).Count);
+			((IEWSSearchNode)host.Nodes.Single()).SetConfig(AccountHash("anna@contoso.test"), new FolderId("anna-customers"), "Customers", false);
+			Assert.Equal(new[] { "Jonas Ek" }, Names(host.Find(new FindOptions { LastName = "*" })));
+		}
+
+		[Fact]
+		public void TheEmailAddressOfANodeOverASharedMailboxIsItsAccounts()
+		{
+			SaveAnna();
+			var host = Start();
+			var navigator = (ICOMDatabaseFolderNavigator)host.AddIn;
+			var shared = (string)((Array)navigator.GetChildFolders("jallavik.sharedstores", "jallavik.root")).GetValue(0, 0);
+			var node = ((ICOMAddInDatabase)host.AddIn).CreateSearchNode();
+			node.GetFromXML(new XElement("EWSSearchNode", new XElement("StoreID", shared), new XElement("FolderID", new XAttribute("UniqueID", "bob-contacts"))).ToString());
+			Assert.Equal("anna@contoso.test", ((IEWSSearchNode)node).EmailAddress);
+		}
+
+		[Fact]
+		public void AnExchange2013AccountFallsBackTo2010WhenTheServerIsOlder()
+		{
+			using (var key = Registry.CurrentUser.CreateSubKey(ProfilesKey + "\\anna"))
+			{
+				key.SetValue("EMail", "anna@contoso.test");
+				key.SetValue("Url", Url);
+				key.SetValue("UseWindowsLogin", 1);
+				key.SetValue("Version", (int)ExchangeVersion.Exchange2013);
+			}
+			EditMailbox(doc => doc.Root.SetAttributeValue("Version", "Exchange2010_SP2"));
+			Assert.Equal(3, Start(ContactsNode).Find(new FindOptions { LastName = "*" }).Count);
+		}
+
+		[Fact]
+		public void TheTaskReminderSoundIsReadFromTheTask()
+		{
+			SaveAnna();
+			EditMailbox(doc => Item(doc, "Task", "anna-t-callback").Add(new XElement("Extended", new XAttribute("Set", "Common"), new XAttribute("Id", "0x851F"), new XAttribute("Type", "String"), "ring.wav")));
+			EwsVerbs.AttachTasks(Start());
+			Assert.Equal("ring.wav", ((Jallavik.Client.DatabaseAddinCommons.COMTask)EwsVerbs.Tasks.Single()).ReminderFile);
+		}
+
+		[Fact]
+		public void TheTaskListOfALockedAccountComesUpEmpty()
+		{
+			SaveAnna();
+			EditMailbox(doc => doc.Root.Elements("User").First().SetAttributeValue("Locked", "https://unlock.contoso.test/"));
+			EwsVerbs.AttachTasks(Start());
+			Assert.Empty(EwsVerbs.Tasks);
+		}
+
+		[Fact]
+		public void WithoutAnAccountTheTaskListComesUpEmpty()
+		{
+			Assert.Contains("tasks: 0", RunHost("", "tasks"));
 		}
 	}
 }
