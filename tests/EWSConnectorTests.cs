@@ -460,5 +460,62 @@ namespace Jallavik.Tests
 		{
 			Assert.Contains("tasks: 0", RunHost("", "tasks"));
 		}
+
+		private static object Call(object target, string method) => target.GetType().GetMethod(method).Invoke(target, null);
+
+		/// <summary>Closes the host's streaming subscription and makes a subscription of the add-in's class type over the same
+		/// folders (not yet subscribed); the inbox events it hands on are collected in inbox.</summary>
+		private static object NewSubscription(Program host, string type, out System.Collections.Generic.List<MyNotificationEvent> inbox)
+		{
+			var events = inbox = new System.Collections.Generic.List<MyNotificationEvent>();
+			var addIn = host.AddIn.GetType();
+			Call(addIn.GetField("_subscription", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(host.AddIn), "UnSubscribe");
+			Action<System.Collections.Generic.IEnumerable<MyNotificationEvent>> onInbox = x => { lock (events) events.AddRange(x); };
+			addIn.Assembly.GetType("Jallavik.Client.EWSConnector.SubscriptionList").GetField("EmailNotification").SetValue(null, onInbox);
+			return Activator.CreateInstance(addIn.Assembly.GetType("Jallavik.Client.EWSConnector." + type));
+		}
+
+		/// <summary>A new message in Anna's inbox, then waits until its event is among inbox.</summary>
+		private void NewMailArrives(System.Collections.Generic.List<MyNotificationEvent> inbox)
+		{
+			EditMailbox(doc => Item(doc, "Folder", "anna-inbox").Add(new XElement("Message", new XAttribute("Id", "anna-mail-new"), new XAttribute("Subject", "Order"))));
+			WaitFor(() => { lock (inbox) return inbox.OfType<MyItemEvent>().Any(e => e.ItemId.UniqueId == "anna-mail-new"); });
+		}
+
+		[Fact]
+		public void APullSubscriptionHandsOnTheItemEventsItFetches()
+		{
+			SaveAnna();
+			var pull = NewSubscription(Start(), "EWSPullSubscription", out var inbox);
+			Assert.True((bool)Call(pull, "Subscribe"));
+			NewMailArrives(inbox);
+			Call(pull, "UnSubscribe");
+		}
+
+		[Fact]
+		public void AStreamingSubscriptionThatFailedToCloseWhileTheServerWasGoneSubscribesAgain()
+		{
+			SaveAnna();
+			var streaming = NewSubscription(Start(), "EWSStreamingSubscription", out var inbox);
+			Assert.True((bool)Call(streaming, "Subscribe"));
+			Environment.SetEnvironmentVariable("EWS_MAILBOX_DATA", Path.Combine(_dir, "none.xml"));
+			Call(streaming, "UnSubscribe");
+			Environment.SetEnvironmentVariable("EWS_MAILBOX_DATA", Mailbox);
+			Assert.True((bool)Call(streaming, "Subscribe"));
+			NewMailArrives(inbox);
+			Call(streaming, "UnSubscribe");
+		}
+
+		[Fact]
+		public void AStreamingSubscriptionFollowsTheFoldersWhoseDescriptionIsSet()
+		{
+			SaveAnna();
+			var host = Start();
+			host.AddIn.GetType().Assembly.GetType("Jallavik.Client.EWSConnector.SubscriptionList").GetField("TaskSubscription").SetValue(null, null);
+			var streaming = NewSubscription(host, "EWSStreamingSubscription", out var inbox);
+			Assert.True((bool)Call(streaming, "Subscribe"));
+			NewMailArrives(inbox);
+			Call(streaming, "UnSubscribe");
+		}
 	}
 }

@@ -26,11 +26,12 @@ namespace Jallavik.Client.EWSConnector
         /// <summary>Subscribes to EWS and starts the timer, which polls for changes.</summary>
         public bool Subscribe()
         {
-            foreach (var subDesc in SubscriptionList.GetAll())
+            foreach (var subDesc in SubscriptionList.GetAll().Where(x => x != null))
             {
                 PullSubscription pullSub = EWSService.Execute<PullSubscription>(() => EWSService.DefaultExchangeService.SubscribeToPullNotifications(subDesc.folderIds, Settings.SubscriptionTimeout, "", subDesc.eventTypes));
                 if (pullSub == null)
                 {
+                    UnSubscribe();
                     return false;
                 }
                 _log.Trace("Subscribing to PullSubs successfull: {0}", pullSub.Id);
@@ -60,7 +61,7 @@ namespace Jallavik.Client.EWSConnector
 
                             if (events != null && events.ItemEvents.Count() > 0)
                             {
-                                pair.Value(events.ItemEvents.Cast<MyItemEvent>());
+                                pair.Value(events.ItemEvents.Select(x => (MyItemEvent)x));
                             }
                         }
                     }
@@ -78,7 +79,7 @@ namespace Jallavik.Client.EWSConnector
         /// </summary>
         public void UnSubscribe()
         {
-            _worker.Dispose();
+            _worker?.Dispose();
             lock (Statics.EWSLock)
             {
                 foreach (var pair in subscriptionMap)

@@ -43,7 +43,7 @@ namespace Jallavik.Client.EWSConnector
                 lock (Statics.EWSLock)
                 {
                     _connection = new StreamingSubscriptionConnection(EWSService.DefaultExchangeService, Settings.SubscriptionTimeout);
-                    foreach (var subDesc in SubscriptionList.GetAll())
+                    foreach (var subDesc in SubscriptionList.GetAll().Where(x => x != null))
                     {
                         StreamingSubscription subscription = EWSService.Execute<StreamingSubscription>(() => EWSService.DefaultExchangeService.SubscribeToStreamingNotifications(subDesc.folderIds, subDesc.eventTypes));
                         _subscriptionMap[subscription] = subDesc.eventHandler;
@@ -109,6 +109,7 @@ namespace Jallavik.Client.EWSConnector
                 catch (Exception ex)
                 {
                     _log.Error(ex.Message);
+                    _connection = null;
                 }
             }
         }
