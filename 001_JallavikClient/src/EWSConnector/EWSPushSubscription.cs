@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -52,7 +53,7 @@ namespace Jallavik.Client.EWSConnector
         static XmlSerializer Serializer;
         double localTimeOut = Settings.SubscriptionTimeout *1000 *60 * 2;
         ManualResetEvent _acceptDone = new ManualResetEvent(true);
-        Dictionary<string, Triple> _subscriptionMap = new Dictionary<string, Triple>();
+        ConcurrentDictionary<string, Triple> _subscriptionMap = new ConcurrentDictionary<string, Triple>();
 
         CancellationTokenSource _tokenSource = new CancellationTokenSource();
 
@@ -82,7 +83,7 @@ namespace Jallavik.Client.EWSConnector
                 cbUrl = new Uri($"http://{_tcpListenerSocket.LocalEndPoint.ToString()}/");
                 lock (Statics.EWSLock)
                 {
-                    foreach (var subDesc in SubscriptionList.GetAll())
+                    foreach (var subDesc in SubscriptionList.GetAll().Where(x => x != null))
                     {
                         PushSubscription subscription = EWSService.Execute<PushSubscription>(() => EWSService.DefaultExchangeService.SubscribeToPushNotifications(subDesc.folderIds, cbUrl, Settings.SubscriptionTimeout, "", subDesc.eventTypes));
                         var localTimer = new Timer(localTimeOut);
@@ -121,6 +122,7 @@ namespace Jallavik.Client.EWSConnector
                     {
                         using (Socket routeSocket = new Socket(family, SocketType.Stream, ProtocolType.Tcp))
                         {
+                            routeSocket.Bind(new IPEndPoint(ip, 0));
                             routeSocket.Connect(routeEP);
                             return ip;
                         }
@@ -135,7 +137,7 @@ namespace Jallavik.Client.EWSConnector
                 _log.Error("Exception while detecting local IP: {0}", ex.Message);
             }
             _log.Warn("Unable to route to destination, using fallback.");
-            if (entry.AddressList.Length > 1)
+            if (entry.AddressList.Length > 0)
             {
                 return entry.AddressList.First(x => x.AddressFamily == family && !x.IsIPv6LinkLocal);
             }
@@ -318,6 +320,10 @@ namespace Jallavik.Client.EWSConnector
                 {
                     _log.Warn($"XML parsing error:{xe.Message}");
                 }
+                catch (KeyNotFoundException)
+                {
+                    forceUnsubscribe = true;
+                }
                 string bodyResponse = "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><SendNotificationResult xmlns=\"http://schemas.microsoft.com/exchange/services/2006/messages\"><SubscriptionStatus>" + (forceUnsubscribe ? "Unsubscribe" : "OK") + "</SubscriptionStatus></SendNotificationResult></s:Body></s:Envelope>";
                 string headerResponse = "HTTP/1.1 200 OK\r\nContent-Length: " + bodyResponse.Length.ToString() + "\r\nContent-Type: text/xml; charset=utf-8\r\nServer: Microsoft-HTTPAPI/2.0\r\nConnection: close\r\n\r\n";
                 byte[] sendBytes = Encoding.UTF8.GetBytes(headerResponse + bodyResponse);
@@ -375,7 +381,7 @@ namespace Jallavik.Client.EWSConnector
                     }
                 }
             }
-            if (body.Length >= contentLength)
+            if (buffer.Length - (bodySeparatorPosition + 4) >= contentLength)
             {
                 return true;
             }
