@@ -48,9 +48,9 @@ namespace Jallavik.Settings.EWSConnector
 
 
         /// <summary>
-        /// Set by Internal_GetAccounts when an "override" registry subkey exists, and applied to
-        /// every AccountTuple built afterwards, including the override itself and accounts created
-        /// in TestAccount.
+        /// Set by Internal_GetAccounts when an "override" registry subkey exists (cleared by every
+        /// such read and when SaveAccounts deletes the subkeys), and applied to every AccountTuple
+        /// built meanwhile, including accounts created in TestAccount.
         /// </summary>
         public static AccountTuple _overrideTuple = null;
         public AccountTuple(string Email, Uri EwsUri, NetworkCredential Credentials, ExchangeVersion Version, eAccountLoginMode LoginMode, int Flags = 0, IEnumerable<string> AlternativeEwsUris =  null)
@@ -387,10 +387,14 @@ namespace Jallavik.Settings.EWSConnector
             }
             if (rkSub != null)
             {
-                foreach (string sname in rkSub.GetSubKeyNames())
+                using (rkSub)
                 {
-                    rkSub.DeleteSubKey(sname);
+                    foreach (string sname in rkSub.GetSubKeyNames())
+                    {
+                        rkSub.DeleteSubKey(sname);
+                    }
                 }
+                AccountTuple._overrideTuple = null;
             }
             else
             {
@@ -442,8 +446,10 @@ namespace Jallavik.Settings.EWSConnector
         {
             get
             {
-                var rkSub = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegBaseKey, false);
-                return rkSub?.GetValue("DefaultAccount") as string;
+                using (var rkSub = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegBaseKey, false))
+                {
+                    return rkSub?.GetValue("DefaultAccount") as string;
+                }
             }
             set
             {
@@ -452,12 +458,16 @@ namespace Jallavik.Settings.EWSConnector
                 {
                     rkSub = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegBaseKey);
                 }
-                rkSub.SetValue("DefaultAccount", value);
+                using (rkSub)
+                {
+                    rkSub.SetValue("DefaultAccount", value);
+                }
             }
         }
 
         internal static List<AccountTuple> Internal_GetAccounts()
         {
+            AccountTuple._overrideTuple = null;
             using (var rkSub = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegBaseKey, false))
             {
                 if (rkSub == null)
@@ -565,8 +575,10 @@ namespace Jallavik.Settings.EWSConnector
 
         internal static string Internal_GetDefault()
         {
-            var rkSub = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegBaseKey, false);
-            return rkSub?.GetValue("DefaultAccount") as string;
+            using (var rkSub = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegBaseKey, false))
+            {
+                return rkSub?.GetValue("DefaultAccount") as string;
+            }
         }
 
         void AddAccountToTemp(AccountTuple acc)
@@ -592,17 +604,20 @@ namespace Jallavik.Settings.EWSConnector
             {
                 accSub = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegBaseKey + sHash);
             }
-            accSub.SetValue("EMail", acc.Email);
-            accSub.SetValue("Url", acc.EwsUri);
-            accSub.SetValue("UseWindowsLogin", (int)acc.LoginMode);
-            accSub.SetValue("Version", (int)acc.Version);
-            accSub.SetValue("Flags", acc.Flags);
-            // Always written, as an empty string when there are no alternatives, which the reader
-            // treats as none.
-            accSub.SetValue("AlternativeURIs", acc.AlternativeEwsUris==null ? "" : String.Join("§",acc.AlternativeEwsUris));
-            if(!string.IsNullOrEmpty(acc.LoginHint))
+            using (accSub)
             {
-                accSub.SetValue("LoginHint", acc.LoginHint);
+                accSub.SetValue("EMail", acc.Email);
+                accSub.SetValue("Url", acc.EwsUri);
+                accSub.SetValue("UseWindowsLogin", (int)acc.LoginMode);
+                accSub.SetValue("Version", (int)acc.Version);
+                accSub.SetValue("Flags", acc.Flags);
+                // Always written, as an empty string when there are no alternatives, which the reader
+                // treats as none.
+                accSub.SetValue("AlternativeURIs", acc.AlternativeEwsUris==null ? "" : String.Join("§",acc.AlternativeEwsUris));
+                if(!string.IsNullOrEmpty(acc.LoginHint))
+                {
+                    accSub.SetValue("LoginHint", acc.LoginHint);
+                }
             }
             // Only username/password accounts carry credentials; saving any other mode removes a
             // stored password for the same hash.
