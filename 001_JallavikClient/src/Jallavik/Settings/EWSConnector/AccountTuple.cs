@@ -364,8 +364,7 @@ namespace Jallavik.Settings.EWSConnector
                     this._temporaryAccounts.RemoveAll(x => (x.Flags & 2) > 0);
                     this._temporaryAccounts.AddRange(accounts);
                 }
-                // accounts may be null here when Outlook returns none, which fails in the array
-                // helper.
+                // GetAccountsFromOutlook answers an empty list, never null, when Outlook has none.
                 AccountTuplesToBstrArrays(accounts, out bstrArrayIDs, out bstrArrayAccounts, out bstrArrayUrls, out lArrayAccountFlags, 1);
                 return;
             }
