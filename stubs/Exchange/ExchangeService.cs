@@ -37,7 +37,7 @@
 //
 // What the code writes (Save, Update, Delete, Move) goes back into the file. Sync states list the ids a client has seen with a
 // hash of their content, so SyncFolderItems/SyncFolderHierarchy report what changed in the file since. Subscriptions get the
-// events (Created and NewMail, Modified, Moved, Deleted, folder Modified with UnreadCount) computed by comparing the data before
+// events (Created, NewMail for a new message, Modified, Moved, Deleted, folder Modified with UnreadCount) computed by comparing the data before
 // and after every change, whether the service made it or the file was edited (a FileSystemWatcher reads it again).
 using System;
 using System.Collections;

@@ -35,7 +35,7 @@ namespace Microsoft.Exchange.WebServices.Data
         struct Entry
         {
             public string Parent, Hash;
-            public bool Folder, Unread;
+            public bool Folder, Unread, Mail;
         }
 
         #region finding the data file
@@ -164,7 +164,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
         Dictionary<string, Entry> Snapshot() => Doc.Descendants().Where(e => e.Name == "Folder" || IsItem(e)).ToDictionary(e => (string)e.Attribute("Id"), e => new Entry
         {
-            Parent = (string)e.Parent.Attribute("Id"), Hash = Hash(e), Folder = e.Name == "Folder",
+            Parent = (string)e.Parent.Attribute("Id"), Hash = Hash(e), Folder = e.Name == "Folder", Mail = e.Name == "Message",
             Unread = e.Name == "Message" && (bool?)e.Attribute("IsRead") != true
         });
 
@@ -192,7 +192,7 @@ namespace Microsoft.Exchange.WebServices.Data
                 if (!old.TryGetValue(kv.Key, out var before))
                 {
                     Add(kv.Key, kv.Value, EventType.Created, null);
-                    if (!kv.Value.Folder) Add(kv.Key, kv.Value, EventType.NewMail, null);
+                    if (kv.Value.Mail) Add(kv.Key, kv.Value, EventType.NewMail, null);
                 }
                 else if (before.Parent != kv.Value.Parent) Add(kv.Key, kv.Value, EventType.Moved, before.Parent);
                 else if (before.Hash != kv.Value.Hash) Add(kv.Key, kv.Value, EventType.Modified, null);

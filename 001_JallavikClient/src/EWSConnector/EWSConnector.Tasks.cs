@@ -58,7 +58,7 @@ namespace Jallavik.Client.EWSConnector
                 return;
             SubscriptionList.EmailSubscription = Describe(WellKnownFolderName.Inbox, x => SubscriptionList.EmailNotification?.Invoke(x), EventType.NewMail, EventType.Modified, EventType.Deleted, EventType.Moved);
             SubscriptionList.AppointmentSubscription = Describe(WellKnownFolderName.Calendar, x => SubscriptionList.AppointmentNotification?.Invoke(x), EventType.Created, EventType.Modified, EventType.Deleted, EventType.Moved);
-            SubscriptionList.TaskSubscription = Describe(WellKnownFolderName.Tasks, x => SubscriptionList.TaskNotification?.Invoke(x), EventType.NewMail, EventType.Modified, EventType.Deleted, EventType.Moved);
+            SubscriptionList.TaskSubscription = Describe(WellKnownFolderName.Tasks, x => SubscriptionList.TaskNotification?.Invoke(x), EventType.Created, EventType.Modified, EventType.Deleted, EventType.Moved);
             _subscription = new EWSStreamingSubscription();
             _subscription.Subscribe();
             SubscriptionList.SubscriptionReconnectSucceeded += OnSubscriptionReconnected;
