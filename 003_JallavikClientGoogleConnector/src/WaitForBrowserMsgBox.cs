@@ -34,13 +34,24 @@ namespace Jallavik.Client.GoogleConnector
             var taskfactory = System.Threading.Tasks.Task.Factory;
             // Sign-in runs on a pool thread, so the dialog stays responsive while the browser is
             // open. Result blocks only that worker thread until sign-in finishes, and then the
-            // dialog closes with OK.
+            // dialog closes on its own thread, with OK, or with Abort when sign-in failed.
             taskfactory.StartNew(
                 () =>
                 {
-                    var cred = _initTask(_clientId).Result;
-                    DialogResult = System.Windows.Forms.DialogResult.OK;
-                    Close();
+                    var result = System.Windows.Forms.DialogResult.OK;
+                    try
+                    {
+                        var cred = _initTask(_clientId).Result;
+                    }
+                    catch (AggregateException)
+                    {
+                        result = System.Windows.Forms.DialogResult.Abort;
+                    }
+                    BeginInvoke(new Action(() =>
+                    {
+                        DialogResult = result;
+                        Close();
+                    }));
                 });
         }
     }
