@@ -147,6 +147,24 @@ namespace Jallavik.Tests
 		}
 
 		[Fact]
+		public void AddSearchNodeClosesTheDialogWhenTheSignInFails()
+		{
+			var p = Start(0);
+			// No token store can be made under a file, so the sign-in fails at once.
+			Write("file", "");
+			Program.SetSetting("ClientApplicationLocalDirectory", Path.Combine(_dir, "file"));
+			ICOMDatabaseSearchNode node = null;
+			var shown = Capture(() =>
+			{
+				GoogleVerbs.Answer(p, new[] { "cancel", "2" });
+				node = ((ICOMDatabaseContactSearch)p.AddIn).AddSearchNode(0);
+				Thread.Sleep(2500);
+			});
+			Assert.DoesNotContain("dialog:", shown);
+			Assert.Null(node);
+		}
+
+		[Fact]
 		public void RestoredNodesSignInFromTheirTokenStoreAndReportTheirState()
 		{
 			var p = Start(2, Node(Anna), Node(Revoked, "old@example.com"), "<GOOGLESEARCHNODE><Email>x</Email></GOOGLESEARCHNODE>", Node(Guid.NewGuid().ToString(), "new@example.com"));
@@ -176,6 +194,17 @@ namespace Jallavik.Tests
 			all = p.Find(new FindOptions { LastName = "*" });
 			Assert.Equal(new[] { "Maier", "Schulz" }, all.Select(c => c.LastName));
 			Assert.NotNull(all[0].CustomBinaryFields);
+		}
+
+		[Fact]
+		public void ARefreshThatCannotReadTheAnswerKeepsTheCachedContacts()
+		{
+			Start(1, Node(Anna)).Exit();
+			// The answer breaks off: the refresh that starts at once over the disk cache cannot read it.
+			Write("store/anna@example.com/account.json", "{\"Tokens\":[\"ya29.anna\"],\"Contacts\":[");
+			var p = Start(1, Node(Anna));
+			Thread.Sleep(500);
+			Assert.Equal(new[] { "Maier", "Schulz" }, p.Find(new FindOptions { LastName = "*" }).Select(c => c.LastName));
 		}
 
 		[Fact]

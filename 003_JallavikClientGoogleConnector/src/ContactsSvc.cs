@@ -344,6 +344,11 @@ namespace Jallavik.Client.GoogleConnector
                         _owningSN.HandleError(e);
                         _log.Error("WebException getting contacts: {0}.", e.Message);
                     }
+                    catch (Exception e)
+                    {
+                        _owningSN.HandleError(e);
+                        _log.Error("Failed getting contacts: {0}.", e.Message);
+                    }
                 }
             }
         }
