@@ -102,6 +102,7 @@ namespace Jallavik.Client.GoogleConnector
                     if (ex.Error.Error == "access_denied")
                     {
                         _log.Fatal("User declined access.");
+                        State = GoogleConnectorState.UserDeclined;
                         return null;
                     }
                     else
@@ -226,6 +227,9 @@ namespace Jallavik.Client.GoogleConnector
                     return;
                 }
                 UpdateEmail();
+                // A node without contacts (contacts disabled) finds nothing.
+                if (_contacts == null)
+                    return;
                 AddinContactsCache cache = _contacts.GetCache();
                 IFindOptions4 pOps = (IFindOptions4) pFindOptions;
                 IECOMContacts4 pContainer = (IECOMContacts4)pContacts;
@@ -318,11 +322,11 @@ namespace Jallavik.Client.GoogleConnector
         }
 
         /// <summary>
-        /// Empty unless Available. The contact groups are requested again on every call.
+        /// Empty unless Available with contacts. The contact groups are requested again on every call.
         /// </summary>
         public string GetToolTipText()
         {
-            if (State == GoogleConnectorState.Available)
+            if (State == GoogleConnectorState.Available && _contacts != null)
             {
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine(Translations.IDS_CONTACTGROUPS);

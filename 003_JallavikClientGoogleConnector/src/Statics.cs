@@ -23,8 +23,8 @@ namespace Jallavik.Client.GoogleConnector
         internal static bool EnableCalendar = true;
 
         /// <summary>
-        /// Prefers the client's local directory from the registry. If that lookup or the combine
-        /// throws, a folder under LocalApplicationData is used.
+        /// Prefers the client's local directory from the registry. If that is empty, or the lookup
+        /// or the combine throws, a folder under LocalApplicationData is used.
         /// </summary>
         internal static string GoogleAuthStorePath
         {
@@ -32,9 +32,9 @@ namespace Jallavik.Client.GoogleConnector
             {
                 try
                 {
-                    var searchPath = Path.Combine(PCObjectModel.GetRegistryString("ClientApplicationLocalDirectory"), "GoogleAuthStore");
+                    var searchPath = PCObjectModel.GetRegistryString("ClientApplicationLocalDirectory");
                     if (!String.IsNullOrEmpty(searchPath))
-                        return searchPath;
+                        return Path.Combine(searchPath, "GoogleAuthStore");
                 }
                 catch (Exception)
                 {
@@ -94,12 +94,14 @@ namespace Jallavik.Client.GoogleConnector
             {
                 try
                 {
-                    RegistryKey key = Registry.CurrentUser.OpenSubKey(Pcoem.OEMGetString(4u));
-                    if (key == null)
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Pcoem.OEMGetString(4u)))
                     {
-                        return DefaultRefreshFrequency;
+                        if (key == null)
+                        {
+                            return DefaultRefreshFrequency;
+                        }
+                        return (int) key.GetValue("GoogleUpdateRate", DefaultRefreshFrequency);
                     }
-                    return (int) key.GetValue("GoogleUpdateRate", DefaultRefreshFrequency);
                 }
                 catch (Exception)
                 {
