@@ -34,7 +34,7 @@ namespace Jallavik.Client.GoogleConnector
             var taskfactory = System.Threading.Tasks.Task.Factory;
             // Sign-in runs on a pool thread, so the dialog stays responsive while the browser is
             // open. Result blocks only that worker thread until sign-in finishes, and then the
-            // dialog closes on its own thread, with OK, or with Abort when sign-in failed.
+            // dialog closes on its UI thread, with OK, or with Abort when sign-in failed.
             taskfactory.StartNew(
                 () =>
                 {
