@@ -94,14 +94,12 @@ namespace Jallavik.Client.GoogleConnector
             {
                 try
                 {
-                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Pcoem.OEMGetString(4u)))
+                    using RegistryKey key = Registry.CurrentUser.OpenSubKey(Pcoem.OEMGetString(4u));
+                    if (key == null)
                     {
-                        if (key == null)
-                        {
-                            return DefaultRefreshFrequency;
-                        }
-                        return (int) key.GetValue("GoogleUpdateRate", DefaultRefreshFrequency);
+                        return DefaultRefreshFrequency;
                     }
+                    return (int) key.GetValue("GoogleUpdateRate", DefaultRefreshFrequency);
                 }
                 catch (Exception)
                 {

@@ -56,14 +56,12 @@ namespace Jallavik.Client.EWSConnector
             {
                 try
                 {
-                    using (var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey))
-                    {
-                        if (klucz == null)
-                            return true;
-                        // The switch is inverted: a value of 1 disables Outlook accounts, and a
-                        // missing key, missing value or read error leaves integration on.
-                        return (int)klucz.GetValue("DisableEWSOLAccounts", 0) == (int)0;
-                    }
+                    using var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
+                    if (klucz == null)
+                        return true;
+                    // The switch is inverted: a value of 1 disables Outlook accounts, and a
+                    // missing key, missing value or read error leaves integration on.
+                    return (int)klucz.GetValue("DisableEWSOLAccounts", 0) == (int)0;
                 }
                 catch (Exception)
                 {
@@ -84,13 +82,11 @@ namespace Jallavik.Client.EWSConnector
             {
                 try
                 {
-                    using (var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey))
-                    {
-                        if (klucz == null) return false;
-                        // A non-DWORD value throws on the cast and falls back to false, as in the
-                        // other switches below.
-                        return (int)klucz.GetValue("EnableEWSTrace", 0) == 1;
-                    }
+                    using var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
+                    if (klucz == null) return false;
+                    // A non-DWORD value throws on the cast and falls back to false, as in the
+                    // other switches below.
+                    return (int)klucz.GetValue("EnableEWSTrace", 0) == 1;
                 }
                 catch (Exception)
                 {
@@ -108,11 +104,9 @@ namespace Jallavik.Client.EWSConnector
             {
                 try
                 {
-                    using (var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey))
-                    {
-                        // Returns null when the key or value is missing or the value is not a string.
-                        return klucz?.GetValue("EWSForceServerURI", null) as string;
-                    }
+                    using var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
+                    // Returns null when the key or value is missing or the value is not a string.
+                    return klucz?.GetValue("EWSForceServerURI", null) as string;
                 }
                 catch (Exception)
                 {
@@ -134,11 +128,9 @@ namespace Jallavik.Client.EWSConnector
             {
                 try
                 {
-                    using (var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey))
-                    {
-                        if (klucz == null) return false;
-                        return (int)klucz.GetValue("EWSNoTLS12", 0) == 1;
-                    }
+                    using var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
+                    if (klucz == null) return false;
+                    return (int)klucz.GetValue("EWSNoTLS12", 0) == 1;
                 }
                 catch (Exception)
                 {
@@ -156,11 +148,9 @@ namespace Jallavik.Client.EWSConnector
             {
                 try
                 {
-                    using (var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey))
-                    {
-                        if (klucz == null) return false;
-                        return (int)klucz.GetValue("EWSUseSubscriptionUnreadCount", 0) == 1;
-                    }
+                    using var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
+                    if (klucz == null) return false;
+                    return (int)klucz.GetValue("EWSUseSubscriptionUnreadCount", 0) == 1;
                 }
                 catch (Exception)
                 {
@@ -178,11 +168,9 @@ namespace Jallavik.Client.EWSConnector
             {
                 try
                 {
-                    using (var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey))
-                    {
-                        if (klucz == null) return false;
-                        return (int)klucz.GetValue("FallbackOldOWAURI", 0) == 1;
-                    }
+                    using var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
+                    if (klucz == null) return false;
+                    return (int)klucz.GetValue("FallbackOldOWAURI", 0) == 1;
                 }
                 catch (Exception)
                 {

@@ -445,10 +445,8 @@ namespace Jallavik.Settings.EWSConnector
         {
             get
             {
-                using (var rkSub = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegBaseKey, false))
-                {
-                    return rkSub?.GetValue("DefaultAccount") as string;
-                }
+                using var rkSub = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegBaseKey, false);
+                return rkSub?.GetValue("DefaultAccount") as string;
             }
             set
             {
@@ -574,10 +572,8 @@ namespace Jallavik.Settings.EWSConnector
 
         internal static string Internal_GetDefault()
         {
-            using (var rkSub = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegBaseKey, false))
-            {
-                return rkSub?.GetValue("DefaultAccount") as string;
-            }
+            using var rkSub = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegBaseKey, false);
+            return rkSub?.GetValue("DefaultAccount") as string;
         }
 
         void AddAccountToTemp(AccountTuple acc)
