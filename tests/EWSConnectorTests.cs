@@ -1,6 +1,7 @@
 namespace Jallavik.Tests
 {
 	using System;
+	using System.Collections.Generic;
 	using System.Diagnostics;
 	using System.IO;
 	using System.Linq;
@@ -465,18 +466,18 @@ namespace Jallavik.Tests
 
 		/// <summary>Closes the host's streaming subscription and makes a subscription of the add-in's class type over the same
 		/// folders (not yet subscribed); the inbox events it hands on are collected in inbox.</summary>
-		private static object NewSubscription(Program host, string type, out System.Collections.Generic.List<MyNotificationEvent> inbox)
+		private static object NewSubscription(Program host, string type, out List<MyNotificationEvent> inbox)
 		{
-			var events = inbox = new System.Collections.Generic.List<MyNotificationEvent>();
+			var events = inbox = new List<MyNotificationEvent>();
 			var addIn = host.AddIn.GetType();
 			Call(addIn.GetField("_subscription", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(host.AddIn), "UnSubscribe");
-			Action<System.Collections.Generic.IEnumerable<MyNotificationEvent>> onInbox = x => { lock (events) events.AddRange(x); };
+			Action<IEnumerable<MyNotificationEvent>> onInbox = x => { lock (events) events.AddRange(x); };
 			addIn.Assembly.GetType("Jallavik.Client.EWSConnector.SubscriptionList").GetField("EmailNotification").SetValue(null, onInbox);
 			return Activator.CreateInstance(addIn.Assembly.GetType("Jallavik.Client.EWSConnector." + type));
 		}
 
 		/// <summary>A new message in Anna's inbox, then waits until its event is among inbox.</summary>
-		private void NewMailArrives(System.Collections.Generic.List<MyNotificationEvent> inbox)
+		private void NewMailArrives(List<MyNotificationEvent> inbox)
 		{
 			EditMailbox(doc => Item(doc, "Folder", "anna-inbox").Add(new XElement("Message", new XAttribute("Id", "anna-mail-new"), new XAttribute("Subject", "Order"))));
 			WaitFor(() => { lock (inbox) return inbox.OfType<MyItemEvent>().Any(e => e.ItemId.UniqueId == "anna-mail-new"); });
