@@ -115,10 +115,9 @@ namespace Jallavik.Client.WindowsStoreConnector
         //! Open a WCS contact
         internal async Task OpenContact(string id)
         {
-            var uriString = "ms-people:viewcontact?ContactId=" + Uri.EscapeDataString(id);
-            var uri = new Uri(uriString);
-            var ret = await Launcher.LaunchUriAsync(uri, _options);
-            if (ret == false)
+            var uri = new Uri("ms-people:viewcontact?ContactId=" + Uri.EscapeDataString(id));
+            var launched = await Launcher.LaunchUriAsync(uri, _options);
+            if (launched == false)
             {
                 var status = await Launcher.QueryUriSupportAsync(uri, LaunchQuerySupportType.Uri);
                 throw new Exception(String.Format("Could not launch OpenContactURI, supported:{0}", status));
@@ -128,11 +127,11 @@ namespace Jallavik.Client.WindowsStoreConnector
         internal async Task CreateContact(IECOMContact4 contact)
         {
             //first off we have to create a Windows Contact
-            Contact cnt = WCSConverter.ToWinContact(contact);
-            RandomAccessStreamReference av = await ContactManager.ConvertContactToVCardAsync(cnt, 2000);
+            Contact winContact = WCSConverter.ToWinContact(contact);
+            RandomAccessStreamReference vcardReference = await ContactManager.ConvertContactToVCardAsync(winContact, 2000);
 
             string vcard;
-            using (IRandomAccessStreamWithContentType stream = await av.OpenReadAsync())
+            using (IRandomAccessStreamWithContentType stream = await vcardReference.OpenReadAsync())
             using (var dataReader = new DataReader(stream.GetInputStreamAt(0)))
             {
                 // Loads the whole vCard stream at once; the cast assumes it fits in a uint.
@@ -141,10 +140,9 @@ namespace Jallavik.Client.WindowsStoreConnector
             }
 
             // The new contact is passed inline as an escaped vCard in the URI rather than by id.
-            var uriString = "ms-people:viewcontact?Contact=" + Uri.EscapeDataString(vcard);
-            var uri = new Uri(uriString);
-            var ret = await Launcher.LaunchUriAsync(uri, _options);
-            if (ret == false)
+            var uri = new Uri("ms-people:viewcontact?Contact=" + Uri.EscapeDataString(vcard));
+            var launched = await Launcher.LaunchUriAsync(uri, _options);
+            if (launched == false)
             {
                 var status = await Launcher.QueryUriSupportAsync(uri, LaunchQuerySupportType.Uri);
                 throw new Exception(String.Format("Could not launch CreateContactURI, supported:{0}", status));
