@@ -330,8 +330,8 @@ namespace Jallavik.Client.DatabaseAddinCommons
                 values.AddRange(new String[] { item.Company, item.LastName, item.FirstName, item.DisplayName });
                 if (additionalFields != null)
                 {
-                    foreach (string subkey in additionalFields)
-                        values.Add(item.GetFieldValue(subkey));
+                    foreach (string fieldName in additionalFields)
+                        values.Add(item.GetFieldValue(fieldName));
                 }
                 if (SearchHelpers.MultifieldWildcardCompare(findOptions.LastName, values.ToArray()))
                 {
