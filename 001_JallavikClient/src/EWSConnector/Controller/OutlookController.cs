@@ -88,7 +88,7 @@ namespace Jallavik.Client.EWSConnector.Controller
                     // fallback to find out if basic authentication is possible
                     EWSAccountControllerImpl accountController = new EWSAccountControllerImpl();
 
-                    string[] debugStrings = { "ProCall", "Enter your credentials", "Login failed." };
+                    string[] oemStrings = { "ProCall", "Enter your credentials", "Login failed." };
                     string urlOutlook = null;
                     string email = null;
                     string dummy;
@@ -111,7 +111,7 @@ namespace Jallavik.Client.EWSConnector.Controller
                     // An exception here skips this account and keeps the accounts collected so far.
                     try
                     {
-                        accountController.TestAccount(email, 0, EOConnector.ENUM_TESTACCOUNTFLAGS.eNone, debugStrings, ref urlOutlook, ref dummy);
+                        accountController.TestAccount(email, 0, EOConnector.ENUM_TESTACCOUNTFLAGS.eNone, oemStrings, ref urlOutlook, ref dummy);
                     }
                     catch (Exception ex)
                     {
@@ -165,19 +165,19 @@ namespace Jallavik.Client.EWSConnector.Controller
                 }
 
                 //aquire email address
-                string email2 = null;
+                string autoDiscoverEmail = null;
                 try
                 {
-                    // The chain throws when any element is missing. The empty catch leaves email2
+                    // The chain throws when any element is missing. The empty catch leaves autoDiscoverEmail
                     // null, and the fallback below handles it.
-                    email2 = xmlDoc.Root.Element(XName.Get("Response", autoDiscoverNS)).Element(XName.Get("User", autoDiscoverNS)).Element(XName.Get("AutoDiscoverSMTPAddress", autoDiscoverNS)).Value;
+                    autoDiscoverEmail = xmlDoc.Root.Element(XName.Get("Response", autoDiscoverNS)).Element(XName.Get("User", autoDiscoverNS)).Element(XName.Get("AutoDiscoverSMTPAddress", autoDiscoverNS)).Value;
                 }
                 catch (Exception)
                 { }
-                if (string.IsNullOrEmpty(email2))
+                if (string.IsNullOrEmpty(autoDiscoverEmail))
                 {
                     _log.Warn("could not read email, fallback to Account.SmtpAddress. This will trigger user confirmation dialogues in some cases.");
-                    email2 = outAccount.SmtpAddress;
+                    autoDiscoverEmail = outAccount.SmtpAddress;
                 }
                 List<string> potentialUrls = new List<string>();
                 //aquire the ewsUrl
@@ -187,26 +187,26 @@ namespace Jallavik.Client.EWSConnector.Controller
                     // URLs are never collected.
                     if (protocolXml.Element(XName.Get("SSL", autoDiscoverNS)) != null && protocolXml.Element(XName.Get("SSL", autoDiscoverNS)).Value == "On") // we only use ssl tls url
                     {
-                        string urlOutlook4 = (protocolXml.Element(XName.Get("EwsUrl", autoDiscoverNS)) != null) ? protocolXml.Element(XName.Get("EwsUrl", autoDiscoverNS)).Value : null;
-                        if (!string.IsNullOrEmpty(urlOutlook4))
+                        string ewsUrl = (protocolXml.Element(XName.Get("EwsUrl", autoDiscoverNS)) != null) ? protocolXml.Element(XName.Get("EwsUrl", autoDiscoverNS)).Value : null;
+                        if (!string.IsNullOrEmpty(ewsUrl))
                         {
                             // A configured EWSForceServerURI replaces every URL found. After
                             // Distinct only one entry then remains.
                             if (!string.IsNullOrEmpty(forcedServerUri))
                             {
-                                _log.Info("EWSForceServerURI was set: {0} -> {1}", urlOutlook4, forcedServerUri);
-                                urlOutlook4 = forcedServerUri;
+                                _log.Info("EWSForceServerURI was set: {0} -> {1}", ewsUrl, forcedServerUri);
+                                ewsUrl = forcedServerUri;
                             }
                             //note - services on an ntlm server will also accept basic (if enabled) so we preorder them here
                             if (protocolXml.Element(XName.Get("AuthPackage", autoDiscoverNS)) != null && protocolXml.Element(XName.Get("AuthPackage", autoDiscoverNS)).Value == "Ntlm")
                             {
-                                potentialUrls.Insert(0, urlOutlook4);
+                                potentialUrls.Insert(0, ewsUrl);
                             }
                             else
                             {
-                                potentialUrls.Add(urlOutlook4);
+                                potentialUrls.Add(ewsUrl);
                             }
-                            _log.Debug("Found EwsUrl: {0}", urlOutlook4);
+                            _log.Debug("Found EwsUrl: {0}", ewsUrl);
                         }
                     }
                 }
@@ -227,12 +227,12 @@ namespace Jallavik.Client.EWSConnector.Controller
                 {
                     EWSAccountControllerImpl accountController = new EWSAccountControllerImpl();
 
-                    string[] debugStrings = { "ProCall", "Enter your credentials", "Login failed." };
+                    string[] oemStrings = { "ProCall", "Enter your credentials", "Login failed." };
                     string urlOutlook = "https://outlook.office365.com/EWS/Exchange.asmx";
                     string guidStr = "";
                     try
                     {
-                        accountController.TestAccount(email2, 0, EOConnector.ENUM_TESTACCOUNTFLAGS.eOffice365, debugStrings, ref urlOutlook, ref guidStr);
+                        accountController.TestAccount(autoDiscoverEmail, 0, EOConnector.ENUM_TESTACCOUNTFLAGS.eOffice365, oemStrings, ref urlOutlook, ref guidStr);
                     }
                     catch
                     {
@@ -243,15 +243,15 @@ namespace Jallavik.Client.EWSConnector.Controller
                     // Find returns null when no temporary account matches guidStr, and the Flags
                     // assignment below would then throw. TestAccount exceptions are handled by the
                     // catch above; this path is not.
-                    AccountTuple accountToAdd2 = accountController._temporaryAccounts.Find(x => x.guid.ToString() == guidStr);
+                    AccountTuple office365Account = accountController._temporaryAccounts.Find(x => x.guid.ToString() == guidStr);
                     // Flag 4 is one of the two bits IsOutlookResponsible accepts, so this mailbox
                     // is always treated as handled by Outlook.
-                    accountToAdd2.Flags = 4;//enforce this mailbox to be valid.
-                    foundAccounts.Add(accountToAdd2);
+                    office365Account.Flags = 4;//enforce this mailbox to be valid.
+                    foundAccounts.Add(office365Account);
                 }
                 else if (potentialUrls.Count == 1)
                 {
-                    AccountTuple accountToAdd = new AccountTuple(email2, new Uri(potentialUrls[0]), null, Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2007_SP1,
+                    AccountTuple accountToAdd = new AccountTuple(autoDiscoverEmail, new Uri(potentialUrls[0]), null, Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2007_SP1,
                         AccountTuple.eAccountLoginMode.Unknown, 6);
                     foundAccounts.Add(accountToAdd);
                 }
@@ -260,7 +260,7 @@ namespace Jallavik.Client.EWSConnector.Controller
                     // The first URL is primary and the rest are backups. With three URLs,
                     // GetRange(1, 2) yields the second and third.
                     List<string> backUpUrls = potentialUrls.GetRange(1, potentialUrls.Count - 1);
-                    AccountTuple accountToAdd = new AccountTuple(email2, new Uri(potentialUrls[0]), null, Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2007_SP1,
+                    AccountTuple accountToAdd = new AccountTuple(autoDiscoverEmail, new Uri(potentialUrls[0]), null, Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2007_SP1,
                         AccountTuple.eAccountLoginMode.Unknown, 6, backUpUrls);
                     foundAccounts.Add(accountToAdd);
                 }
@@ -343,13 +343,13 @@ namespace Jallavik.Client.EWSConnector.Controller
                             }
                             string writeFilePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), attachmentFileName);
 
-                            using (MemoryStream pModifiedAttachmentMemoryStream = new MemoryStream(SharedFunctions.ReadIStream(forwardMailAttachments.GetValue(1, i) as IStream)))
+                            using (MemoryStream attachmentStream = new MemoryStream(SharedFunctions.ReadIStream(forwardMailAttachments.GetValue(1, i) as IStream)))
                             {
                                 //Write attachment to file
                                 using (FileStream fileStream = System.IO.File.Create(writeFilePath))
                                 {
-                                    pModifiedAttachmentMemoryStream.Seek(0, SeekOrigin.Begin);
-                                    pModifiedAttachmentMemoryStream.CopyTo(fileStream);
+                                    attachmentStream.Seek(0, SeekOrigin.Begin);
+                                    attachmentStream.CopyTo(fileStream);
                                 }
                             }
 
@@ -498,14 +498,14 @@ namespace Jallavik.Client.EWSConnector.Controller
             }
         }
 
-        public IECOMContact4 GetLinkedContact(string input)
+        public IECOMContact4 GetLinkedContact(string entryID)
         {
             Microsoft.Office.Interop.Outlook.Application app = GetApplication();
             if (null == app)
             {
                 return null;
             }
-            dynamic entity = app.Session.GetItemFromID(input);
+            dynamic entity = app.Session.GetItemFromID(entryID);
             if (entity != null)
             {
                 // The call binds to the object overload at runtime. It returns null for item
@@ -521,7 +521,7 @@ namespace Jallavik.Client.EWSConnector.Controller
                 // the input id is used when the resolved contact has none.
                 if(string.IsNullOrEmpty(contact.EntryID))
                 {
-                    contact.EntryID = input;//outlook items might have different entryids :/
+                    contact.EntryID = entryID;//outlook items might have different entryids :/
                 }
                 return contact;
             }
@@ -532,10 +532,10 @@ namespace Jallavik.Client.EWSConnector.Controller
         {
             // The active window may be an Explorer or an Inspector, and each is handled
             // separately.
-            object apps = this.GetApplication()?.ActiveWindow();
+            object activeWindow = this.GetApplication()?.ActiveWindow();
 
             // Outlook in general
-            if (apps is Microsoft.Office.Interop.Outlook.Explorer explorer)
+            if (activeWindow is Microsoft.Office.Interop.Outlook.Explorer explorer)
             {
                 // An empty selection adds nothing to pContacts.
                 if (explorer.Selection == null || explorer.Selection.Count == 0)
@@ -553,13 +553,13 @@ namespace Jallavik.Client.EWSConnector.Controller
             }
 
             // Inspector (e.g. called by contact item context-menue)
-            if (apps is Microsoft.Office.Interop.Outlook.Inspector eventInspector)
+            if (activeWindow is Microsoft.Office.Interop.Outlook.Inspector eventInspector)
             {
                 // if no item is selection pContacts.pContactItem must not set NULL, so do nothing
-                dynamic entity = GetLinkedContact(eventInspector.CurrentItem);
-                if (null != entity)
+                dynamic contact = GetLinkedContact(eventInspector.CurrentItem);
+                if (null != contact)
                 {
-                    pContacts.Add(entity);
+                    pContacts.Add(contact);
                 }
             }
         }
@@ -933,10 +933,10 @@ namespace Jallavik.Client.EWSConnector.Controller
             // filter. Single quotes in the id are doubled so they stay inside the quoted literal,
             // and a null id becomes an empty string. Only the default journal folder is searched;
             // the journalFolderStore argument is not used here.
-            Microsoft.Office.Interop.Outlook.JournalItem JournalItem = app.Session.GetDefaultFolder(OlDefaultFolders.olFolderJournal).Items.Find("@SQL=\"http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/EPCConnectionID\" = '" + (connectionId ?? "").Replace("'", "''") + "'") as Microsoft.Office.Interop.Outlook.JournalItem;
-            if (null != JournalItem)
+            Microsoft.Office.Interop.Outlook.JournalItem journalItem = app.Session.GetDefaultFolder(OlDefaultFolders.olFolderJournal).Items.Find("@SQL=\"http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/EPCConnectionID\" = '" + (connectionId ?? "").Replace("'", "''") + "'") as Microsoft.Office.Interop.Outlook.JournalItem;
+            if (null != journalItem)
             {
-                JournalItem.Display();
+                journalItem.Display();
                 return true;
             }
             return false;
@@ -1066,17 +1066,17 @@ namespace Jallavik.Client.EWSConnector.Controller
                     }
                 }
                 //we end up here if the entryid searching previously failed....
-                return EWSConverter.OfficeInteropContactToCOMContact((Microsoft.Office.Interop.Outlook.ContactItem)input, null, null);
+                return EWSConverter.OfficeInteropContactToCOMContact(contactItem, null, null);
             }
             //generically handle all *Item Types
             if (input is Microsoft.Office.Interop.Outlook.TaskItem || input is Microsoft.Office.Interop.Outlook.AppointmentItem || input is Microsoft.Office.Interop.Outlook.NoteItem || input is Microsoft.Office.Interop.Outlook.JournalItem)
             {
                 dynamic dynamicItem = input; //hide interop cast to spare line breaks
                 Jallavik.Client.DatabaseAddinCommons.COMContact contact = new DatabaseAddinCommons.COMContact();
-                var userProperty = ((dynamic)dynamicItem).UserProperties.Find(PropertyDefinitions.Mapi.EPCContactName);
+                var userProperty = dynamicItem.UserProperties.Find(PropertyDefinitions.Mapi.EPCContactName);
                 contact.DisplayName = (userProperty != null) ? userProperty.Value : "";
                 //no company name ...
-                string phone = GetPhoneNumberFromString(((dynamic)dynamicItem).Subject);
+                string phone = GetPhoneNumberFromString(dynamicItem.Subject);
                 if (!string.IsNullOrEmpty(phone))
                 {
                     contact.PhoneBusiness = phone;
@@ -1090,7 +1090,7 @@ namespace Jallavik.Client.EWSConnector.Controller
                 else
                 {
                     //use subject as name then.
-                    contact.DisplayName = ((dynamic)dynamicItem).Subject;
+                    contact.DisplayName = dynamicItem.Subject;
                     return contact;
                 }
             }
@@ -1098,12 +1098,12 @@ namespace Jallavik.Client.EWSConnector.Controller
             {
                 //probably something sent with the notification mailbox.
                 COMContact contact = new DatabaseAddinCommons.COMContact();
-                PostItem dynamicItem = (PostItem)input; //cast to make code cleaner
+                PostItem postItem = (PostItem)input; //cast to make code cleaner
                 // A "<-" in the subject marks an entry that carries a bracketed phone number.
                 // Otherwise the sender's name and address are used.
-                if(dynamicItem.Subject.Contains("<-"))
+                if(postItem.Subject.Contains("<-"))
                 {
-                    string phone = GetPhoneNumberFromString(dynamicItem.Subject);
+                    string phone = GetPhoneNumberFromString(postItem.Subject);
                     if (!string.IsNullOrEmpty(phone))
                     {
                         contact.PhoneBusiness = phone;
@@ -1112,8 +1112,8 @@ namespace Jallavik.Client.EWSConnector.Controller
                 }
 
                 //no number found, use sender as contact display name.
-                contact.DisplayName = dynamicItem.SenderName;
-                contact.EMail = dynamicItem.SenderEmailAddress;
+                contact.DisplayName = postItem.SenderName;
+                contact.EMail = postItem.SenderEmailAddress;
                 return contact;
 
             }
@@ -1125,8 +1125,7 @@ namespace Jallavik.Client.EWSConnector.Controller
             // The regex is greedy and needs at least one character between brackets. Match.Value
             // keeps the brackets and stretches from the first "[" to the last "]". For "Call [123]
             // x [4]" it returns "[123] x [4]", and with no match it returns an empty string.
-            Regex regex = new Regex(@"\[(..*)\]");
-            return regex.Match(input).Value;
+            return new Regex(@"\[(..*)\]").Match(input).Value;
         }
 
         public void MarkCompleteWithOutlookInterop(string taskId)
@@ -1188,45 +1187,45 @@ namespace Jallavik.Client.EWSConnector.Controller
             }
             try
             {
-                Microsoft.Office.Interop.Outlook.AppointmentItem explicitApp = (Microsoft.Office.Interop.Outlook.AppointmentItem)app.CreateItem(OlItemType.olAppointmentItem);
+                Microsoft.Office.Interop.Outlook.AppointmentItem appointmentItem = (Microsoft.Office.Interop.Outlook.AppointmentItem)app.CreateItem(OlItemType.olAppointmentItem);
 
-                explicitApp.Subject = comAppointment.Subject;
-                explicitApp.Body = comAppointment.Body;
-                explicitApp.AllDayEvent = comAppointment.AllDay > 0;
-                explicitApp.Duration = comAppointment.Duration;
+                appointmentItem.Subject = comAppointment.Subject;
+                appointmentItem.Body = comAppointment.Body;
+                appointmentItem.AllDayEvent = comAppointment.AllDay > 0;
+                appointmentItem.Duration = comAppointment.Duration;
                 // An OLE date of 0 means the caller gave no date, so Outlook's default stays. Start
                 // is set before End, because setting Start moves the item with its duration.
                 if (comAppointment.Start.ToOADate() != 0)
                 {
-                    explicitApp.Start = comAppointment.Start;
+                    appointmentItem.Start = comAppointment.Start;
                 }
                 if (comAppointment.End.ToOADate() != 0)
                 {
-                    explicitApp.End = comAppointment.End;
+                    appointmentItem.End = comAppointment.End;
                 }
                 // Importance and sensitivity are applied only when the raw value matches a defined
                 // Outlook enum member. Any other value keeps the default.
                 if (Enum.IsDefined(typeof(OlImportance), comAppointment.Importance))
                 {
-                    explicitApp.Importance = (OlImportance)comAppointment.Importance;
+                    appointmentItem.Importance = (OlImportance)comAppointment.Importance;
                 }
-                explicitApp.Location = comAppointment.Location;
+                appointmentItem.Location = comAppointment.Location;
                 if (Enum.IsDefined(typeof(OlSensitivity), comAppointment.Sensitivity))
                 {
-                    explicitApp.Sensitivity = (OlSensitivity)comAppointment.Sensitivity;
+                    appointmentItem.Sensitivity = (OlSensitivity)comAppointment.Sensitivity;
                 }
 
                 // Attendees turn the item into a meeting. With none it stays a plain appointment.
                 if (atendees.Count() > 0)
                 {
-                    explicitApp.MeetingStatus = OlMeetingStatus.olMeeting;
+                    appointmentItem.MeetingStatus = OlMeetingStatus.olMeeting;
                     foreach (var item in atendees)
                     {
-                        explicitApp.Recipients.Add(item);
+                        appointmentItem.Recipients.Add(item);
                     }
                 }
 
-                explicitApp.Display();
+                appointmentItem.Display();
             }
             catch (Exception ex)
             {
@@ -1277,23 +1276,23 @@ namespace Jallavik.Client.EWSConnector.Controller
                                 // occurrence keeps the series item open, and only an exception
                                 // occurrence replaces it.
                                 DateTime dt = comAppointment.Start.ToLocalTime();
-                                Microsoft.Office.Interop.Outlook.AppointmentItem a = null;
+                                Microsoft.Office.Interop.Outlook.AppointmentItem occurrence = null;
                                 try
                                 {
-                                    a = rp.GetOccurrence(dt);
+                                    occurrence = rp.GetOccurrence(dt);
                                 }
                                 catch (Exception ex)
                                 {
                                     _log.Error(ex.Message);
-                                    a = null;
+                                    occurrence = null;
                                 }
-                                if (a == null)
+                                if (occurrence == null)
                                 {
                                     _log.Error("Couldn't find occurrence for {0} in appointment series.", dt);
                                 }
                                 else
                                 {
-                                    Microsoft.Office.Interop.Outlook.OlRecurrenceState recurrenceState = a.RecurrenceState;
+                                    Microsoft.Office.Interop.Outlook.OlRecurrenceState recurrenceState = occurrence.RecurrenceState;
                                     switch (recurrenceState)
                                     {
                                         case Microsoft.Office.Interop.Outlook.OlRecurrenceState.olApptOccurrence:  // regulärer Termin
@@ -1303,7 +1302,7 @@ namespace Jallavik.Client.EWSConnector.Controller
                                             _log.Trace("Appointment occurrence for {0} is an occurrence with exception. Opening this single appointment in series instead of entire appointment series.", dt);
                                             //actually the read comAppointment.Subject is for the series from all items and not the desired ones
                                             //this could be an issue in certain cases.
-                                            appo = a;
+                                            appo = occurrence;
                                             break;
                                         default:
                                             _log.Warn("Appointment occurrence {0} has unexpected type {1}.", dt, recurrenceState);
