@@ -23,14 +23,14 @@ namespace Jallavik.Client.EWSConnector
         private EWSConnector _ewsConnector;
         private OutlookController _outlookController;
         private OWAController _owaController;
-        private O365Controller _O365Controller;
+        private O365Controller _o365Controller;
 
         public OfficeController(EWSConnector ewsConnector)
         {
             _ewsConnector = ewsConnector;
             _outlookController = new OutlookController();
             _owaController = new OWAController(_ewsConnector);
-            _O365Controller = new O365Controller();
+            _o365Controller = new O365Controller();
         }
 
         public List<AccountTuple> GetAccountsFromOutlook()
@@ -56,7 +56,7 @@ namespace Jallavik.Client.EWSConnector
                 return _outlookController;
 
             if (IsServiceOffice365(storeID))
-                return _O365Controller;
+                return _o365Controller;
 
             return _owaController;
         }
@@ -208,9 +208,9 @@ namespace Jallavik.Client.EWSConnector
             Get(EWSService.GetAccountHash(pContact.EntryIDStore)).OpenUserContactFolder(pContact);
         }
 
-        public IECOMContact4 GetLinkedOutlookContact(string input)
+        public IECOMContact4 GetLinkedOutlookContact(string entryID)
         {
-            return _outlookController.GetLinkedContact(input);
+            return _outlookController.GetLinkedContact(entryID);
         }
 
         public void MarkCompleteWithOutlookInterop(string taskId)

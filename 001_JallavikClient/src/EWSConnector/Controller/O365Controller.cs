@@ -14,9 +14,9 @@ namespace Jallavik.Client.EWSConnector.Controller
 {
     class O365Controller : IOfficeController
     {
-        void LaunchBrowser365(string s)
+        void LaunchBrowser365(string url)
         {
-            Process.Start(s);
+            Process.Start(url);
         }
 
         public void CreateAppointmentInspector(IECOMAppointment comAppointment, IEnumerable<string> atendees)
@@ -92,8 +92,8 @@ namespace Jallavik.Client.EWSConnector.Controller
                 // start index is -1, and if nothing follows the ID the end index is -1, so
                 // Substring gets a negative length and throws.
                 var startIndex = queryString.IndexOf("ItemID=");
-                var lengthString = queryString.IndexOf("&", startIndex);
-                itmID = queryString.Substring(startIndex + "ItemID=".Length, lengthString - startIndex - "ItemID=".Length);
+                var endIndex = queryString.IndexOf("&", startIndex);
+                itmID = queryString.Substring(startIndex + "ItemID=".Length, endIndex - startIndex - "ItemID=".Length);
             }
 
             string url = "https://outlook.office.com/mail/deeplink/compose/" + itmID;

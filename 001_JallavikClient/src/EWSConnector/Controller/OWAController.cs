@@ -186,7 +186,7 @@ namespace Jallavik.Client.EWSConnector.Controller
             }
             else
             {
-                LaunchBrowserPathOWA2(EWSService.DefaultExchangeService, "/calendar");
+                LaunchBrowserHashPathOWA(EWSService.DefaultExchangeService, "/calendar");
             }
         }
 
@@ -198,7 +198,7 @@ namespace Jallavik.Client.EWSConnector.Controller
             }
             else
             {
-                LaunchBrowserPathOWA2(EWSService.DefaultExchangeService, "/people"); // /people goes for contacts, too.
+                LaunchBrowserHashPathOWA(EWSService.DefaultExchangeService, "/people"); // /people goes for contacts, too.
             }
         }
 
@@ -210,7 +210,7 @@ namespace Jallavik.Client.EWSConnector.Controller
             }
             else
             {
-                LaunchBrowserPathOWA2(EWSService.DefaultExchangeService, "/mail");
+                LaunchBrowserHashPathOWA(EWSService.DefaultExchangeService, "/mail");
             }
         }
 
@@ -274,9 +274,9 @@ namespace Jallavik.Client.EWSConnector.Controller
 
         private string ConvertWebClientQueryString(ExchangeService service, string queryString, string ewsIdentifier)
         {
-            ExchangeServerInfo d = service.ServerInfo;
+            ExchangeServerInfo serverInfo = service.ServerInfo;
             string itemQuery = string.Empty;
-            if (d.MajorVersion == 15 && (d.MajorBuildNumber < 775 || d.MajorBuildNumber == 775 && d.MinorBuildNumber < 9))
+            if (serverInfo.MajorVersion == 15 && (serverInfo.MajorBuildNumber < 775 || serverInfo.MajorBuildNumber == 775 && serverInfo.MinorBuildNumber < 9))
             {
                 // The EWS ID is URL-encoded as UTF-8, so "+", "/" and "=" in the base64 ID survive
                 // as one parameter.
@@ -362,7 +362,7 @@ namespace Jallavik.Client.EWSConnector.Controller
             Process.Start(string.Format("{0}://{1}/owa/?ae=Folder&id={2}&t={3}", service.Url.Scheme, service.Url.Host,
                 HttpUtility.UrlEncode(folderId), type));
         }
-        private void LaunchBrowserPathOWA2(ExchangeService service, string path)
+        private void LaunchBrowserHashPathOWA(ExchangeService service, string path)
         {
             Process.Start(string.Format("{0}://{1}/owa/#path={2}", service.Url.Scheme, service.Url.Host,
                 path));
