@@ -12,7 +12,7 @@ namespace Jallavik.Client.EWSConnector
 {
     public partial class ContactsCache : AddinContactsCache
     {
-        #region Fields (5)
+        #region Fields
 
 
         private DateTime _lastAccess;

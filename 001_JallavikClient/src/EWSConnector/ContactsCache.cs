@@ -232,7 +232,7 @@ namespace Jallavik.Client.EWSConnector
 
             foreach (var added in hierarchyChanges.Where(x => x.ChangeType == ChangeType.Create && x.Folder.FolderClass == "IPF.Contact"))
             {
-                var nFolderID = new FolderIDSyncStateTuple()
+                var newFolder = new FolderIDSyncStateTuple()
                 {
                     FolderID = added.FolderId,
                     SyncState = "",
@@ -243,20 +243,20 @@ namespace Jallavik.Client.EWSConnector
                 // _folderIds, but the folder is still queued for syncing.
                 if (!_folderIds.Any(x => x.FolderID.Equals(added.FolderId)))
                 {
-                    _folderIds.Add(nFolderID);
+                    _folderIds.Add(newFolder);
                 }
 
-                updateFolderIds.Add(nFolderID);
+                updateFolderIds.Add(newFolder);
 
                 _log.Trace("Added new folder to hierarchy: {0} (id: {1})", added.Folder.DisplayName, added.FolderId.UniqueId);
             }
 
             foreach (var modified in hierarchyChanges.Where(x => x.ChangeType == ChangeType.Update && x.Folder.FolderClass == "IPF.Contact"))
             {
-                var nFolderID = _folderIds.Find(x => x.FolderID.Equals(modified.FolderId));
-                if ((nFolderID != null) && (modified.Folder != null))
+                var knownFolder = _folderIds.Find(x => x.FolderID.Equals(modified.FolderId));
+                if ((knownFolder != null) && (modified.Folder != null))
                 {
-                    nFolderID.FolderName = modified.Folder.DisplayName;
+                    knownFolder.FolderName = modified.Folder.DisplayName;
                 }
             }
 
@@ -422,8 +422,8 @@ namespace Jallavik.Client.EWSConnector
                                     }
 
                                     string hash = EWSService.GetAccountHash(_mailbox);
-                                    string filesAs = string.IsNullOrEmpty(currentFolder.FolderName) ? $"{EWSService.GetAccount(hash).Email}" : $"{EWSService.GetAccount(hash).Email}, {currentFolder.FolderName}";
-                                    var comContacts = EWSConverter.EWSContactsToCOMContacts(itemsToLoad, filesAs, _mailbox);
+                                    string databaseName = string.IsNullOrEmpty(currentFolder.FolderName) ? $"{EWSService.GetAccount(hash).Email}" : $"{EWSService.GetAccount(hash).Email}, {currentFolder.FolderName}";
+                                    var comContacts = EWSConverter.EWSContactsToCOMContacts(itemsToLoad, databaseName, _mailbox);
 
                                     using (new MeasureExecutionTime("Loading ContactPictures"))
                                     {
