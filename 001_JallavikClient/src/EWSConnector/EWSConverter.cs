@@ -361,9 +361,9 @@ namespace Jallavik.Client.EWSConnector
             {
                 // Only extended properties that have a mapped field name are copied. Null values
                 // are ignored.
-                if (ext.Value != null && ExtendedPropertyDefinitions.GetPropToName.ContainsKey(ext.PropertyDefinition))
+                if (ext.Value != null && ExtendedPropertyDefinitions.FieldNameByProperty.ContainsKey(ext.PropertyDefinition))
                 {
-                    string fieldname = ExtendedPropertyDefinitions.GetPropToName[ext.PropertyDefinition];
+                    string fieldname = ExtendedPropertyDefinitions.FieldNameByProperty[ext.PropertyDefinition];
 
                     /// have to check for object type since every value comes as object
                     if (ext.Value is string)
@@ -983,7 +983,7 @@ namespace Jallavik.Client.EWSConnector
             else
             {
                 // When the legacy free/busy status was not loaded, the status defaults to 2.
-                output.Status = 2;
+                output.Status = (int)LegacyFreeBusyStatus.Busy;
             }
 
             output.AllDay          = app.IsAllDayEvent ? 1 : 0;
@@ -1103,10 +1103,10 @@ namespace Jallavik.Client.EWSConnector
                     break;
             }
 
-            bool _loadedValue;
-            // The non-short-circuit & still evaluates both operands. _loadedValue stays false when
+            bool isReminderSet;
+            // The non-short-circuit & still evaluates both operands. isReminderSet stays false when
             // the property is not loaded, so a reminder is active only when it is loaded and true.
-            if (inTask.TryGetProperty(ItemSchema.IsReminderSet, out _loadedValue) & _loadedValue)
+            if (inTask.TryGetProperty(ItemSchema.IsReminderSet, out isReminderSet) & isReminderSet)
             {
                 result.ReminderActive = 1;
                 result.ReminderTime = inTask.ReminderDueBy.ToLocalTime();

@@ -10,7 +10,7 @@ namespace Jallavik.Client.EWSConnector
     /// </summary>
     internal static class ExtendedPropertyDefinitions
     {
-        public static readonly IDictionary<string, ExtendedPropertyDefinition> Get = new Dictionary<string, ExtendedPropertyDefinition>
+        public static readonly IDictionary<string, ExtendedPropertyDefinition> ByFieldName = new Dictionary<string, ExtendedPropertyDefinition>
         {
             { "Keywords", new ExtendedPropertyDefinition(DefaultExtendedPropertySet.PublicStrings, "Keywords", MapiPropertyType.StringArray) },
             { "Nickname", new ExtendedPropertyDefinition(0x3A4F, MapiPropertyType.String) },
@@ -21,6 +21,6 @@ namespace Jallavik.Client.EWSConnector
             { "IMAddress", new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Address, 0x8062, MapiPropertyType.String) },
         };
 
-        public static readonly IDictionary<ExtendedPropertyDefinition, string> GetPropToName = Get.ToDictionary(x => x.Value, x => x.Key);
+        public static readonly IDictionary<ExtendedPropertyDefinition, string> FieldNameByProperty = ByFieldName.ToDictionary(x => x.Value, x => x.Key);
     }
 }

@@ -78,8 +78,7 @@ namespace Jallavik.Client.EWSConnector
             if (mailbox == null) mailbox = "CurrentUser";
 
             _storeID = mailbox;
-            var id = new FolderId(WellKnownFolderName.Contacts);
-            _folderID = id;
+            _folderID = new FolderId(WellKnownFolderName.Contacts);
             // Must run after _storeID and _folderID are set, because a null path makes
             // SetFolderPath bind the folder on the server to get its display name.
             SetFolderPath(null);
@@ -513,7 +512,7 @@ namespace Jallavik.Client.EWSConnector
             if (EWSService.GetExchangeService(_storeID).RequestedServerVersion >= ExchangeVersion.Exchange2010)
                 ret.Add(ContactSchema.HasPicture);
             foreach (var field in _fieldnamesForSearch)
-                ret.Add(ExtendedPropertyDefinitions.Get[field]);
+                ret.Add(ExtendedPropertyDefinitions.ByFieldName[field]);
             return ret;
         }
         
