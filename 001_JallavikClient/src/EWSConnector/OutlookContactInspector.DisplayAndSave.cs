@@ -28,7 +28,7 @@ namespace Jallavik.Client.EWSConnector
             _contact.BeforeAutoSave += _contact_BeforeAutoSave;
             _contact.BeforeDelete += _contact_BeforeDelete;
             _contact.Unload += _contact_Unload;
-            _contact.Write += cont_Write;
+            _contact.Write += _contact_Write;
             _inspector = _contact.GetInspector;
             _inspector.Display();
         }
@@ -68,7 +68,7 @@ namespace Jallavik.Client.EWSConnector
                 _contact.BeforeAutoSave -= _contact_BeforeAutoSave;
                 _contact.BeforeDelete -= _contact_BeforeDelete;
                 _contact.Unload -= _contact_Unload;
-                _contact.Write -= cont_Write;
+                _contact.Write -= _contact_Write;
                 if (Marshal.IsComObject(_contact))
                     Marshal.ReleaseComObject(_contact);
                 _contact = null;

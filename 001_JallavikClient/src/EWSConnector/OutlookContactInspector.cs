@@ -38,7 +38,7 @@ namespace Jallavik.Client.EWSConnector
             CloseAndUnregisterEvents();
         }
 
-        private void cont_Write(ref bool Cancel)
+        private void _contact_Write(ref bool Cancel)
         {
             // The client's own write is cancelled and replaced by Save, so the item is stored by
             // this class instead.
