@@ -104,16 +104,16 @@ namespace Jallavik.Client.EWSConnector
             {
                 lock (_currentlyRunningReAuthRequests)
                 {
-                    var t = lockOnAccount == null ? DefaultMailbox : lockOnAccount;
-                    if (_currentlyRunningReAuthRequests.Contains(t))
+                    var mailbox = lockOnAccount == null ? DefaultMailbox : lockOnAccount;
+                    if (_currentlyRunningReAuthRequests.Contains(mailbox))
                     {
                         if (forceTry)
                         {
-                            _log.Trace("re-auth for {0}, force executing EWS call", t);
+                            _log.Trace("re-auth for {0}, force executing EWS call", mailbox);
                         }
                         else
                         {
-                            _log.Trace("re-auth for {0} in process, not executing EWS call", t);
+                            _log.Trace("re-auth for {0} in process, not executing EWS call", mailbox);
                             return null;
                         }
                     }
@@ -334,7 +334,7 @@ namespace Jallavik.Client.EWSConnector
             }
 
             string mailbox = acc.GetHash();
-            bool firstCatch = true;
+            bool removeFromReAuthQueue = true;
             try
             {
                 if (!IsMailboxValid(acc.GetHash()))
@@ -368,9 +368,9 @@ namespace Jallavik.Client.EWSConnector
 
                 var failed = false;
                 //setting URL in service to null has odd impact on error messages, so we test them one by one.
-                foreach (var testut in acc.GetAllURIs())
+                foreach (var uri in acc.GetAllURIs())
                 {
-                    var request = WebRequest.Create(testut) as HttpWebRequest;
+                    var request = WebRequest.Create(uri) as HttpWebRequest;
                     request.Method = "HEAD";
 
                     HttpStatusCode hscStatus = HttpStatusCode.NoContent;
@@ -396,13 +396,13 @@ namespace Jallavik.Client.EWSConnector
 
                     if (hscStatus != HttpStatusCode.Unauthorized)
                     {
-                        _log.Trace("Reconnect({0}) to {1} got status: {2}.", mailbox, testut, hscStatus);
+                        _log.Trace("Reconnect({0}) to {1} got status: {2}.", mailbox, uri, hscStatus);
                         continue;
                     }
                     else
                     {
                         //testing again, as previous error allowes to be null
-                        GetExchangeService(mailbox).Url = new Uri(testut);
+                        GetExchangeService(mailbox).Url = new Uri(uri);
                         failed = true;
                         break;
                     }
@@ -468,7 +468,7 @@ namespace Jallavik.Client.EWSConnector
                 else
                 {
                     //User aborted
-                    firstCatch = false;
+                    removeFromReAuthQueue = false;
                 }
             }
             catch (Exception ex)
@@ -477,7 +477,7 @@ namespace Jallavik.Client.EWSConnector
             }
             finally
             {
-                if (firstCatch)
+                if (removeFromReAuthQueue)
                 {
                     lock (_currentlyRunningReAuthRequests)
                     {
@@ -1152,8 +1152,8 @@ namespace Jallavik.Client.EWSConnector
                     byte[] part2_ProviderUID = new byte[16];
                     stream.Read(part2_ProviderUID, 0, part2_ProviderUID.Count());
 
-                    byte[] test = new byte[16] { 0x38, 0xA1, 0xBB, 0x10, 0x05, 0xE5, 0x10, 0x1A, 0xA1, 0xBB, 0x08, 0x00, 0x2B, 0x2A, 0x56, 0xC2 };
-                    if (!test.SequenceEqual(part2_ProviderUID))
+                    byte[] expectedProviderUID = new byte[16] { 0x38, 0xA1, 0xBB, 0x10, 0x05, 0xE5, 0x10, 0x1A, 0xA1, 0xBB, 0x08, 0x00, 0x2B, 0x2A, 0x56, 0xC2 };
+                    if (!expectedProviderUID.SequenceEqual(part2_ProviderUID))
                     {
                         string partAsString = BitConverter.ToString(part2_ProviderUID).Replace("-", string.Empty);
                         _log.Error("Used unknown provider uid is not supported in this context. Expected message store provider uid but found this: {0}", partAsString);
@@ -1243,11 +1243,11 @@ namespace Jallavik.Client.EWSConnector
             propSet.Add(PidTagEntryID);
             propSet.Add(PidTagStoreID); // apparently not needed...
 
-            Item tst = Item.Bind(service, id, propSet);
+            Item item = Item.Bind(service, id, propSet);
 
             // Convert the entryID back to EWS Id.
             byte[] entryID = null;
-            if (!tst.TryGetProperty(PidTagEntryID, out entryID))
+            if (!item.TryGetProperty(PidTagEntryID, out entryID))
             {
                 return null;
             }
@@ -1538,16 +1538,16 @@ namespace Jallavik.Client.EWSConnector
             {
                 return;
             }
-            string user = null;
+            string error = null;
             foreach (var acc in _lateAccountsToProcess)
             {
                 if (acc.Email == "CurrentUser")
                 {
                     _log.Info("...processing {0}", acc.Email);
-                    acc.Email = PCObjectModel.GetCurrentUserEmail(out user);
-                    if(user != null)
+                    acc.Email = PCObjectModel.GetCurrentUserEmail(out error);
+                    if(error != null)
                     {
-                        _log.Fatal("Error {0} while trying to get UserEmail", user);
+                        _log.Fatal("Error {0} while trying to get UserEmail", error);
                         continue;
                     }
                 }
