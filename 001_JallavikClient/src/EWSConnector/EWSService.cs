@@ -192,7 +192,7 @@ namespace Jallavik.Client.EWSConnector
                         }
                         else
                         {
-                            var tmp = DefaultExchangeService;
+                            _ = DefaultExchangeService;
                         }
                         _exchangeServices[acc.GetHash()] = CreateExchangeService(acc);
                         return Execute(func, lockOnAccount, forceTry);
@@ -1013,9 +1013,7 @@ namespace Jallavik.Client.EWSConnector
             );
 
             // To get the Subject of the folderlink ensure you use the FolderLink.FolderName property as it may be different then the item subject.
-            var tst = rgFavoritesFolders.Folders[0].FindItems(searchFilter, myView);
-
-            return tst.Items;
+            return rgFavoritesFolders.Folders[0].FindItems(searchFilter, myView).Items;
         }
 
         static private NameResolutionCollection ResolveAddressBookEntryByABEntryID(ExchangeService service, Item item)
@@ -1157,8 +1155,7 @@ namespace Jallavik.Client.EWSConnector
                     {
                         string partAsString = BitConverter.ToString(part2_ProviderUID).Replace("-", string.Empty);
                         _log.Error("Used unknown provider uid is not supported in this context. Expected message store provider uid but found this: {0}", partAsString);
-                        string etry = BitConverter.ToString(entryID).Replace("-", string.Empty);
-                        _log.Debug("Complete problematic StoreID: {0}", etry);
+                        _log.Debug("Complete problematic StoreID: {0}", BitConverter.ToString(entryID).Replace("-", string.Empty));
                         return null;
                     }
 
@@ -1174,8 +1171,7 @@ namespace Jallavik.Client.EWSConnector
                     if (!part_DLLFileName.Equals("emsmdb.dll", StringComparison.OrdinalIgnoreCase))
                     {
                         _log.Error("Only providers with emsmdb.dll are supported but found this: {0}", part_DLLFileName);
-                        string etry = BitConverter.ToString(entryID).Replace("-", string.Empty);
-                        _log.Debug("Complete problematic StoreID: {0}", etry);
+                        _log.Debug("Complete problematic StoreID: {0}", BitConverter.ToString(entryID).Replace("-", string.Empty));
                         return null;
                     }
                     // padding right
@@ -1222,8 +1218,7 @@ namespace Jallavik.Client.EWSConnector
 
                     if (mailboxDN.Length == 0)
                     {
-                        string etry = BitConverter.ToString(entryID).Replace("-", string.Empty);
-                        _log.Debug("Didn't find mailboxDN in StoreID. Dumping StoreID for debugging reasons: {0}", etry);
+                        _log.Debug("Didn't find mailboxDN in StoreID. Dumping StoreID for debugging reasons: {0}", BitConverter.ToString(entryID).Replace("-", string.Empty));
                     }
                 }
             }
@@ -1510,7 +1505,7 @@ namespace Jallavik.Client.EWSConnector
             int idx = storeId.IndexOf(AccountHashStoreIdMarker);
             if (idx == -1)
             {
-                return (GetAccount(storeId) as AccountTuple).Email; // assume it's the account hash already
+                return GetAccount(storeId).Email; // assume it's the account hash already
             }
             return storeId.Substring(0, idx);
         }
