@@ -40,7 +40,7 @@ namespace Jallavik.Client.EWSConnector
 
         public EWSService()
         {
-            _reconnectTimer = new System.Timers.Timer(60000);
+            _reconnectTimer = new System.Timers.Timer(Statics.WaitTimeBetweenReconnectAttempts);
             _reconnectTimer.Elapsed += OnReconnectTimer_Elapsed;
         }
 
