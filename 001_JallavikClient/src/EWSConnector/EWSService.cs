@@ -206,7 +206,7 @@ namespace Jallavik.Client.EWSConnector
                 {
                     _lastException[lockOnAccount ?? "null"] = exSLE;
                     _log.Error("Local error: " + exSLE.Message);
-                    if (exSLE.Message == "The Url property on the ExchangeService object must be set.")
+                    if (exSLE.Message == Statics.UrlMustBeSet)
                     {
                         _reconnectTimer.Start();
                     }
@@ -443,7 +443,7 @@ namespace Jallavik.Client.EWSConnector
                         // persist new creds to WinAPI Store?
                         if (newCreds is NetworkCredential)
                         {
-                            WinAPICredentialManager.SafeCredentialsToStore(newCreds, "JallavikProCall_EWS_" + mailbox);
+                            WinAPICredentialManager.SafeCredentialsToStore(newCreds, Statics.CredStoreTargetPrefix + mailbox);
                         }
                         // save LoginMode
                         if (acc.LoginMode == AccountTuple.eAccountLoginMode.Unknown)
@@ -606,7 +606,7 @@ namespace Jallavik.Client.EWSConnector
         {
             _log.Debug("Trying to create autodetected account: {0}, on {1}", acc.Email, acc.EwsUri);
 
-            NetworkCredential cachedCreds = WinAPICredentialManager.GetCredentialsFromStore("JallavikProCall_EWS_" + acc.GetHash());
+            NetworkCredential cachedCreds = WinAPICredentialManager.GetCredentialsFromStore(Statics.CredStoreTargetPrefix + acc.GetHash());
             if (cachedCreds == null)
             {
                 _log.Debug("Did not find stored credentials.");
@@ -674,14 +674,14 @@ namespace Jallavik.Client.EWSConnector
                 {
                     var tmpAcc = new AccountTuple(acc.Email, acc.EwsUri, newCreds, ExchangeVersion.Exchange2013, AccountTuple.eAccountLoginMode.UsernamePassword, acc.Flags, acc.AlternativeEwsUris);
                     var service = TestAutodetectAccountTuple(tmpAcc);
-                    WinAPICredentialManager.SafeCredentialsToStore(newCreds, "JallavikProCall_EWS_" + tmpAcc.GetHash());
+                    WinAPICredentialManager.SafeCredentialsToStore(newCreds, Statics.CredStoreTargetPrefix + tmpAcc.GetHash());
                     return new Tuple<ExchangeService, AccountTuple>(service, tmpAcc);
                 }
                 catch (ServiceVersionException)
                 {
                     var tmpAcc = new AccountTuple(acc.Email, acc.EwsUri, newCreds, ExchangeVersion.Exchange2007_SP1, AccountTuple.eAccountLoginMode.UsernamePassword, acc.Flags, acc.AlternativeEwsUris);
                     var service = TestAutodetectAccountTuple(tmpAcc);
-                    WinAPICredentialManager.SafeCredentialsToStore(newCreds, "JallavikProCall_EWS_" + tmpAcc.GetHash());
+                    WinAPICredentialManager.SafeCredentialsToStore(newCreds, Statics.CredStoreTargetPrefix + tmpAcc.GetHash());
                     return new Tuple<ExchangeService, AccountTuple>(service, tmpAcc);
                 }
                 catch (ServiceRemoteException sre)
@@ -1536,7 +1536,7 @@ namespace Jallavik.Client.EWSConnector
             string error = null;
             foreach (var acc in _lateAccountsToProcess)
             {
-                if (acc.Email == "CurrentUser")
+                if (acc.Email == Statics.StringToReplaceWithEmail)
                 {
                     _log.Info("...processing {0}", acc.Email);
                     acc.Email = PCObjectModel.GetCurrentUserEmail(out error);

@@ -550,7 +550,7 @@ namespace Jallavik.Settings.EWSConnector
                             {
                                 // The credential entry name uses the same hash as the registry
                                 // subkey, so renaming either breaks the link between them.
-                                NetworkCredential cred = WinAPICredentialManager.GetCredentialsFromStore("JallavikProCall_EWS_" + AccountTuple.GetHashForAccount(email, url));
+                                NetworkCredential cred = WinAPICredentialManager.GetCredentialsFromStore(Statics.CredStoreTargetPrefix + AccountTuple.GetHashForAccount(email, url));
                                 if (cred == null)
                                 {
                                     // A missing stored password yields an empty one rather than
@@ -618,11 +618,11 @@ namespace Jallavik.Settings.EWSConnector
             // stored password for the same hash.
             if (acc.Credentials != null)
             {
-                WinAPICredentialManager.SafeCredentialsToStore(acc.Credentials, "JallavikProCall_EWS_" + sHash);
+                WinAPICredentialManager.SafeCredentialsToStore(acc.Credentials, Statics.CredStoreTargetPrefix + sHash);
             }
             else
             {
-                WinAPICredentialManager.DeleteCredentialsFromStore("JallavikProCall_EWS_" + sHash);
+                WinAPICredentialManager.DeleteCredentialsFromStore(Statics.CredStoreTargetPrefix + sHash);
             }
         }
 
