@@ -443,7 +443,7 @@ namespace Jallavik.Client.EWSConnector
                         // persist new creds to WinAPI Store?
                         if (newCreds is NetworkCredential)
                         {
-                            WinAPICredentialManager.SafeCredentialsToStore(newCreds, Statics.CredStoreTargetPrefix + mailbox);
+                            WinAPICredentialManager.SaveCredentialsToStore(newCreds, Statics.CredStoreTargetPrefix + mailbox);
                         }
                         // save LoginMode
                         if (acc.LoginMode == AccountTuple.eAccountLoginMode.Unknown)
@@ -674,14 +674,14 @@ namespace Jallavik.Client.EWSConnector
                 {
                     var tmpAcc = new AccountTuple(acc.Email, acc.EwsUri, newCreds, ExchangeVersion.Exchange2013, AccountTuple.eAccountLoginMode.UsernamePassword, acc.Flags, acc.AlternativeEwsUris);
                     var service = TestAutodetectAccountTuple(tmpAcc);
-                    WinAPICredentialManager.SafeCredentialsToStore(newCreds, Statics.CredStoreTargetPrefix + tmpAcc.GetHash());
+                    WinAPICredentialManager.SaveCredentialsToStore(newCreds, Statics.CredStoreTargetPrefix + tmpAcc.GetHash());
                     return new Tuple<ExchangeService, AccountTuple>(service, tmpAcc);
                 }
                 catch (ServiceVersionException)
                 {
                     var tmpAcc = new AccountTuple(acc.Email, acc.EwsUri, newCreds, ExchangeVersion.Exchange2007_SP1, AccountTuple.eAccountLoginMode.UsernamePassword, acc.Flags, acc.AlternativeEwsUris);
                     var service = TestAutodetectAccountTuple(tmpAcc);
-                    WinAPICredentialManager.SafeCredentialsToStore(newCreds, Statics.CredStoreTargetPrefix + tmpAcc.GetHash());
+                    WinAPICredentialManager.SaveCredentialsToStore(newCreds, Statics.CredStoreTargetPrefix + tmpAcc.GetHash());
                     return new Tuple<ExchangeService, AccountTuple>(service, tmpAcc);
                 }
                 catch (ServiceRemoteException sre)

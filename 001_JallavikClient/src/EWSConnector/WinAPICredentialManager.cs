@@ -127,7 +127,7 @@ namespace Jallavik.Client.EWSConnector
             }
         }
 
-        public static void SafeCredentialsToStore(NetworkCredential credentials, string target)
+        public static void SaveCredentialsToStore(NetworkCredential credentials, string target)
         {
             byte[] blob = Encoding.Unicode.GetBytes(credentials.Password ?? "");
             IntPtr blobPointer = Marshal.AllocHGlobal(Math.Max(blob.Length, 1));

@@ -618,7 +618,7 @@ namespace Jallavik.Settings.EWSConnector
             // stored password for the same hash.
             if (acc.Credentials != null)
             {
-                WinAPICredentialManager.SafeCredentialsToStore(acc.Credentials, Statics.CredStoreTargetPrefix + sHash);
+                WinAPICredentialManager.SaveCredentialsToStore(acc.Credentials, Statics.CredStoreTargetPrefix + sHash);
             }
             else
             {
