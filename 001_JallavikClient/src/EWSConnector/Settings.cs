@@ -56,12 +56,12 @@ namespace Jallavik.Client.EWSConnector
             {
                 try
                 {
-                    using var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
-                    if (klucz == null)
+                    using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
+                    if (key == null)
                         return true;
                     // The switch is inverted: a value of 1 disables Outlook accounts, and a
                     // missing key, missing value or read error leaves integration on.
-                    return (int)klucz.GetValue("DisableEWSOLAccounts", 0) == (int)0;
+                    return (int)key.GetValue("DisableEWSOLAccounts", 0) == 0;
                 }
                 catch (Exception)
                 {
@@ -82,11 +82,11 @@ namespace Jallavik.Client.EWSConnector
             {
                 try
                 {
-                    using var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
-                    if (klucz == null) return false;
+                    using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
+                    if (key == null) return false;
                     // A non-DWORD value throws on the cast and falls back to false, as in the
                     // other switches below.
-                    return (int)klucz.GetValue("EnableEWSTrace", 0) == 1;
+                    return (int)key.GetValue("EnableEWSTrace", 0) == 1;
                 }
                 catch (Exception)
                 {
@@ -104,9 +104,9 @@ namespace Jallavik.Client.EWSConnector
             {
                 try
                 {
-                    using var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
+                    using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
                     // Returns null when the key or value is missing or the value is not a string.
-                    return klucz?.GetValue("EWSForceServerURI", null) as string;
+                    return key?.GetValue("EWSForceServerURI", null) as string;
                 }
                 catch (Exception)
                 {
@@ -128,9 +128,9 @@ namespace Jallavik.Client.EWSConnector
             {
                 try
                 {
-                    using var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
-                    if (klucz == null) return false;
-                    return (int)klucz.GetValue("EWSNoTLS12", 0) == 1;
+                    using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
+                    if (key == null) return false;
+                    return (int)key.GetValue("EWSNoTLS12", 0) == 1;
                 }
                 catch (Exception)
                 {
@@ -148,9 +148,9 @@ namespace Jallavik.Client.EWSConnector
             {
                 try
                 {
-                    using var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
-                    if (klucz == null) return false;
-                    return (int)klucz.GetValue("EWSUseSubscriptionUnreadCount", 0) == 1;
+                    using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
+                    if (key == null) return false;
+                    return (int)key.GetValue("EWSUseSubscriptionUnreadCount", 0) == 1;
                 }
                 catch (Exception)
                 {
@@ -168,9 +168,9 @@ namespace Jallavik.Client.EWSConnector
             {
                 try
                 {
-                    using var klucz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
-                    if (klucz == null) return false;
-                    return (int)klucz.GetValue("FallbackOldOWAURI", 0) == 1;
+                    using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Statics.BaseRegistryKey);
+                    if (key == null) return false;
+                    return (int)key.GetValue("FallbackOldOWAURI", 0) == 1;
                 }
                 catch (Exception)
                 {
