@@ -205,9 +205,9 @@ namespace Jallavik.Settings.EWSConnector
             // bstrArrayOemStrings must hold at least three entries: the first two are passed to
             // the credential prompt and the third becomes the error message on a failed password
             // login.
-            string s = bstrArrayOemStrings[0];
-            string s1 = bstrArrayOemStrings[1];
-            string s2 = bstrArrayOemStrings[2];
+            string promptCaption = bstrArrayOemStrings[0];
+            string promptMessage = bstrArrayOemStrings[1];
+            string loginFailedMessage = bstrArrayOemStrings[2];
             if (!string.IsNullOrEmpty(pbstrUrl))
             {
                 service.Url = new Uri(pbstrUrl);
@@ -264,7 +264,7 @@ namespace Jallavik.Settings.EWSConnector
                     }
                 }
             }
-            NetworkCredential cred = WinAPICredentialManager.GetCredentialsFromUserVista(s, s1, bstrEmail, new IntPtr(hwnd));
+            NetworkCredential cred = WinAPICredentialManager.GetCredentialsFromUserVista(promptCaption, promptMessage, bstrEmail, new IntPtr(hwnd));
             if (cred == null)
             {
                 throw new System.Runtime.InteropServices.COMException("User canceled", unchecked((int)0x80004004));
@@ -292,7 +292,7 @@ namespace Jallavik.Settings.EWSConnector
                 {
                     // EWS errors after the password prompt surface as E_FAIL carrying the
                     // caller-supplied text.
-                    throw new System.Runtime.InteropServices.COMException(s2, unchecked((int)0x80004005));
+                    throw new System.Runtime.InteropServices.COMException(loginFailedMessage, unchecked((int)0x80004005));
                 }
                 else
                 {
