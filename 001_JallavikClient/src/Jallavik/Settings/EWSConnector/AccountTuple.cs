@@ -224,8 +224,7 @@ namespace Jallavik.Settings.EWSConnector
                 {
                     throw new System.Runtime.InteropServices.COMException("OAuth2 error/User cancel", unchecked((int)0x80004004));
                 }
-                string token = result.AccessToken;
-                service.Credentials = new OAuthCredentials(token);
+                service.Credentials = new OAuthCredentials(result.AccessToken);
                 temp.LoginHint = result.Account.Username;
                 // Binding the root folder is the actual connection test; it throws if the token or
                 // server is rejected.
