@@ -337,7 +337,7 @@ namespace Jallavik.Settings.EWSConnector
                 {
                     f |= 2;
                 }
-                if ((a.Flags & 2) > 0)
+                if ((a.Flags & AccountTuple.account_flags.Autoconfigure) > 0)
                 {
                     f |= 2;
                 }
@@ -360,7 +360,7 @@ namespace Jallavik.Settings.EWSConnector
                 accounts = Jallavik.Client.EWSConnector.Controller.OutlookController.GetAccountsFromOutlook();
                 if(accounts != null && accounts.Count>0)
                 {
-                    this._temporaryAccounts.RemoveAll(x => (x.Flags & 2) > 0);
+                    this._temporaryAccounts.RemoveAll(x => (x.Flags & AccountTuple.account_flags.Autoconfigure) > 0);
                     this._temporaryAccounts.AddRange(accounts);
                 }
                 // GetAccountsFromOutlook answers an empty list, never null, when Outlook has none.
@@ -424,7 +424,7 @@ namespace Jallavik.Settings.EWSConnector
                     }
                     if(t.LoginMode == AccountTuple.eAccountLoginMode.OAuth2)
                     {
-                        t.Flags &= ~2;//remove flag for interoped accounts - we dont save interop accounts
+                        t.Flags &= ~AccountTuple.account_flags.Autoconfigure;//remove flag for interoped accounts - we dont save interop accounts
                     }
                     SaveAccount(t);
                 }
