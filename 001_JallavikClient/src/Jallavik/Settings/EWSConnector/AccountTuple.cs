@@ -519,8 +519,8 @@ namespace Jallavik.Settings.EWSConnector
                             {
                                 throw new Exception("Could not read Url");
                             }
-                            int winlogon = (int)accSub.GetValue("UseWindowsLogin", -1);
-                            if (winlogon == -1)
+                            int loginMode = (int)accSub.GetValue("UseWindowsLogin", -1);
+                            if (loginMode == -1)
                             {
                                 throw new Exception("Could not read UseWindowsLogin");
                             }
@@ -535,11 +535,11 @@ namespace Jallavik.Settings.EWSConnector
 
                             int flags = (int)accSub.GetValue("Flags", 0);
 
-                            if (winlogon == 1)
+                            if (loginMode == (int)AccountTuple.eAccountLoginMode.WindowsLogin)
                             {
                                 l.Add(new AccountTuple(email, url, null, ver, AccountTuple.eAccountLoginMode.WindowsLogin, flags, alturis));
                             }
-                            else if(winlogon == 3)
+                            else if(loginMode == (int)AccountTuple.eAccountLoginMode.OAuth2)
                             {
                                 var acc = new AccountTuple(email, url, null, ver, AccountTuple.eAccountLoginMode.OAuth2, flags, alturis);
                                 acc.LoginHint = accSub.GetValue("LoginHint", null) as string;
