@@ -28,13 +28,13 @@ using Task = System.Threading.Tasks.Task;
 
 namespace Jallavik.Client.EWSConnector
 {
-    class Triple
+    class PushSubscriptionEntry
     {
         public Action<IEnumerable<MyNotificationEvent>> EventHandler;
         public string LastWatermark;
         public Timer LocalTimeOut;
 
-        public Triple(Action<IEnumerable<MyNotificationEvent>> eventHandler, string lastwatermark, Timer localTimeOut)
+        public PushSubscriptionEntry(Action<IEnumerable<MyNotificationEvent>> eventHandler, string lastwatermark, Timer localTimeOut)
         {
             EventHandler = eventHandler;
             LastWatermark = lastwatermark;
@@ -53,7 +53,7 @@ namespace Jallavik.Client.EWSConnector
         static XmlSerializer Serializer;
         double localTimeOut = Settings.SubscriptionTimeout *1000 *60 * 2;
         ManualResetEvent _acceptDone = new ManualResetEvent(true);
-        ConcurrentDictionary<string, Triple> _subscriptionMap = new ConcurrentDictionary<string, Triple>();
+        ConcurrentDictionary<string, PushSubscriptionEntry> _subscriptionMap = new ConcurrentDictionary<string, PushSubscriptionEntry>();
 
         CancellationTokenSource _tokenSource = new CancellationTokenSource();
 
@@ -89,7 +89,7 @@ namespace Jallavik.Client.EWSConnector
                         var localTimer = new Timer(localTimeOut);
                         localTimer.Elapsed += (o, e) => OnLocalTimeout(subscription.Id, e); ;
                         localTimer.Start();
-                        _subscriptionMap[subscription.Id] = new Triple(subDesc.eventHandler, null, localTimer);
+                        _subscriptionMap[subscription.Id] = new PushSubscriptionEntry(subDesc.eventHandler, null, localTimer);
                         _log.Trace("Subscription successfull, id: {0}", subscription.Id);
                     }
                 }
