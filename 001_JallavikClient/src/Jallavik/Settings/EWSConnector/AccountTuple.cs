@@ -470,7 +470,7 @@ namespace Jallavik.Settings.EWSConnector
                 {
                     return new List<AccountTuple>();
                 }
-                List<AccountTuple> l = new List<AccountTuple>();
+                List<AccountTuple> accounts = new List<AccountTuple>();
                 try
                 {
                     // The override is read before the other subkeys so that it applies to every
@@ -537,13 +537,13 @@ namespace Jallavik.Settings.EWSConnector
 
                             if (loginMode == (int)AccountTuple.eAccountLoginMode.WindowsLogin)
                             {
-                                l.Add(new AccountTuple(email, url, null, ver, AccountTuple.eAccountLoginMode.WindowsLogin, flags, alturis));
+                                accounts.Add(new AccountTuple(email, url, null, ver, AccountTuple.eAccountLoginMode.WindowsLogin, flags, alturis));
                             }
                             else if(loginMode == (int)AccountTuple.eAccountLoginMode.OAuth2)
                             {
                                 var acc = new AccountTuple(email, url, null, ver, AccountTuple.eAccountLoginMode.OAuth2, flags, alturis);
                                 acc.LoginHint = accSub.GetValue("LoginHint", null) as string;
-                                l.Add(acc);
+                                accounts.Add(acc);
                             }
                             else
                             {
@@ -556,7 +556,7 @@ namespace Jallavik.Settings.EWSConnector
                                     // dropping the account.
                                     cred = new NetworkCredential(email, "");
                                 }
-                                l.Add(new AccountTuple(email, url, cred, ver, AccountTuple.eAccountLoginMode.UsernamePassword, flags, alturis));
+                                accounts.Add(new AccountTuple(email, url, cred, ver, AccountTuple.eAccountLoginMode.UsernamePassword, flags, alturis));
                             }
                         }
                     }
@@ -565,7 +565,7 @@ namespace Jallavik.Settings.EWSConnector
                 {
                     throw;
                 }
-                return l;
+                return accounts;
             }
         }
 
