@@ -40,15 +40,15 @@ namespace Jallavik.Client.EWSXMLParser
             }
             else if (eventType is MovedCopiedEventType)
             {
-                MovedCopiedEventType copyEvent = eventType as MovedCopiedEventType;
-                ev.OldParentFolderId = new FolderId(copyEvent.OldParentFolderId.Id);
+                MovedCopiedEventType movedCopiedEvent = eventType as MovedCopiedEventType;
+                ev.OldParentFolderId = new FolderId(movedCopiedEvent.OldParentFolderId.Id);
                 if (ev is MyItemEvent)
                 {
-                    (ev as MyItemEvent).OldItemId = (ItemId)(copyEvent.Item1 as ItemIdType).Id;
+                    (ev as MyItemEvent).OldItemId = (ItemId)(movedCopiedEvent.Item1 as ItemIdType).Id;
                 }
                 else
                 {
-                    (ev as MyFolderEvent).OldFolderId = (FolderId)(copyEvent.Item1 as FolderIdType).Id;
+                    (ev as MyFolderEvent).OldFolderId = (FolderId)(movedCopiedEvent.Item1 as FolderIdType).Id;
                 }
             }
             else if(eventType is BaseObjectChangedEventType)
