@@ -40,7 +40,7 @@ namespace Jallavik.Client.EWSConnector
 
         public EWSService()
         {
-            _reconnectTimer = new System.Timers.Timer(60000);
+            _reconnectTimer = new System.Timers.Timer(Statics.WaitTimeBetweenReconnectAttempts);
             _reconnectTimer.Elapsed += OnReconnectTimer_Elapsed;
         }
 
@@ -104,16 +104,16 @@ namespace Jallavik.Client.EWSConnector
             {
                 lock (_currentlyRunningReAuthRequests)
                 {
-                    var t = lockOnAccount == null ? DefaultMailbox : lockOnAccount;
-                    if (_currentlyRunningReAuthRequests.Contains(t))
+                    var mailbox = lockOnAccount == null ? DefaultMailbox : lockOnAccount;
+                    if (_currentlyRunningReAuthRequests.Contains(mailbox))
                     {
                         if (forceTry)
                         {
-                            _log.Trace("re-auth for {0}, force executing EWS call", t);
+                            _log.Trace("re-auth for {0}, force executing EWS call", mailbox);
                         }
                         else
                         {
-                            _log.Trace("re-auth for {0} in process, not executing EWS call", t);
+                            _log.Trace("re-auth for {0} in process, not executing EWS call", mailbox);
                             return null;
                         }
                     }
@@ -192,7 +192,7 @@ namespace Jallavik.Client.EWSConnector
                         }
                         else
                         {
-                            var tmp = DefaultExchangeService;
+                            _ = DefaultExchangeService;
                         }
                         _exchangeServices[acc.GetHash()] = CreateExchangeService(acc);
                         return Execute(func, lockOnAccount, forceTry);
@@ -206,7 +206,7 @@ namespace Jallavik.Client.EWSConnector
                 {
                     _lastException[lockOnAccount ?? "null"] = exSLE;
                     _log.Error("Local error: " + exSLE.Message);
-                    if (exSLE.Message == "The Url property on the ExchangeService object must be set.")
+                    if (exSLE.Message == Statics.UrlMustBeSet)
                     {
                         _reconnectTimer.Start();
                     }
@@ -334,7 +334,7 @@ namespace Jallavik.Client.EWSConnector
             }
 
             string mailbox = acc.GetHash();
-            bool firstCatch = true;
+            bool removeFromReAuthQueue = true;
             try
             {
                 if (!IsMailboxValid(acc.GetHash()))
@@ -368,9 +368,9 @@ namespace Jallavik.Client.EWSConnector
 
                 var failed = false;
                 //setting URL in service to null has odd impact on error messages, so we test them one by one.
-                foreach (var testut in acc.GetAllURIs())
+                foreach (var uri in acc.GetAllURIs())
                 {
-                    var request = WebRequest.Create(testut) as HttpWebRequest;
+                    var request = WebRequest.Create(uri) as HttpWebRequest;
                     request.Method = "HEAD";
 
                     HttpStatusCode hscStatus = HttpStatusCode.NoContent;
@@ -396,13 +396,13 @@ namespace Jallavik.Client.EWSConnector
 
                     if (hscStatus != HttpStatusCode.Unauthorized)
                     {
-                        _log.Trace("Reconnect({0}) to {1} got status: {2}.", mailbox, testut, hscStatus);
+                        _log.Trace("Reconnect({0}) to {1} got status: {2}.", mailbox, uri, hscStatus);
                         continue;
                     }
                     else
                     {
                         //testing again, as previous error allowes to be null
-                        GetExchangeService(mailbox).Url = new Uri(testut);
+                        GetExchangeService(mailbox).Url = new Uri(uri);
                         failed = true;
                         break;
                     }
@@ -443,7 +443,7 @@ namespace Jallavik.Client.EWSConnector
                         // persist new creds to WinAPI Store?
                         if (newCreds is NetworkCredential)
                         {
-                            WinAPICredentialManager.SafeCredentialsToStore(newCreds, "JallavikProCall_EWS_" + mailbox);
+                            WinAPICredentialManager.SaveCredentialsToStore(newCreds, Statics.CredStoreTargetPrefix + mailbox);
                         }
                         // save LoginMode
                         if (acc.LoginMode == AccountTuple.eAccountLoginMode.Unknown)
@@ -468,7 +468,7 @@ namespace Jallavik.Client.EWSConnector
                 else
                 {
                     //User aborted
-                    firstCatch = false;
+                    removeFromReAuthQueue = false;
                 }
             }
             catch (Exception ex)
@@ -477,7 +477,7 @@ namespace Jallavik.Client.EWSConnector
             }
             finally
             {
-                if (firstCatch)
+                if (removeFromReAuthQueue)
                 {
                     lock (_currentlyRunningReAuthRequests)
                     {
@@ -606,7 +606,7 @@ namespace Jallavik.Client.EWSConnector
         {
             _log.Debug("Trying to create autodetected account: {0}, on {1}", acc.Email, acc.EwsUri);
 
-            NetworkCredential cachedCreds = WinAPICredentialManager.GetCredentialsFromStore("JallavikProCall_EWS_" + acc.GetHash());
+            NetworkCredential cachedCreds = WinAPICredentialManager.GetCredentialsFromStore(Statics.CredStoreTargetPrefix + acc.GetHash());
             if (cachedCreds == null)
             {
                 _log.Debug("Did not find stored credentials.");
@@ -674,14 +674,14 @@ namespace Jallavik.Client.EWSConnector
                 {
                     var tmpAcc = new AccountTuple(acc.Email, acc.EwsUri, newCreds, ExchangeVersion.Exchange2013, AccountTuple.eAccountLoginMode.UsernamePassword, acc.Flags, acc.AlternativeEwsUris);
                     var service = TestAutodetectAccountTuple(tmpAcc);
-                    WinAPICredentialManager.SafeCredentialsToStore(newCreds, "JallavikProCall_EWS_" + tmpAcc.GetHash());
+                    WinAPICredentialManager.SaveCredentialsToStore(newCreds, Statics.CredStoreTargetPrefix + tmpAcc.GetHash());
                     return new Tuple<ExchangeService, AccountTuple>(service, tmpAcc);
                 }
                 catch (ServiceVersionException)
                 {
                     var tmpAcc = new AccountTuple(acc.Email, acc.EwsUri, newCreds, ExchangeVersion.Exchange2007_SP1, AccountTuple.eAccountLoginMode.UsernamePassword, acc.Flags, acc.AlternativeEwsUris);
                     var service = TestAutodetectAccountTuple(tmpAcc);
-                    WinAPICredentialManager.SafeCredentialsToStore(newCreds, "JallavikProCall_EWS_" + tmpAcc.GetHash());
+                    WinAPICredentialManager.SaveCredentialsToStore(newCreds, Statics.CredStoreTargetPrefix + tmpAcc.GetHash());
                     return new Tuple<ExchangeService, AccountTuple>(service, tmpAcc);
                 }
                 catch (ServiceRemoteException sre)
@@ -1013,9 +1013,7 @@ namespace Jallavik.Client.EWSConnector
             );
 
             // To get the Subject of the folderlink ensure you use the FolderLink.FolderName property as it may be different then the item subject.
-            var tst = rgFavoritesFolders.Folders[0].FindItems(searchFilter, myView);
-
-            return tst.Items;
+            return rgFavoritesFolders.Folders[0].FindItems(searchFilter, myView).Items;
         }
 
         static private NameResolutionCollection ResolveAddressBookEntryByABEntryID(ExchangeService service, Item item)
@@ -1152,13 +1150,12 @@ namespace Jallavik.Client.EWSConnector
                     byte[] part2_ProviderUID = new byte[16];
                     stream.Read(part2_ProviderUID, 0, part2_ProviderUID.Count());
 
-                    byte[] test = new byte[16] { 0x38, 0xA1, 0xBB, 0x10, 0x05, 0xE5, 0x10, 0x1A, 0xA1, 0xBB, 0x08, 0x00, 0x2B, 0x2A, 0x56, 0xC2 };
-                    if (!test.SequenceEqual(part2_ProviderUID))
+                    byte[] expectedProviderUID = new byte[16] { 0x38, 0xA1, 0xBB, 0x10, 0x05, 0xE5, 0x10, 0x1A, 0xA1, 0xBB, 0x08, 0x00, 0x2B, 0x2A, 0x56, 0xC2 };
+                    if (!expectedProviderUID.SequenceEqual(part2_ProviderUID))
                     {
                         string partAsString = BitConverter.ToString(part2_ProviderUID).Replace("-", string.Empty);
                         _log.Error("Used unknown provider uid is not supported in this context. Expected message store provider uid but found this: {0}", partAsString);
-                        string etry = BitConverter.ToString(entryID).Replace("-", string.Empty);
-                        _log.Debug("Complete problematic StoreID: {0}", etry);
+                        _log.Debug("Complete problematic StoreID: {0}", BitConverter.ToString(entryID).Replace("-", string.Empty));
                         return null;
                     }
 
@@ -1174,8 +1171,7 @@ namespace Jallavik.Client.EWSConnector
                     if (!part_DLLFileName.Equals("emsmdb.dll", StringComparison.OrdinalIgnoreCase))
                     {
                         _log.Error("Only providers with emsmdb.dll are supported but found this: {0}", part_DLLFileName);
-                        string etry = BitConverter.ToString(entryID).Replace("-", string.Empty);
-                        _log.Debug("Complete problematic StoreID: {0}", etry);
+                        _log.Debug("Complete problematic StoreID: {0}", BitConverter.ToString(entryID).Replace("-", string.Empty));
                         return null;
                     }
                     // padding right
@@ -1222,8 +1218,7 @@ namespace Jallavik.Client.EWSConnector
 
                     if (mailboxDN.Length == 0)
                     {
-                        string etry = BitConverter.ToString(entryID).Replace("-", string.Empty);
-                        _log.Debug("Didn't find mailboxDN in StoreID. Dumping StoreID for debugging reasons: {0}", etry);
+                        _log.Debug("Didn't find mailboxDN in StoreID. Dumping StoreID for debugging reasons: {0}", BitConverter.ToString(entryID).Replace("-", string.Empty));
                     }
                 }
             }
@@ -1243,11 +1238,11 @@ namespace Jallavik.Client.EWSConnector
             propSet.Add(PidTagEntryID);
             propSet.Add(PidTagStoreID); // apparently not needed...
 
-            Item tst = Item.Bind(service, id, propSet);
+            Item item = Item.Bind(service, id, propSet);
 
             // Convert the entryID back to EWS Id.
             byte[] entryID = null;
-            if (!tst.TryGetProperty(PidTagEntryID, out entryID))
+            if (!item.TryGetProperty(PidTagEntryID, out entryID))
             {
                 return null;
             }
@@ -1510,7 +1505,7 @@ namespace Jallavik.Client.EWSConnector
             int idx = storeId.IndexOf(AccountHashStoreIdMarker);
             if (idx == -1)
             {
-                return (GetAccount(storeId) as AccountTuple).Email; // assume it's the account hash already
+                return GetAccount(storeId).Email; // assume it's the account hash already
             }
             return storeId.Substring(0, idx);
         }
@@ -1538,16 +1533,16 @@ namespace Jallavik.Client.EWSConnector
             {
                 return;
             }
-            string user = null;
+            string error = null;
             foreach (var acc in _lateAccountsToProcess)
             {
-                if (acc.Email == "CurrentUser")
+                if (acc.Email == Statics.StringToReplaceWithEmail)
                 {
                     _log.Info("...processing {0}", acc.Email);
-                    acc.Email = PCObjectModel.GetCurrentUserEmail(out user);
-                    if(user != null)
+                    acc.Email = PCObjectModel.GetCurrentUserEmail(out error);
+                    if(error != null)
                     {
-                        _log.Fatal("Error {0} while trying to get UserEmail", user);
+                        _log.Fatal("Error {0} while trying to get UserEmail", error);
                         continue;
                     }
                 }

@@ -205,9 +205,9 @@ namespace Jallavik.Settings.EWSConnector
             // bstrArrayOemStrings must hold at least three entries: the first two are passed to
             // the credential prompt and the third becomes the error message on a failed password
             // login.
-            string s = bstrArrayOemStrings[0];
-            string s1 = bstrArrayOemStrings[1];
-            string s2 = bstrArrayOemStrings[2];
+            string promptCaption = bstrArrayOemStrings[0];
+            string promptMessage = bstrArrayOemStrings[1];
+            string loginFailedMessage = bstrArrayOemStrings[2];
             if (!string.IsNullOrEmpty(pbstrUrl))
             {
                 service.Url = new Uri(pbstrUrl);
@@ -224,8 +224,7 @@ namespace Jallavik.Settings.EWSConnector
                 {
                     throw new System.Runtime.InteropServices.COMException("OAuth2 error/User cancel", unchecked((int)0x80004004));
                 }
-                string token = result.AccessToken;
-                service.Credentials = new OAuthCredentials(token);
+                service.Credentials = new OAuthCredentials(result.AccessToken);
                 temp.LoginHint = result.Account.Username;
                 // Binding the root folder is the actual connection test; it throws if the token or
                 // server is rejected.
@@ -264,7 +263,7 @@ namespace Jallavik.Settings.EWSConnector
                     }
                 }
             }
-            NetworkCredential cred = WinAPICredentialManager.GetCredentialsFromUserVista(s, s1, bstrEmail, new IntPtr(hwnd));
+            NetworkCredential cred = WinAPICredentialManager.GetCredentialsFromUserVista(promptCaption, promptMessage, bstrEmail, new IntPtr(hwnd));
             if (cred == null)
             {
                 throw new System.Runtime.InteropServices.COMException("User canceled", unchecked((int)0x80004004));
@@ -292,7 +291,7 @@ namespace Jallavik.Settings.EWSConnector
                 {
                     // EWS errors after the password prompt surface as E_FAIL carrying the
                     // caller-supplied text.
-                    throw new System.Runtime.InteropServices.COMException(s2, unchecked((int)0x80004005));
+                    throw new System.Runtime.InteropServices.COMException(loginFailedMessage, unchecked((int)0x80004005));
                 }
                 else
                 {
@@ -338,7 +337,7 @@ namespace Jallavik.Settings.EWSConnector
                 {
                     f |= 2;
                 }
-                if ((a.Flags & 2) > 0)
+                if ((a.Flags & AccountTuple.account_flags.Autoconfigure) > 0)
                 {
                     f |= 2;
                 }
@@ -361,7 +360,7 @@ namespace Jallavik.Settings.EWSConnector
                 accounts = Jallavik.Client.EWSConnector.Controller.OutlookController.GetAccountsFromOutlook();
                 if(accounts != null && accounts.Count>0)
                 {
-                    this._temporaryAccounts.RemoveAll(x => (x.Flags & 2) > 0);
+                    this._temporaryAccounts.RemoveAll(x => (x.Flags & AccountTuple.account_flags.Autoconfigure) > 0);
                     this._temporaryAccounts.AddRange(accounts);
                 }
                 // GetAccountsFromOutlook answers an empty list, never null, when Outlook has none.
@@ -425,7 +424,7 @@ namespace Jallavik.Settings.EWSConnector
                     }
                     if(t.LoginMode == AccountTuple.eAccountLoginMode.OAuth2)
                     {
-                        t.Flags &= ~2;//remove flag for interoped accounts - we dont save interop accounts
+                        t.Flags &= ~AccountTuple.account_flags.Autoconfigure;//remove flag for interoped accounts - we dont save interop accounts
                     }
                     SaveAccount(t);
                 }
@@ -471,7 +470,7 @@ namespace Jallavik.Settings.EWSConnector
                 {
                     return new List<AccountTuple>();
                 }
-                List<AccountTuple> l = new List<AccountTuple>();
+                List<AccountTuple> accounts = new List<AccountTuple>();
                 try
                 {
                     // The override is read before the other subkeys so that it applies to every
@@ -520,8 +519,8 @@ namespace Jallavik.Settings.EWSConnector
                             {
                                 throw new Exception("Could not read Url");
                             }
-                            int winlogon = (int)accSub.GetValue("UseWindowsLogin", -1);
-                            if (winlogon == -1)
+                            int loginMode = (int)accSub.GetValue("UseWindowsLogin", -1);
+                            if (loginMode == -1)
                             {
                                 throw new Exception("Could not read UseWindowsLogin");
                             }
@@ -536,28 +535,28 @@ namespace Jallavik.Settings.EWSConnector
 
                             int flags = (int)accSub.GetValue("Flags", 0);
 
-                            if (winlogon == 1)
+                            if (loginMode == (int)AccountTuple.eAccountLoginMode.WindowsLogin)
                             {
-                                l.Add(new AccountTuple(email, url, null, ver, AccountTuple.eAccountLoginMode.WindowsLogin, flags, alturis));
+                                accounts.Add(new AccountTuple(email, url, null, ver, AccountTuple.eAccountLoginMode.WindowsLogin, flags, alturis));
                             }
-                            else if(winlogon == 3)
+                            else if(loginMode == (int)AccountTuple.eAccountLoginMode.OAuth2)
                             {
                                 var acc = new AccountTuple(email, url, null, ver, AccountTuple.eAccountLoginMode.OAuth2, flags, alturis);
                                 acc.LoginHint = accSub.GetValue("LoginHint", null) as string;
-                                l.Add(acc);
+                                accounts.Add(acc);
                             }
                             else
                             {
                                 // The credential entry name uses the same hash as the registry
                                 // subkey, so renaming either breaks the link between them.
-                                NetworkCredential cred = WinAPICredentialManager.GetCredentialsFromStore("JallavikProCall_EWS_" + AccountTuple.GetHashForAccount(email, url));
+                                NetworkCredential cred = WinAPICredentialManager.GetCredentialsFromStore(Statics.CredStoreTargetPrefix + AccountTuple.GetHashForAccount(email, url));
                                 if (cred == null)
                                 {
                                     // A missing stored password yields an empty one rather than
                                     // dropping the account.
                                     cred = new NetworkCredential(email, "");
                                 }
-                                l.Add(new AccountTuple(email, url, cred, ver, AccountTuple.eAccountLoginMode.UsernamePassword, flags, alturis));
+                                accounts.Add(new AccountTuple(email, url, cred, ver, AccountTuple.eAccountLoginMode.UsernamePassword, flags, alturis));
                             }
                         }
                     }
@@ -566,7 +565,7 @@ namespace Jallavik.Settings.EWSConnector
                 {
                     throw;
                 }
-                return l;
+                return accounts;
             }
         }
 
@@ -618,11 +617,11 @@ namespace Jallavik.Settings.EWSConnector
             // stored password for the same hash.
             if (acc.Credentials != null)
             {
-                WinAPICredentialManager.SafeCredentialsToStore(acc.Credentials, "JallavikProCall_EWS_" + sHash);
+                WinAPICredentialManager.SaveCredentialsToStore(acc.Credentials, Statics.CredStoreTargetPrefix + sHash);
             }
             else
             {
-                WinAPICredentialManager.DeleteCredentialsFromStore("JallavikProCall_EWS_" + sHash);
+                WinAPICredentialManager.DeleteCredentialsFromStore(Statics.CredStoreTargetPrefix + sHash);
             }
         }
 
