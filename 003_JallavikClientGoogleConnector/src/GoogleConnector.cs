@@ -577,7 +577,7 @@ namespace Jallavik.Client.GoogleConnector
 
         #endregion
 
-        #region 0020
+        #region ICOMDatabaseFolderNavigator Member
 
         private class WindowWrapper : IWin32Window
         {
