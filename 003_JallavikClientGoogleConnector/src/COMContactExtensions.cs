@@ -66,7 +66,7 @@ namespace Jallavik.Client.GoogleConnector
 				// Keep only the last part
 				outContact.EntryID = input.Id.Split(new string[] { "/base/" }, StringSplitOptions.None).Last();
 
-				outContact.EntryIDDB = "DB39";
+				outContact.EntryIDDB = Statics.DB_ID;
 
 				// Set account EMail in store id (used for versit export and maybe other features)
 				outContact.EntryIDStore = accountEMail;

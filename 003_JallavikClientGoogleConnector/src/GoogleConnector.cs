@@ -179,12 +179,12 @@ namespace Jallavik.Client.GoogleConnector
 
         string ICOMAddInDatabase.GetDatabaseID()
         {
-            return "DB39";
+            return Statics.DB_ID;
         }
 
         string ICOMAddInDatabase.GetDatabaseName()
         {
-            return "Google";
+            return Statics.DatabaseName;
         }
 
         string ICOMAddInDatabase.GetDatabaseStoreID()
@@ -721,7 +721,7 @@ namespace Jallavik.Client.GoogleConnector
         {
             // "DB39" matches GetDatabaseID. Contacts from any other database are rejected with a
             // COM failure.
-            if (((ECtiClientLib.IECOMContact4)pContact).EntryIDDB != "DB39")
+            if (((ECtiClientLib.IECOMContact4)pContact).EntryIDDB != Statics.DB_ID)
                 throw Marshal.GetExceptionForHR(unchecked((int)0x80004005));
         }
 
