@@ -135,9 +135,9 @@ namespace Jallavik.Client.GoogleConnector
             {
                 return null;
             }
-            var id = GoogleClientSecrets.Load(new MemoryStream(Encoding.UTF8.GetBytes(json)));
-            var clientId = id.Secrets.ClientId;
-            var secret = id.Secrets.ClientSecret;
+            var clientSecrets = GoogleClientSecrets.Load(new MemoryStream(Encoding.UTF8.GetBytes(json)));
+            var clientId = clientSecrets.Secrets.ClientId;
+            var secret = clientSecrets.Secrets.ClientSecret;
             if (string.IsNullOrEmpty(clientId))
                 throw new Exception("client_id == null");
             if (string.IsNullOrEmpty(secret))
@@ -209,9 +209,9 @@ namespace Jallavik.Client.GoogleConnector
                 if (ClientID == null) { return; }
                 // Nodes are initialised one after another. An exception in one node ends the loop,
                 // so the nodes after it are not initialised.
-                foreach (var @this in NodesToInitialize)
+                foreach (var node in NodesToInitialize)
                 {
-                    await @this.InitAsync(ClientID);
+                    await node.InitAsync(ClientID);
                 }
             }
             catch (Exception ex)
@@ -549,11 +549,11 @@ namespace Jallavik.Client.GoogleConnector
                 {
                     if (v.GetCalendarSvc() != null)
                     {
-                        var p = v.GetCalendarSvc().GetPrimaryCalendar();
-                        if(p!=null)
+                        var primary = v.GetCalendarSvc().GetPrimaryCalendar();
+                        if(primary!=null)
                         { 
-                            EnabledCalendars.Add(new Tuple<string, string>(v._email, p.Id));
-                            _log.Debug("Adding primary: " + p.Id + " for " + v._email);
+                            EnabledCalendars.Add(new Tuple<string, string>(v._email, primary.Id));
+                            _log.Debug("Adding primary: " + primary.Id + " for " + v._email);
                         }
                     }
                 }
@@ -651,17 +651,17 @@ namespace Jallavik.Client.GoogleConnector
 
         void ICOMAddInDatabase.GetAddInSystemInformations(out object pvarProperties)
         {
-            var pp = new List<Tuple<string, string>>
+            var properties = new List<Tuple<string, string>>
             {
                 new Tuple<string, string>("GoogleUpdateRate", Statics.GoogleUpdateRate.ToString())
             };
             // After the update rate comes one entry per valid node, pairing the account email with
             // its state.
-            pp.AddRange(ValidSearchnodes.Select(x => new Tuple<string, string>(x._email, x.State.ToString())));
+            properties.AddRange(ValidSearchnodes.Select(x => new Tuple<string, string>(x._email, x.State.ToString())));
 
             // The system information uses the [2, n] layout, not the [n, 2] layout used for the
             // root folders.
-            pvarProperties = ConvertTo2DSafearray(pp.ToArray());
+            pvarProperties = ConvertTo2DSafearray(properties.ToArray());
         }
 
         #region ICOMDatabaseContactSearch Member
@@ -681,8 +681,8 @@ namespace Jallavik.Client.GoogleConnector
                 this.HasValidSearchnode = true;
                 // A placeholder account name is used until initialisation completes.
                 sn._email = "Default";
-                var sel = new WaitForBrowserMsgBox(sn.InitAsync, ClientID);
-                var res = sel.ShowDialog(new WindowWrapper((IntPtr)lWndParent));
+                var dialog = new WaitForBrowserMsgBox(sn.InitAsync, ClientID);
+                var res = dialog.ShowDialog(new WindowWrapper((IntPtr)lWndParent));
                 // Any result other than OK gives the host null, meaning no node was added.
                 if (res != DialogResult.OK)
                     return null;
@@ -703,11 +703,11 @@ namespace Jallavik.Client.GoogleConnector
             {
                 if (sn.GetContactsSvc() != null)
                 {
-                    var f = sn.GetContactsSvc().GetCache().FirstOrDefault(x => x.EntryID == bstrEntryID);
-                    if (f != null)
+                    var contact = sn.GetContactsSvc().GetCache().FirstOrDefault(x => x.EntryID == bstrEntryID);
+                    if (contact != null)
                     {
                         // Fills the host's contact object with the cached contact.
-                        f.CopyTo((ECtiClientLib.IECOMContact4)pContact);
+                        contact.CopyTo((ECtiClientLib.IECOMContact4)pContact);
                         return;
                     }
                 }
