@@ -116,8 +116,7 @@ namespace Jallavik.Client.GoogleConnector
                 _log.Info("disabled by admin.");
                 return null;
             }
-            var t = new Tuple<string, string>(split[1], split[2]);
-            return t;
+            return new Tuple<string, string>(split[1], split[2]);
         }
 
         [Obsolete]
@@ -486,8 +485,7 @@ namespace Jallavik.Client.GoogleConnector
             var oNewContact = sn.GetContactsSvc().SaveContactToGoogle(contact, imgBuffer);
             // If the save returns null, nothing is opened in the browser.
             if (oNewContact == null) return;
-            var com = oNewContact.FromGoogleContact(sn._email);
-            Process.Start(sn.GetContactsSvc().GetUriForContact(com));
+            Process.Start(sn.GetContactsSvc().GetUriForContact(oNewContact.FromGoogleContact(sn._email)));
         }
 
         void ICOMDatabaseContactInspector.IsContactFieldAvailable(uint ulPropertyTag, string bstrFolderEntryID, string bstrFolderStoreID) { }

@@ -205,7 +205,6 @@ namespace Jallavik.Client.GoogleConnector
 
         public ICOMDatabaseSearchNode Clone()
         {
-            var clone = new SearchNode(_owningGoogleConnector, GoogleConnectorState.Invalid);
             _log.Trace("Cloning " + _email);
             return (SearchNode)MemberwiseClone();
         }

@@ -74,8 +74,7 @@ namespace Jallavik.Client.GoogleConnector
             {
                 try
                 {
-                    var val = PCObjectModel.GetRegistryDWORD("GoogleMultiuserForced", -1, true, 0, 0);
-                    return val;
+                    return PCObjectModel.GetRegistryDWORD("GoogleMultiuserForced", -1, true, 0, 0);
                 }
                 catch (Exception)
                 {

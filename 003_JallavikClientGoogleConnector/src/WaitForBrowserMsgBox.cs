@@ -31,11 +31,10 @@ namespace Jallavik.Client.GoogleConnector
             infolabel.Text = Translations.IDS_GOOGLEADDIN_AUTHMSGBOX;
             ID_CANCEL.Text = Translations.ID_CANCEL;
 
-            var taskfactory = System.Threading.Tasks.Task.Factory;
             // Sign-in runs on a pool thread, so the dialog stays responsive while the browser is
             // open. Result blocks only that worker thread until sign-in finishes, and then the
             // dialog closes on its UI thread, with OK, or with Abort when sign-in failed.
-            taskfactory.StartNew(
+            System.Threading.Tasks.Task.Factory.StartNew(
                 () =>
                 {
                     var result = System.Windows.Forms.DialogResult.OK;
