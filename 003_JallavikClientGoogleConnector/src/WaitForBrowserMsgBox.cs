@@ -6,7 +6,7 @@ namespace Jallavik.Client.GoogleConnector
 {
     public partial class WaitForBrowserMsgBox : Form
     {
-        private Func<Tuple<string,string>, System.Threading.Tasks.Task<UserCredential>> _initTask;
+        private Func<Tuple<string,string>, System.Threading.Tasks.Task<UserCredential>> _initAsync;
         private Tuple<string,string> _clientId;
         public WaitForBrowserMsgBox()
         {
@@ -15,10 +15,10 @@ namespace Jallavik.Client.GoogleConnector
             this.InitializeComponent();
         }
 
-        public WaitForBrowserMsgBox(Func<Tuple<string,string>, System.Threading.Tasks.Task<UserCredential>> initTask, Tuple<string,string> clientId)
+        public WaitForBrowserMsgBox(Func<Tuple<string,string>, System.Threading.Tasks.Task<UserCredential>> initAsync, Tuple<string,string> clientId)
             :this()
         {
-            this._initTask = initTask;
+            this._initAsync = initAsync;
             this._clientId = clientId;
         }
 
@@ -40,7 +40,7 @@ namespace Jallavik.Client.GoogleConnector
                     var result = System.Windows.Forms.DialogResult.OK;
                     try
                     {
-                        var cred = _initTask(_clientId).Result;
+                        _ = _initAsync(_clientId).Result;
                     }
                     catch (AggregateException)
                     {
