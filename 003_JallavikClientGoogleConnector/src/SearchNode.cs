@@ -70,12 +70,12 @@ namespace Jallavik.Client.GoogleConnector
         /// Other token errors are rethrown. The scopes follow the Enable flags, so with both flags
         /// off the request asks for no scope.
         /// </summary>
-        private async Task<UserCredential> GetCredentialsAsync(Tuple<string,string> clientID)
+        private async Task<UserCredential> GetCredentialsAsync(Tuple<string,string> clientIdAndSecret)
         {
             try
             {
-                var clientId     = clientID.Item1;
-                var clientSecret = clientID.Item2;
+                var clientId     = clientIdAndSecret.Item1;
+                var clientSecret = clientIdAndSecret.Item2;
                 // One fixed user key is enough because the data store folder is already per node.
                 string user      = "default";
                 var scopes       = new List<string>(4);
@@ -294,10 +294,10 @@ namespace Jallavik.Client.GoogleConnector
         {
             try
             {
-                XElement elementthis;
-                elementthis = XElement.Parse(bstrXMLNode);
-                _email = elementthis.Element("Email").Value;
-                Id = Guid.Parse(elementthis.Element("ID").Value);
+                XElement element;
+                element = XElement.Parse(bstrXMLNode);
+                _email = element.Element("Email").Value;
+                Id = Guid.Parse(element.Element("ID").Value);
                 _owningGoogleConnector.NodesToInitialize.Add(this);
                 State = GoogleConnectorState.Unknown;
             }
@@ -402,10 +402,10 @@ namespace Jallavik.Client.GoogleConnector
         public void SetToXML(out string pbstrXMLNode)
         {
             UpdateEmail();
-            XElement elementthis = new XElement(this.GetXMLNodeName());
-            elementthis.Add(new XElement("Email", _email));
-            elementthis.Add(new XElement("ID", Id.ToString()));
-            pbstrXMLNode = elementthis.ToString();
+            XElement element = new XElement(this.GetXMLNodeName());
+            element.Add(new XElement("Email", _email));
+            element.Add(new XElement("ID", Id.ToString()));
+            pbstrXMLNode = element.ToString();
         }
 
         /// <summary>
