@@ -145,14 +145,14 @@ namespace Jallavik.Client.GoogleConnector
 
                 try
                 {
-                    var gF = contactsRequest.GetGroups();
+                    var groupFeed = contactsRequest.GetGroups();
                     // The feed id of the group feed is taken as the account's e-mail address.
-                    UserEmail = gF.AtomFeed.Id.Uri.Content;
+                    UserEmail = groupFeed.AtomFeed.Id.Uri.Content;
                     // An empty result keeps the previously known groups rather than replacing them
                     // with an empty list.
-                    if ((gF.Entries).Count() > 0)
+                    if ((groupFeed.Entries).Count() > 0)
                     {
-                        _contactGroups = gF.Entries.ToList();
+                        _contactGroups = groupFeed.Entries.ToList();
                     }
                 }
                 catch (Exception e)
@@ -258,13 +258,13 @@ namespace Jallavik.Client.GoogleConnector
 
                     try
                     {
-                        var gF = contactsRequest.GetContacts();
-                        _log.Trace("Got {0} contacts, converting.", gF.Entries.Count());
+                        var contactFeed = contactsRequest.GetContacts();
+                        _log.Trace("Got {0} contacts, converting.", contactFeed.Entries.Count());
                         // Contacts are converted with the groups and UserEmail from the last group
                         // fetch; both may still be null if that fetch failed.
-                        var l1 = gF.Entries.Select(x => x.FromGoogleContact(UserEmail, _contactGroups)).ToList();
+                        var converted = contactFeed.Entries.Select(x => x.FromGoogleContact(UserEmail, _contactGroups)).ToList();
 
-                        if (l1 == null)
+                        if (converted == null)
                         {
                             _log.Error("contacts was null");
                             return;
@@ -274,9 +274,9 @@ namespace Jallavik.Client.GoogleConnector
                         // converted, so a failed request keeps the previous contacts instead of
                         // leaving it empty.
                         _contacts.Clear();
-                        _contacts.AddRange(l1);
+                        _contacts.AddRange(converted);
 
-                        foreach (var contact in l1.Where(x => !string.IsNullOrEmpty(x.GetPhotoEtag())))
+                        foreach (var contact in converted.Where(x => !string.IsNullOrEmpty(x.GetPhotoEtag())))
                         {
                             // Photos are keyed by their etag, so an unchanged photo is reused from
                             // the cache and costs no extra request on later refreshes.
@@ -327,7 +327,7 @@ namespace Jallavik.Client.GoogleConnector
                         // is read back in InitService.
                         _contacts.SetAdditionalData("PhotoCache", _photoCache);
 
-                        _log.Trace("# Contacts: {0}", l1.Count);
+                        _log.Trace("# Contacts: {0}", converted.Count);
                     }
                     catch (GDataRequestException e)
                     {
