@@ -32,9 +32,9 @@ namespace Jallavik.Client.GoogleConnector
             {
                 try
                 {
-                    var searchPath = PCObjectModel.GetRegistryString("ClientApplicationLocalDirectory");
-                    if (!String.IsNullOrEmpty(searchPath))
-                        return Path.Combine(searchPath, "GoogleAuthStore");
+                    var localDirectory = PCObjectModel.GetRegistryString("ClientApplicationLocalDirectory");
+                    if (!String.IsNullOrEmpty(localDirectory))
+                        return Path.Combine(localDirectory, "GoogleAuthStore");
                 }
                 catch (Exception)
                 {
