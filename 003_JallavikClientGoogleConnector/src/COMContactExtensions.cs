@@ -6,7 +6,6 @@ using System.Linq;
 using Google.GData.Extensions;
 using Google.GData.Contacts;
 using Google.Apis.Util;
-using Generic = System.Collections.Generic;
 
 namespace Jallavik.Client.GoogleConnector
 {
