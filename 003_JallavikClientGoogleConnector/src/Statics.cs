@@ -54,7 +54,7 @@ namespace Jallavik.Client.GoogleConnector
             {
                 try
                 {
-                    var val = PCObjectModel.GetRegistryDWORD("EnableGoogle", 1, true, 0, 0);
+                    var val = PCObjectModel.GetRegistryDWORD("EnableGoogle", 1, true, PCObjectModel.RegistryHive.CurrentUser, 0);
 
                     return val == 1;
                 }
@@ -74,7 +74,7 @@ namespace Jallavik.Client.GoogleConnector
             {
                 try
                 {
-                    return PCObjectModel.GetRegistryDWORD("GoogleMultiuserForced", -1, true, 0, 0);
+                    return PCObjectModel.GetRegistryDWORD("GoogleMultiuserForced", -1, true, PCObjectModel.RegistryHive.CurrentUser, 0);
                 }
                 catch (Exception)
                 {
