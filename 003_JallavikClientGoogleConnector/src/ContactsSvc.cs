@@ -292,13 +292,13 @@ namespace Jallavik.Client.GoogleConnector
                                     Thread.Sleep(200);
                                     using (var stream = contactsRequest.Service.Query(contact.GetPhotoUri()))
                                     {
-                                        byte[] val;
+                                        byte[] photo;
                                         using (var memoryStream = new MemoryStream(4096))
                                         {
                                             stream.CopyTo(memoryStream);
-                                            val = memoryStream.ToArray();
-                                            contact._binaryfields.Add("jpegPhoto", val);
-                                            _photoCache[contact.GetPhotoEtag()] = val;
+                                            photo = memoryStream.ToArray();
+                                            contact._binaryfields.Add("jpegPhoto", photo);
+                                            _photoCache[contact.GetPhotoEtag()] = photo;
                                             _log.Trace("Adding photo {0} to cache", contact.GetPhotoEtag());
                                         }
                                     }

@@ -482,10 +482,10 @@ namespace Jallavik.Client.GoogleConnector
             {
                 _log.Error("Failed reading picture-bytestream: {0}", e.Message);
             }
-            var oNewContact = sn.GetContactsSvc().SaveContactToGoogle(contact, imgBuffer);
+            var created = sn.GetContactsSvc().SaveContactToGoogle(contact, imgBuffer);
             // If the save returns null, nothing is opened in the browser.
-            if (oNewContact == null) return;
-            Process.Start(sn.GetContactsSvc().GetUriForContact(oNewContact.FromGoogleContact(sn._email)));
+            if (created == null) return;
+            Process.Start(sn.GetContactsSvc().GetUriForContact(created.FromGoogleContact(sn._email)));
         }
 
         void ICOMDatabaseContactInspector.IsContactFieldAvailable(uint ulPropertyTag, string bstrFolderEntryID, string bstrFolderStoreID) { }
