@@ -431,7 +431,7 @@ namespace Jallavik.Client.GoogleConnector
 
         #endregion
 
-        #region ICOMDatabaseContactBase Member
+        #region ICOMDatabaseContactInspector and ICOMDatabaseContactFolder Member
 
         void ICOMDatabaseContactInspector.CreateContact(object pContact, string bstrFolderEntryID, string bstrFolderStoreID, ICOMDatabaseItemEvents pEventSinkHandler)
         {
