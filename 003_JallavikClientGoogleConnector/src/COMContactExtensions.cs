@@ -6,7 +6,6 @@ using System.Linq;
 using Google.GData.Extensions;
 using Google.GData.Contacts;
 using Google.Apis.Util;
-using Generic = System.Collections.Generic;
 
 namespace Jallavik.Client.GoogleConnector
 {
@@ -66,7 +65,7 @@ namespace Jallavik.Client.GoogleConnector
 				// Keep only the last part
 				outContact.EntryID = input.Id.Split(new string[] { "/base/" }, StringSplitOptions.None).Last();
 
-				outContact.EntryIDDB = "DB39";
+				outContact.EntryIDDB = Statics.DB_ID;
 
 				// Set account EMail in store id (used for versit export and maybe other features)
 				outContact.EntryIDStore = accountEMail;

@@ -32,9 +32,9 @@ namespace Jallavik.Client.GoogleConnector
             {
                 try
                 {
-                    var searchPath = PCObjectModel.GetRegistryString("ClientApplicationLocalDirectory");
-                    if (!String.IsNullOrEmpty(searchPath))
-                        return Path.Combine(searchPath, "GoogleAuthStore");
+                    var localDirectory = PCObjectModel.GetRegistryString("ClientApplicationLocalDirectory");
+                    if (!String.IsNullOrEmpty(localDirectory))
+                        return Path.Combine(localDirectory, "GoogleAuthStore");
                 }
                 catch (Exception)
                 {
@@ -54,7 +54,7 @@ namespace Jallavik.Client.GoogleConnector
             {
                 try
                 {
-                    var val = PCObjectModel.GetRegistryDWORD("EnableGoogle", 1, true, 0, 0);
+                    var val = PCObjectModel.GetRegistryDWORD("EnableGoogle", 1, true, PCObjectModel.RegistryHive.CurrentUser, 0);
 
                     return val == 1;
                 }
@@ -74,8 +74,7 @@ namespace Jallavik.Client.GoogleConnector
             {
                 try
                 {
-                    var val = PCObjectModel.GetRegistryDWORD("GoogleMultiuserForced", -1, true, 0, 0);
-                    return val;
+                    return PCObjectModel.GetRegistryDWORD("GoogleMultiuserForced", -1, true, PCObjectModel.RegistryHive.CurrentUser, 0);
                 }
                 catch (Exception)
                 {

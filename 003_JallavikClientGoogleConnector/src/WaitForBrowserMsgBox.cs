@@ -6,7 +6,7 @@ namespace Jallavik.Client.GoogleConnector
 {
     public partial class WaitForBrowserMsgBox : Form
     {
-        private Func<Tuple<string,string>, System.Threading.Tasks.Task<UserCredential>> _initTask;
+        private Func<Tuple<string,string>, System.Threading.Tasks.Task<UserCredential>> _initAsync;
         private Tuple<string,string> _clientId;
         public WaitForBrowserMsgBox()
         {
@@ -15,10 +15,10 @@ namespace Jallavik.Client.GoogleConnector
             this.InitializeComponent();
         }
 
-        public WaitForBrowserMsgBox(Func<Tuple<string,string>, System.Threading.Tasks.Task<UserCredential>> initTask, Tuple<string,string> clientId)
+        public WaitForBrowserMsgBox(Func<Tuple<string,string>, System.Threading.Tasks.Task<UserCredential>> initAsync, Tuple<string,string> clientId)
             :this()
         {
-            this._initTask = initTask;
+            this._initAsync = initAsync;
             this._clientId = clientId;
         }
 
@@ -31,17 +31,16 @@ namespace Jallavik.Client.GoogleConnector
             infolabel.Text = Translations.IDS_GOOGLEADDIN_AUTHMSGBOX;
             ID_CANCEL.Text = Translations.ID_CANCEL;
 
-            var taskfactory = System.Threading.Tasks.Task.Factory;
             // Sign-in runs on a pool thread, so the dialog stays responsive while the browser is
             // open. Result blocks only that worker thread until sign-in finishes, and then the
             // dialog closes on its UI thread, with OK, or with Abort when sign-in failed.
-            taskfactory.StartNew(
+            System.Threading.Tasks.Task.Factory.StartNew(
                 () =>
                 {
                     var result = System.Windows.Forms.DialogResult.OK;
                     try
                     {
-                        var cred = _initTask(_clientId).Result;
+                        _ = _initAsync(_clientId).Result;
                     }
                     catch (AggregateException)
                     {
